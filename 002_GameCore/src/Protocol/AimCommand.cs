@@ -1,0 +1,7 @@
+using MemoryPack;
+using System.Numerics;
+
+namespace Game.Core.Protocol;
+
+[MemoryPackable]
+public sealed partial record AimCommand(uint Use, Vector3 Aim) : IClientMessage;

@@ -1,0 +1,7 @@
+using Game.Core.Island;
+using MemoryPack;
+
+namespace Game.Core.Protocol;
+
+[MemoryPackable]
+public sealed partial record IslandGrown(int Level) : IServerMessage;

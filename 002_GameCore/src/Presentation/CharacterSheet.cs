@@ -242,7 +242,7 @@ public static class CharacterSheet
             sources.AddRange(parts.Items
                 .Where(part => kinds.Contains(part.Apply.Kind))
                 .Select(part => new StatSource(part.Source, GearTooltip.Text(part.Apply))));
-            row.Sources = new ReadOnlyList<StatSource>(sources);
+            row.Sources = sources.AsReadOnly();
             // Only rows without a baseline can be dim, so a crit row reading zero still shows
             // normally.
             row.Dim = baseValue is null && final == 0;
@@ -262,10 +262,14 @@ public static class CharacterSheet
         sets.AddRange(worn.Select(item => content[item].Gear?.Set ?? 0).Where(set => content.Progression.SetOf(set) is not null)
             .GroupBy(set => set).OrderBy(set => set.Key).Select(set =>
                 new WornSet(content.Progression.SetOf(set.Key)!, set.Count())));
-        return new ReadOnlyList<WornSet>(sets);
+        return sets.AsReadOnly();
     }
 
     /// <summary>Rounds to a whole number, halves away from zero.</summary>
     internal static double Whole(double value)
         => Math.Round(value, MidpointRounding.AwayFromZero);
 }
+
+/// One worn set, for the build behind the sheet (ADR-106): the set's table and how many of
+/// its pieces are worn.
+public readonly record struct WornSet(SetDef Set, int Pieces);

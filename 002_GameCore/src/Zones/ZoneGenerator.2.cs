@@ -36,7 +36,7 @@ public static partial class ZoneGenerator {
 
 			// The lane that would have come through the hilltop is turned aside above it, to the shoulder where
 			// its next heading costs the least turn.
-			ForColumns(centre, centre, foot + 1f, (index, p) => _h[index] = _size);
+			ForColumns(centre, centre, foot + 1f, (index, p) => _h[index] = top);
 			int toHill = edges.FindIndex(e => e.To == nodes.Count - 1);
 			Vector2[] old = edges[toHill].Curve;
 			// The old lane is cut at its first point within foot + brow of the centre. The curve
@@ -105,11 +105,11 @@ public static partial class ZoneGenerator {
 			float[] low = new float[cells * cells], high = new float[cells * cells];
 			Parallel.For(0, cells, z => {
 				for (int x = 0; x < cells; x++) {
-					int index = z * cells + x;
-					low[index] = _h[index];
-					high[index] = _h[index];
-					ring[index] = _surface[index] != 0;
-					blend[index] = _surface[index] != 0;
+					int index = z * cells + x, column = 8 * (z * _n + x);
+					low[index] = _h[column];
+					high[index] = _h[column];
+					ring[index] = _surface[column] != 0;
+					blend[index] = _surface[column] != 0;
 				}
 			});
 			List<Plot> plots = [];
@@ -383,7 +383,7 @@ public static partial class ZoneGenerator {
 						continue;
 					// For example, lo 2.0 and hi 2.3 give a mid-height of 2.15 m, which is 17.2
 					// eighths, rounded to 17. The water sits at 2.125 m less TerraceFalloff.
-					spot.Water = MathF.Round((lo + hi) / 2 * 8) / 8 - TerraceFalloff;
+					spot = spot with { Water = MathF.Round((lo + hi) / 2 * 8) / 8 - TerraceFalloff };
 					found = (spot, hi - lo);
 				}
 				if (found == null)
@@ -586,12 +586,12 @@ public static partial class ZoneGenerator {
 			bool[] open = new bool[_n * _n];
 			Parallel.For(0, _n, z => {
 				for (int x = 0; x < _n; x++) {
-					float[] sample = [grid[z * cells + x], grid[(z + 1) * cells + x],
-						grid[z * cells + x + 1], grid[(z + 1) * cells + x + 1]];
+					int k = z / 8 * cells + x / 8;
+					float[] sample = [grid[k], grid[k + cells], grid[k + 1], grid[k + cells + 1]];
 					// Flat requires all four corners to be near some shape, but open tests only
 					// the top-left corner. An open cell that is not flat keeps step 0.
 					bool flat = sample.All(s => s < float.MaxValue / 2);
-					bool inside = outside[z * cells + x] < 1 / 65536f;
+					bool inside = outside[k] < 1 / 65536f;
 					open[z * _n + x] = inside;
 					if (!flat)
 						continue;

@@ -20,7 +20,7 @@ public static partial class ZoneGenerator
     {
         private readonly partial record struct Site(Vector2 Centre, Vector2 Front, byte Quarter);
         private readonly record struct Plot(Vector2 Min, Vector2 Max, bool AlongX, int Trough, Vector2 Glade);
-        private readonly record struct Pond(Vector2 Centre, float Radius, float Water);
+        internal readonly record struct Pond(Vector2 Centre, float Radius, float Water);
 
         private readonly record struct BedSample(Vector2 At, Vector2 Across, float Half);
         private readonly record struct Crater(Vector2 Centre, float Lake, float Ring, float Glade, float Floor);
@@ -136,7 +136,7 @@ public static partial class ZoneGenerator
             }
         }
 
-        private sealed partial class TrailJob
+        internal sealed partial class TrailJob
         {
             public float total;
             public int j;

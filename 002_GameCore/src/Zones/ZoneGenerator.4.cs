@@ -16,7 +16,7 @@ public static partial class ZoneGenerator
 {
     private sealed partial class Builder
     {
-        internal sealed partial class mv
+        internal sealed partial class TrailJob
         {
             /// <summary>
             /// Maps an arc-length distance s to a point on the polyline. The segment cursor j is
@@ -49,7 +49,7 @@ public static partial class ZoneGenerator
             /// </summary>
             public float lengthSq;
             public float half;
-            public mv walk;
+            public TrailJob walk;
             internal void Dig(int index, Vector2 p)
             {
                 // A cell already marked by another segment is never tested again.
@@ -62,7 +62,7 @@ public static partial class ZoneGenerator
                 // half. Noise and distance both use the block position q, so cells that map to the
                 // same block get the same result.
                 if (Vector2.Distance(q, a + t * ab) <
-                    half * (0.85f + 0.3f * Noise.Value2D(q.X / TrailShoulderMetres, q.Y / TrailShoulderMetres, walk.foc._seed + 103)))
+                    half * (0.85f + 0.3f * Noise.Value2D(q.X / TrailShoulderMetres, q.Y / TrailShoulderMetres, walk.builder._seed + 103)))
                     walk.dug[index] = true;
             }
         }
@@ -96,12 +96,12 @@ public static partial class ZoneGenerator
             /// </summary>
             internal bool NearNode(Vector2 q, float margin) => nodes.Any(n =>
                 Vector2.Distance((n.Kind == ZonePointKind.Landmark && builder._crater is { } crater ? crater.Centre : n.Position), q) < n.Radius + margin);
-            private int Rank(TrailProfile t) => OnChain(t.From) && OnChain(t.To) ? 0 : 1;
+            private int Rank(ZonePath t) => OnChain(t.From) && OnChain(t.To) ? 0 : 1;
             /// <summary>
             /// The value depends only on the trail's endpoints and the seed, so it repeats across
             /// generations with the same seed.
             /// </summary>
-            private float Jitter(TrailProfile t) => Hash.Unit(t.From, t.To, 121, builder._seed);
+            private float Jitter(ZonePath t) => Hash.Unit(t.From, t.To, 121, builder._seed);
         }
 
         internal sealed class NodeProximity
@@ -259,7 +259,7 @@ public static partial class ZoneGenerator
             /// The final node uses landmarkFloor instead of its own Height.
             /// </summary>
             internal float NodeFloor(int node) => node == nodes.Count - 1 ? landmarkFloor : nodes[node].Height;
-            private TrailProfile ProfileOf(Edge e) => builder.Profile(nodes, e);
+            private ZonePath ProfileOf(Edge e) => builder.Profile(nodes, e);
         }
 
         /// <summary>

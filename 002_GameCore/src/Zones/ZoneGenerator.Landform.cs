@@ -283,7 +283,7 @@ public static partial class ZoneGenerator
         }
 
         /// <summary>Dig the crater, when there is one, and then the streams.</summary>
-        private List<Stream> DigLava(List<Node> nodes, List<TrailProfile> trails, Site? gate)
+        private List<Stream> DigLava(List<Node> nodes, List<ZonePath> trails, Site? gate)
         {
             // The crater is dug before the streams, so the streams see the sunken lake.
             if (_crater is { } crater) DigCrater(crater, gate);

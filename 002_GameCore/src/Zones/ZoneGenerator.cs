@@ -241,7 +241,7 @@ public static partial class ZoneGenerator
         /// The heights along one trail: the ground's heights smoothed, clamped between the grades leaving
         /// either end, then limited to the trail's grade from point to point.
         /// </summary>
-        private TrailProfile Profile(List<Node> nodes, Edge edge)
+        private ZonePath Profile(List<Node> nodes, Edge edge)
         {
             Vector2[] curve = edge.Curve;
             int count = curve.Length;
@@ -292,7 +292,7 @@ public static partial class ZoneGenerator
                 profile[i] = Math.Clamp(profile[i], profile[i - 1] - limit, profile[i - 1] + limit);
             }
 
-            return new TrailProfile(edge.From, edge.To, curve.Select((c, i) => new Vector3(c.X, profile[i], c.Y)).ToArray());
+            return new ZonePath(edge.From, edge.To, curve.Select((c, i) => new Vector3(c.X, profile[i], c.Y)).ToArray());
         }
 
         /// <summary>
@@ -314,7 +314,7 @@ public static partial class ZoneGenerator
             });
         }
 
-        private void ClaimTrail(TrailProfile trail)
+        private void ClaimTrail(ZonePath trail)
         {
             Vector3[] points = trail.Points;
             for (int i = 1; i < points.Length; i++)
@@ -462,7 +462,7 @@ public static partial class ZoneGenerator
             return (cell, key, _open[Index(cell)], bx, bz);
         }
 
-        private void PlaceArches(List<TrailProfile> trails, List<Node> nodes, int[] heights)
+        private void PlaceArches(List<ZonePath> trails, List<Node> nodes, int[] heights)
         {
             // The tier sets the number of arches: none for soft tiers, 4 for Canyon and 2
             // otherwise.
@@ -475,7 +475,7 @@ public static partial class ZoneGenerator
             int arch = ZonePropCatalog.IndexOf(_biome.Arch);
             // Longest trails are tried first, and at most one arch is placed per trail, because
             // the loop breaks after placing one.
-            foreach (TrailProfile trail in trails.OrderByDescending(t => t.Points.Length))
+            foreach (ZonePath trail in trails.OrderByDescending(t => t.Points.Length))
             {
                 if (left == 0) return;
                 Vector3[] points = trail.Points;

@@ -33,6 +33,24 @@ public static partial class CombatEffects
         );
 
     /// <summary>
+    /// Whether the target carries the status: an element's index asks for that element's effect
+    /// (Burn, Chill, Sunder), AnyStatus for any of them, and LowHealthTarget names no status.
+    /// </summary>
+    public static bool HasStatus(Combatant target, int status, IReadOnlyList<ElementDef> elements) => status switch
+    {
+        EffectDef.LowHealthTarget => true,
+        EffectDef.AnyStatus => target.Burning is not null || target.Chill > 0 || target.Sunder > 0,
+        _ when status >= 0 && status < elements.Count => elements[status].Effect switch
+        {
+            ElementEffect.Burn => target.Burning is not null,
+            ElementEffect.Chill => target.Chill > 0,
+            ElementEffect.Sunder => target.Sunder > 0,
+            _ => false,
+        },
+        _ => false,
+    };
+
+    /// <summary>
     /// <see cref="Holds"/>' owner condition alone: the holder's own health below the definition's threshold.
     /// </summary>
     public static bool HoldsOnOwner(EffectDef effect, Combatant owner)

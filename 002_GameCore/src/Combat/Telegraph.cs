@@ -103,8 +103,8 @@ public static class Telegraphs
     public static Telegraph[] Pattern(EnemyAttackDef attack, in Telegraph telegraph)
     {
         ArgumentNullException.ThrowIfNull(attack);
-        // A Count below 2 yields the lone telegraph even when the pattern is not Single.
-        if (attack.Pattern == TelegraphPattern.Single || attack.Count < 2)
+        // A Count below 2 yields the lone telegraph even when the pattern is not None.
+        if (attack.Pattern == TelegraphPattern.None || attack.Count < 2)
             return [telegraph];
 
         var areas = new Telegraph[attack.Count];

@@ -98,6 +98,13 @@ public enum ObjectCategory : byte
     TownHall = 5,
     Warehouse = 6,
     Workshop = 7,
+    Wild = 8,
+    Home = 9,
+    Park = 10,
+    Shop = 11,
+    FishingPool = 12,
+    HuntingGround = 13,
+    ProspectingVein = 14,
 }
 
 /// <summary>How the areas of a telegraph are laid out.</summary>

@@ -182,7 +182,7 @@ namespace Game.Core.Content
                 case TelegraphShape.Cone:
                     // Cones and lines must be placed at the enemy, since the checks give them only
                     // a length and no other anchor.
-                    if (Placement != TelegraphPlacement.Enemy)
+                    if (Placement != TelegraphPlacement.Self)
                         yield return FormattableString.Invariant($"{owner} is a cone that does not start at the enemy.");
                     if (!InRange(Length, 0.5f, 10f))
                         yield return FormattableString.Invariant($"{owner} is a cone {Length} m long (0.5 to 10 m).");
@@ -192,7 +192,7 @@ namespace Game.Core.Content
                     break;
 
                 case TelegraphShape.Line:
-                    if (Placement != TelegraphPlacement.Enemy)
+                    if (Placement != TelegraphPlacement.Self)
                         yield return FormattableString.Invariant($"{owner} is a line that does not start at the enemy.");
                     if (!InRange(Length, 0.5f, 60f))
                         yield return FormattableString.Invariant($"{owner} is a line {Length} m long (0.5 to 60 m).");
@@ -334,7 +334,7 @@ namespace Game.Core.Content
                 // up to 1 s between circles.
                 case TelegraphPattern.Ring:
                     if (Shape != TelegraphShape.Circle
-                        || Placement != TelegraphPlacement.Enemy)
+                        || Placement != TelegraphPlacement.Self)
                     {
                         yield return FormattableString.Invariant($"{owner} lays a ring, but is no circle on the enemy.");
                     }
@@ -383,7 +383,7 @@ namespace Game.Core.Content
                     yield return FormattableString.Invariant($"{owner} blinks {Blink} m (2 to {MaxBlink} m).");
                 }
                 if (Shape != TelegraphShape.Circle
-                    || Placement != TelegraphPlacement.Enemy || Shoots || Leap || Burrow
+                    || Placement != TelegraphPlacement.Self || Shoots || Leap || Burrow
                     || Pattern != TelegraphPattern.None || SelfDestruct)
                 {
                     yield return FormattableString.Invariant($"{owner} blinks, but is no plain circle on the enemy.");

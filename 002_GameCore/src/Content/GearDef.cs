@@ -5,7 +5,6 @@
  */
 using System.Collections.Generic;
 using System.Linq;
-using Game.Core.Data;
 using Game.Core.Progression;
 
 namespace Game.Core.Content;

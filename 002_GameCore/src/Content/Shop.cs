@@ -5,7 +5,6 @@
  * four digits.
  */
 using System;
-using Game.Core.Data;
 using Game.Core.Progression;
 
 namespace Game.Core.Content;

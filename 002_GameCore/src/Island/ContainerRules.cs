@@ -87,7 +87,7 @@ public static class ContainerRules
         // tier, 200 are removed and 2 added, which leaves 150.
         var room = Math.Min(made, storage.Room(next));
         if (room == 0) return RuleError.InventoryFull;
-        storage.TryRemove(new ItemStack(item, room * TierRatio));
+        storage.TryRemove([new ItemStack(item, room * TierRatio)]);
         storage.TryAdd(next, room);
         return RuleError.None;
     }

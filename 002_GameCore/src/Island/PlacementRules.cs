@@ -254,7 +254,7 @@ public static class PlacementRules
         // Any kind that can be picked up is movable. Kinds in the listed categories are also
         // movable even when they cannot be picked up.
         return definition.CanPickUp
-            || definition.Category is ObjectCategory.Factory or ObjectCategory.Warehouse or ObjectCategory.Workshop
+            || definition.Category is ObjectCategory.Producer or ObjectCategory.Warehouse or ObjectCategory.Workshop
                 or ObjectCategory.Home or ObjectCategory.Park or ObjectCategory.Shop;
     }
 

@@ -68,7 +68,7 @@ public static class PlacementSearch
                     int z = centreZ + (dz * 8);
 
                     // The player's own body must stay clear of the placed object.
-                    if (PlacementRules.CanPlace(objects, content, map, kind, x, z, body, 0, 0) != PlacementError.None)
+                    if (PlacementRules.CanPlace(objects, content, map, kind, x, z, body, 0, 0) != RuleError.None)
                     {
                         continue;
                     }
@@ -125,7 +125,7 @@ public static class PlacementSearch
                     int x = cellX + (dx * 8);
                     int z = cellZ + (dz * 8);
 
-                    if (PlacementRules.CanPlace(objects, content, area, kind, x, z, keepClear, 0, rotation) == PlacementError.None)
+                    if (PlacementRules.CanPlace(objects, content, area, kind, x, z, keepClear, 0, rotation) == RuleError.None)
                     {
                         return (x, z);
                     }

@@ -8,6 +8,7 @@
  * and their order stay the same.
  */
 using Game.Core.Content;
+using Game.Core.Idle;
 
 namespace Game.Core.Island;
 
@@ -269,7 +270,7 @@ public static class WorkshopRules
             Hopper = turning is null ? settled.Hopper : null,
         });
         // Experience is granted only after payment succeeded and the new level is stored.
-        island.CraftingXp += content.Progression.UpgradeXp;
+        island.AddCraftingXp(content.Progression.UpgradeXp);
         return RuleError.None;
     }
 

@@ -5,10 +5,8 @@
  */
 using Game.Core.Combat;
 using Game.Core.Content;
-using Game.Core.Data;
 using Game.Core.Island;
 using Game.Core.Progression;
-using Game.Core.World;
 namespace Game.Core.Presentation;
 
 /// <summary>

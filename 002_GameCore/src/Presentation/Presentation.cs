@@ -115,8 +115,8 @@ public struct Particle
     public bool Resting;
 
     /// <summary>
-    /// Nullable, so a particle may have no Rider; when one is set, it pairs an int Host with a
-    /// Vector3 Offset.
+    /// Nullable, so a particle may have no Rider; when one is set, it pairs the character's int Id
+    /// with the Vector3 its feet were At.
     /// </summary>
-    public (int Host, System.Numerics.Vector3 Offset)? Rider;
+    public (int Id, System.Numerics.Vector3 At)? Rider;
 }

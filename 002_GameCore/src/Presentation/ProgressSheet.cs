@@ -137,12 +137,12 @@ public static class ProgressSheet
         var words = new List<string>();
         // The authored value is per rank: 0.2 at three ranks gives 0.6. Zero ranks give zeros.
         var stats = node.Stats.Select(s => new StatAmount { Kind = s.Kind, Value = s.Value * ranks }).ToList();
-        (StatKind first, string word)[] families = [(StatKind.PhysicalDamage, "damage"), (StatKind.PhysicalResistance, "RES")];
+        (StatKind first, string word)[] families = [(StatKind.PhysicalBonus, "damage"), (StatKind.PhysicalRes, "RES")];
         foreach (var (first, word) in families)
         {
             // A family is five StatKind values counted up from its first one, so those kinds must
             // stay in a single run in the enum.
-            var kinds = Enumerable.Range(0, 5).Select(e => (StatKind)(first + e)).ToHashSet();
+            var kinds = Enumerable.Range(0, 5).Select(e => (StatKind)((int)first + e)).ToHashSet();
             var swept = stats.Where(s => kinds.Contains(s.Kind)).ToList();
             // The family collapses only when all five kinds are present and all carry one value.
             // Four matching kinds stay as separate words.

@@ -150,10 +150,10 @@ public sealed record LetterRules(IReadOnlyList<LetterLine> Lines, string Closing
                 island.Collected.GetValueOrDefault(target),
             LetterObjective.CollectionTiers =>
                 // The sets complete, not the pieces they gather.
-                content.Collections.Reached(island.Collected).Complete,
+                content.Collections.Reached(island.Collected).TiersFulfilled,
             LetterObjective.BestiaryTiers =>
                 // The tiers reached over every bestiary row — in order, the next holding out.
-                content.Collections.Bestiary.Reached(content, kills).Complete,
+                content.Collections.Bestiary.Reached(content, kills).Tier,
             LetterObjective.Talents =>
                 // The talent tiers bought across every tree.
                 island.Talents.Values.Sum(),

@@ -12,7 +12,6 @@ namespace Game.Core.Progression;
 using Game.Core.Combat;
 using Game.Core.Content;
 using Game.Core.Island;
-using Game.Core.Items;
 
 /// <summary>
 /// <para>Источник истины для XP, уровней и редкостей.</para>
@@ -55,7 +54,7 @@ public sealed record ProgressionRules(
     {
         ArgumentNullException.ThrowIfNull(ascension);
         ArgumentNullException.ThrowIfNull(def);
-        var worn = def.Slot == ArmorSlot.Weapon ? ascension.Weapon : ascension.Worn;
+        var worn = def.Slot == GearSlot.Weapon ? ascension.Weapon : ascension.Worn;
         var factor =
             Rarities.Count == 0 ? 1 : Rarities[Math.Clamp(def.Rarity, 0, Rarities.Count - 1)].AscensionCost;
         return factor == 1

@@ -39,6 +39,13 @@ public sealed class ClientIsland
     /// ids, attack counts, weapon effects, and whether an item is gear.
     /// </summary>
     private readonly ContentRegistry _content;
+
+    /// <summary>A client view of an island on <paramref name="map"/>, read through <paramref name="content"/>.</summary>
+    public ClientIsland(ContentRegistry content, Game.Core.Terrain.HeightMap map)
+    {
+        _content = content ?? throw new ArgumentNullException(nameof(content));
+        Collision = new Game.Core.Physics.CollisionWorld(map);
+    }
     /// <summary>
     /// Keyed by object id. Every write goes through Upsert or Remove, so the collision world and
     /// the Object events stay in step with it.
@@ -307,7 +314,7 @@ public sealed class ClientIsland
     public CharacterState? WelcomePlayer { get; private set; }
 
     /// The collision world built from the placed objects.
-    public Game.Core.Physics.CollisionWorld Collision { get; } = new();
+    public Game.Core.Physics.CollisionWorld Collision { get; }
 
     /// The last positions message.
     public EntityPositions? LastPositions { get; private set; }
@@ -823,11 +830,11 @@ public sealed class ClientIsland
                 InvitesChanged?.Invoke();
                 break;
             case TripChanged trip:
-                Trip = trip.Phase == TripPhase.Idle ? null : trip;
+                Trip = trip.Phase == TripPhase.None ? null : trip;
                 TripChanged?.Invoke();
                 break;
             case FinderChanged finder:
-                Finder = finder.Phase == FinderPhase.Idle ? null : finder;
+                Finder = finder.Phase == FinderPhase.None ? null : finder;
                 FinderChanged?.Invoke();
                 // Fires after FinderChanged and only for a real end; Finder may already be null by
                 // then.

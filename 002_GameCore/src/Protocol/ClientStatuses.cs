@@ -86,7 +86,7 @@ public sealed class ClientStatuses
     }
 
     /// <summary>Each running status of one creature, with the seconds left to it for a bar.</summary>
-    public IEnumerable<(byte, double)> Of(int entityId, DateTimeOffset localNow)
+    public IEnumerable<(byte Element, double Seconds)> Of(int entityId, DateTimeOffset localNow)
     {
         // Seconds left is end minus now, so an end of T+3s read at T+1s gives 2.0; an unknown
         // creature yields nothing.
@@ -106,7 +106,7 @@ public sealed class ClientStatuses
     }
 
     /// <summary>Each held mod of one creature, with what it changes and the seconds left to it for a bar.</summary>
-    public IEnumerable<(Game.Core.Content.WeaponMod, byte, double)> HoldsOf(int entityId, DateTimeOffset localNow)
+    public IEnumerable<(Game.Core.Content.WeaponMod Mod, byte Element, double Seconds)> HoldsOf(int entityId, DateTimeOffset localNow)
     {
         if (_holds.TryGetValue(entityId, out var held))
             foreach (var (kind, element, end) in held)

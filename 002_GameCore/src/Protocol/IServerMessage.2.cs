@@ -10,13 +10,6 @@ using MemoryPack;
 namespace Game.Core.Protocol
 {
     [MemoryPackable]
-    [MemoryPackUnion(0, typeof(ObjectRemoved))]
-    [MemoryPackUnion(1, typeof(InventoryChanged))]
-    [MemoryPackUnion(2, typeof(EntityPositions))]
-    [MemoryPackUnion(3, typeof(CommandRejected))]
-    public partial interface IServerMessage;
-
-    [MemoryPackable]
     public sealed partial record ObjectRemoved(uint ObjectId) : IServerMessage;
 
     [MemoryPackable]

@@ -454,19 +454,20 @@ public static class MessageValidation
 
     /// <summary>
     /// Besides the phase, the leader name length and the time left, Coming and Asked must each be
-    /// 0..6, and From must be empty or a valid zone id. Outside the Poll phase, the instance key
+    /// 0..6, and From must be empty or a valid zone id. Outside the None phase, the instance key
     /// must also match the trip kind through Door.
     /// </summary>
     static bool IsValid(TripChanged trip)
     {
         // Door parses the key according to the trip kind. Zone keys must carry the trip's tier,
-        // dungeon keys must carry that tier as biome plus the trip's theme and difficulty, and hub
-        // keys need a valid hub id. Any other kind fails.
+        // dungeon keys must carry that tier as biome plus the trip's theme and difficulty, hub
+        // keys need a valid hub id and island keys the owner's player id. Any other kind fails.
         bool Door(string key) =>
             trip.Kind switch
             {
                 Groups.TripKind.Zone => Zones.ZoneAddress.TryParse(key, out var address) && address.Tier == trip.Tier,
                 Groups.TripKind.Hub => Hub.HubAddress.IsValidId(key),
+                Groups.TripKind.Island => PlayerIdentity.IsValidId(key),
                 Groups.TripKind.Dungeon => Dungeons.DungeonAddress.TryParse(key, out var address) && address.Stage.Biome == trip.Tier
                     && address.Theme == trip.Theme && address.Difficulty == trip.Difficulty,
                 _ => false,
@@ -476,8 +477,8 @@ public static class MessageValidation
         // Reads as "From is null, or From is non-empty and not a valid zone id". Because && binds
         // tighter than ||, an empty From passes.
         if (trip.From is null || trip.From.Length > 0 && !Zones.ZoneAddress.IsValidId(trip.From)) return false;
-        // In the Poll phase, Instance is not examined at all.
-        return trip.Phase == Groups.TripPhase.Poll || Door(trip.Instance);
+        // With no trip (the None phase that clears it), Instance is not examined at all.
+        return trip.Phase == Groups.TripPhase.None || Door(trip.Instance);
     }
 
     /// <summary>

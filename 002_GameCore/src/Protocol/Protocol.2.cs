@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using MemoryPack;
-using Game.Core.Compression;
 using Game.Core.Island;
 using Game.Core.Physics;
 

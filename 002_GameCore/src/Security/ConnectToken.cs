@@ -103,6 +103,9 @@ public sealed partial record ConnectToken(byte Version, Guid TokenId, long Expir
         return token;
     }
 
+    /// <summary>The token's file form, which <see cref="FromBytes"/> reads back: the magic, then the packed record.</summary>
+    public byte[] ToBytes() => [.. Magic, .. MemoryPackSerializer.Serialize(this)];
+
     public void Save(string path)
     {
         // The full path comes first, so a bare file name yields the current directory instead of

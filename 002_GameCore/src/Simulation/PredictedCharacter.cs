@@ -145,7 +145,7 @@ public sealed class PredictedCharacter
         {
             previous = state;
             Entry step = _steps[i];
-            state = Advance(state, in step.Input, world, step.Sequence);
+            state = Advance(state, step.Input, world, step.Sequence);
             _steps[i] = step with { StateAfter = state };
         }
 
@@ -177,8 +177,8 @@ public sealed class PredictedCharacter
     {
         CharacterState drawn = Current;
         // Only position and velocity are blended; every other field comes from Current.
-        drawn.Position = Vector3.Lerp(Previous.Position, Current.Position, alpha);
-        drawn.Velocity = Vector3.Lerp(Previous.Velocity, Current.Velocity, alpha);
+        drawn = drawn with { Position = Vector3.Lerp(Previous.Position, Current.Position, alpha) };
+        drawn = drawn with { Velocity = Vector3.Lerp(Previous.Velocity, Current.Velocity, alpha) };
         return drawn;
     }
 

@@ -33,7 +33,7 @@ public static class GymZone
     public static Zone Build()
     {
         const int Base = 768;
-        var map = new HeightMap(Base, Base);
+        var map = new HeightMap(Base, Base, 8);
         int floor = 16;
 
         // Raises a rectangle of ground to the given height above the floor.

@@ -71,7 +71,7 @@ public static class LootRoller
             // the drawn weapon itself.
             var variant = weapon
                 ? WeaponOf(content, id, item.Weapons ?? [], rarity, random)
-                : content.Variant(id, rarity, setOverride: set);
+                : content.Variant(id, rarity, set: set);
             gear.Add(GearRules.New(content, new(new ReadOnlySpan<byte>(hash, 16, 16)), variant));
         }
 

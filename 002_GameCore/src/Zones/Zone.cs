@@ -82,6 +82,9 @@ public sealed class Zone
     /// <summary>The props standing on this zone. Empty when the zone has none.</summary>
     public IReadOnlyList<ZoneProp> Props { get; }
 
+    /// <summary>The portals and the dungeon gate the zone stands with, read from its props.</summary>
+    public ZoneLayout Layout => new(Portals.Count, DungeonGate is not null);
+
     /// <summary><see cref="Map"/>'s grid, one byte per column, as <see cref="ZoneSurface"/> values.</summary>
     public byte[] Surface { get; }
 
@@ -91,10 +94,10 @@ public sealed class Zone
     public ZonePoint Entry => Points[0];
 
     /// <summary>
-    /// The <see cref="ZonePointKind.Exit"/> and <see cref="ZonePointKind.Message"/> markers.
+    /// The <see cref="ZonePointKind.Landmark"/> and <see cref="ZonePointKind.Clearing"/> markers.
     /// </summary>
     public IEnumerable<ZonePoint> PointsOfInterest =>
-        Points.Where(p => p.Kind is ZonePointKind.Exit or ZonePointKind.Message);
+        Points.Where(p => p.Kind is ZonePointKind.Landmark or ZonePointKind.Clearing);
 
     /// <summary>
     /// The <see cref="ZonePointKind.EnemyGroup"/> markers.
@@ -250,8 +253,10 @@ public sealed class Zone
     public ZoneSurface SurfaceAt(int x, int z) => (ZoneSurface)Surface[x + (Map.SizeX * z)];
 
     /// <summary>
-    /// Whether a surface is ground a figure walks on. Shallow water is ground.
+    /// Whether a surface is ground a figure walks on: turf, trails, forest floor, gravel, banks and
+    /// bare rock.
     /// </summary>
     public static bool IsGround(ZoneSurface surface) => surface is
-        ZoneSurface.Grass or ZoneSurface.ShallowWater or ZoneSurface.Rock or ZoneSurface.Snow;
+        ZoneSurface.Ground or ZoneSurface.Trail or ZoneSurface.Lush or ZoneSurface.ForestFloor
+        or ZoneSurface.Gravel or ZoneSurface.Bank or ZoneSurface.Rock;
 }

@@ -63,8 +63,7 @@ public static class ZoneNodes
         // count never yields zero-count pieces.
         if (n > 0)
         {
-          var picked = stack;
-          picked.Count = n;
+          var picked = stack with { Count = n };
           hands[h].Add(picked);
         }
       }

@@ -16,7 +16,6 @@ using System.Globalization;
 using System.Linq;
 using System.Numerics;
 using System.Runtime.CompilerServices;
-using Game.Core.Map;
 
 namespace Game.Core.Zones
 {

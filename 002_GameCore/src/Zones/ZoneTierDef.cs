@@ -144,7 +144,7 @@ public sealed record ZoneTierDef(
             // definition has a null rarity, which is not Rare, so it is kept. For example, table
             // weapons [a (common), b (rare)] with RareWeapons [c] gives the pool [a, c].
             pool.AddRange((gear.Weapons ?? Array.Empty<string>()).Where(
-                id => content[content.Item(id)].Gear?.Rarity != ItemRarity.Rare));
+                id => content[content.Item(id)].Gear?.Rarity != Rare));
             // The tier's rare weapons are added exactly as listed, with no rarity check of their
             // own.
             pool.AddRange(RareWeapons);

@@ -31,6 +31,8 @@ public enum ZoneSurface : byte
     RockLight = 8,
     MossRock = 9,
     Bank = 10,
+    /// <summary>The skirt around a chunk and the crust of the ground's edge.</summary>
+    Crust = 11,
 }
 
 /// <summary>What sits on a point of interest’s spot.</summary>
@@ -46,6 +48,10 @@ public enum ZonePropRole : byte
     Portal = 7,
     Bridge = 8,
     Crop = 9,
+    Snow = 10,
+    Ice = 11,
+    Ruin = 12,
+    Tower = 13,
 }
 
 /// <summary>What kind of thing a point of interest is.</summary>

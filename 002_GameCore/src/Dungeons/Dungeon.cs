@@ -217,7 +217,7 @@ public sealed class Dungeon
                     firstId++,
                     boxes,
                     piece.Kind is DungeonPieceKind.Stairs or DungeonPieceKind.Ramp
-                        or DungeonPieceKind.Bridge or DungeonPieceKind.Platform);
+                        or DungeonPieceKind.Bridge or DungeonPieceKind.Dais);
             }
         }
     }

@@ -646,19 +646,18 @@ public static class DungeonGenerator
 			// Sorting fixes the post order.
 			foreach (DungeonCell vertex in posts.OrderBy(v => v.Z).ThenBy(v => v.X)) pieces.Add(new(DungeonPieceKind.Post, Corner(vertex), 0));
 
-			// A prop on the wall behind the entrance, opposite its door, becomes the portal.
+			// The wall behind the entrance, opposite its door, becomes the portal.
 			Edge door0 = _doorways.First(d => d.Item1 == 0).Item2;
 			DungeonCell threshold = _rooms[0].Item2[4];
 			int anywhere = (door0.Direction + 2) & 3;
 			// One step back from the centre reaches the entrance's back row, and this edge is its
 			// back wall.
 			Edge portalEdge = new(Step(threshold, anywhere), anywhere);
-			int prop = pieces.FindIndex(p => p.Kind is DungeonPieceKind.PropSmall or DungeonPieceKind.PropLarge && Vector3.DistanceSquared(p.Position, Middle(portalEdge)) < 0.01f);
+			int prop = pieces.FindIndex(p => p.Kind is DungeonPieceKind.Wall or DungeonPieceKind.WallGlow && Vector3.DistanceSquared(p.Position, Middle(portalEdge)) < 0.01f);
 			if (prop >= 0)
 			{
 				DungeonPiece p = pieces[prop];
-				p.Kind = DungeonPieceKind.Portal;
-				p.Quarter = WallQuarter(anywhere);
+				p = p with { Kind = DungeonPieceKind.Portal, Quarter = WallQuarter(anywhere) };
 				pieces[prop] = p;
 			}
 

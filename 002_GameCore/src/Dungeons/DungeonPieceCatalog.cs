@@ -45,7 +45,7 @@ public static class DungeonPieceCatalog
     [
         // The tiles a map is walked across: half a metre down, with no boxes of their own.
         new(DungeonPieceKind.Floor, new(Cell, Cell / 8, Cell), 0.5f, []),
-        new(DungeonPieceKind.FloorLava, new(Cell, Cell / 8, Cell), 0.5f, []),
+        new(DungeonPieceKind.FloorAlt, new(Cell, Cell / 8, Cell), 0.5f, []),
         new(DungeonPieceKind.Dais, new(Cell, Buried + DaisMetres, Cell), 0.5f, []),
         Wall(DungeonPieceKind.Wall), Wall(DungeonPieceKind.WallGlow), Wall(DungeonPieceKind.Portal),
         Solid(DungeonPieceKind.Post, new(PostWidth, WallHeight + 1, PostWidth), Buried),

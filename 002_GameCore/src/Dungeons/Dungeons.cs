@@ -30,6 +30,8 @@ public enum DungeonPieceKind : byte
     BridgeTurn = 15,
     LavaChannel = 16,
     Basin = 17,
+    Stairs = 18,
+    Ramp = 19,
 }
 
 /// <summary>A room’s place in the layout.</summary>
@@ -91,6 +93,8 @@ public enum DungeonTheme : byte
     SunderedDeep = 12,
 }
 
+// Left out of the build: DungeonBook.cs holds the DungeonSeatStatus that is built.
+#if false
 /// <summary>The outcome of asking for a seat in a dungeon.</summary>
 public enum DungeonSeatStatus
 {
@@ -106,3 +110,4 @@ public enum DungeonSeatStatus
     /// <summary>The island is already keeping as many dungeons at once as it may.</summary>
     Over,
 }
+#endif

@@ -101,7 +101,7 @@ public sealed class GroupFinder(GroupBook groups, TripBook trips,
         GroupPlayer[] members = group == null
             ? [player]
             : [.. group.Members.Select(m =>
-                new GroupPlayer(m.PlayerId, m.Name, Social.SocialPlace.SubIsland))];
+                new GroupPlayer(m.PlayerId, m.Name, m.Place))];
 
         // Checked before presence, so a party already on the board gets AlreadyQueued even if
         // someone in it is offline.
@@ -269,7 +269,7 @@ public sealed class GroupFinder(GroupBook groups, TripBook trips,
             ? [.. ticket.Members.Where(m => _groups.GroupOf(m.PlayerId) == null)
                 .OrderBy(m => _groups.IsOnline(m.PlayerId) ? 0 : 1).Take(1)]
             : group.Members.Select(m =>
-                new GroupPlayer(m.PlayerId, m.Name, Social.SocialPlace.SubIsland)).ToArray();
+                new GroupPlayer(m.PlayerId, m.Name, m.Place)).ToArray();
 
         // Member order counts too: the same set in a new order is rewritten and loses its call.
         if (group != null && members.Select(m => m.PlayerId).SequenceEqual(
@@ -409,7 +409,7 @@ public sealed class GroupFinder(GroupBook groups, TripBook trips,
         var level = _zones?.BossLevelOf(DungeonAddress.BiomeOf(first.Theme))
             ?? new ZoneStage(DungeonAddress.BiomeOf(first.Theme), 1);
         // Only players[0] is sent on the trip here.
-        _trips.Leave(players[0], TripGoal.Dungeon(DungeonAddress.Create(level, first.Difficulty, _random)), now);
+        _trips.Leave(players[0], TripGoal.Dungeon(DungeonAddress.Create(level, first.Difficulty, _random), null), now);
     }
 
     private void Remove(Ticket? ticket, DateTimeOffset now, Func<string, FinderEnd> why)

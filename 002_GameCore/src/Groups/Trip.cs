@@ -32,13 +32,13 @@ public sealed record TripGoal(
 	/// Only the tier and id come from the address; theme, difficulty and From are fixed. Because
 	/// Kind is Zone, Stage always returns the default for these goals.
 	/// </summary>
-	public static TripGoal Zone(Zones.ZoneAddress address) => new(TripKind.Zone, address.Tier, Dungeons.DungeonTheme.Forest, 0, address.Id, From: null);
+	public static TripGoal Zone(Zones.ZoneAddress address) => new(TripKind.Zone, address.Tier, Dungeons.DungeonTheme.SunkenCrypt, 0, address.Id, From: null);
 
 	/// <summary>A hub goal; the tier and theme fields are zoning fields a hub never reads, so they stay constant.</summary>
-	public static TripGoal Hub(Hub.HubAddress address) => new(TripKind.Hub, Zones.ZoneTier.Tier1, Dungeons.DungeonTheme.Forest, 0, address.Id, From: null);
+	public static TripGoal Hub(Hub.HubAddress address) => new(TripKind.Hub, Zones.ZoneTier.Meadow, Dungeons.DungeonTheme.SunkenCrypt, 0, address.Id, From: null);
 
 	/// <summary>An island goal; the tier and theme fields are zoning fields an island never reads, so they stay constant.</summary>
-	public static TripGoal Island(string ownerId) => new(TripKind.Island, Zones.ZoneTier.Tier1, Dungeons.DungeonTheme.Forest, 0, ownerId, From: null);
+	public static TripGoal Island(string ownerId) => new(TripKind.Island, Zones.ZoneTier.Meadow, Dungeons.DungeonTheme.SunkenCrypt, 0, ownerId, From: null);
 
 	/// <summary>
 	/// The Tier slot carries the stage's biome, and Instance holds the address id. Stage later

@@ -106,7 +106,7 @@ public sealed class HubMatchmaker
         IReadOnlyCollection<string> group,
         string? channel,
         DateTimeOffset now,
-        Func<string> pickServer
+        Func<string?> pickServer
     )
     {
         ArgumentException.ThrowIfNullOrEmpty(playerId);
@@ -158,7 +158,7 @@ public sealed class HubMatchmaker
     public HubSeat? PlaceParty(
         IReadOnlyList<string> players,
         DateTimeOffset now,
-        Func<string> pickServer
+        Func<string?> pickServer
     )
     {
         ArgumentNullException.ThrowIfNull(players);

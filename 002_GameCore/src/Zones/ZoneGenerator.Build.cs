@@ -161,7 +161,7 @@ public static partial class ZoneGenerator
         /// <summary>The codes of <see cref="ZoneSurface"/> under the names the landforms use.</summary>
         private enum Surface : byte
         {
-            RiverBed = (byte)ZoneSurface.Gravel,
+            RiverBed = (byte)ZoneSurface.Special,
             Special = (byte)ZoneSurface.Special,
             Crust = (byte)ZoneSurface.Crust,
             Scree = (byte)ZoneSurface.Rock,
@@ -266,10 +266,8 @@ public static partial class ZoneGenerator
             ShadeUnderTrees();
 
             var map = Map(heights);
-            List<ZonePoint> points = [.. nodes.Select(n => Point(map, n.Kind, n.Position))];
-            points.AddRange(sites.Select(s => Point(map, ZonePointKind.Exit, s.Front)));
-            points.Add(Point(map, ZonePointKind.Message, nodes[^1].Position));
-            return new Zone(_tier, _seed, map, _surface, points, trails, _props);
+            // One marker per node, in node order, so the trails' ends index the markers.
+            return new Zone(_tier, _seed, map, _surface, [.. nodes.Select(n => Point(map, n.Kind, n.Position))], trails, _props);
         }
 
         /// <summary>The village: its open outline, walls round it and the levelled square.</summary>

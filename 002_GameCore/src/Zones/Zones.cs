@@ -52,6 +52,10 @@ public enum ZonePropRole : byte
     Ice = 11,
     Ruin = 12,
     Tower = 13,
+    /// <summary>A loose rock, log, spire or stack standing on its own.</summary>
+    Boulder = 14,
+    /// <summary>A fence piece or a scarecrow.</summary>
+    Fence = 15,
 }
 
 /// <summary>What kind of thing a point of interest is.</summary>
@@ -61,6 +65,12 @@ public enum ZonePointKind : byte
     Landmark = 1,
     Clearing = 2,
     EnemyGroup = 3,
+    /// <summary>A glade off the route where a trail rests.</summary>
+    Waypoint = 4,
+    /// <summary>A glade off the route with a camp.</summary>
+    Camp = 5,
+    /// <summary>A glade off the route where enemies wait.</summary>
+    EnemySpot = 6,
 }
 
 /// <summary>What is locking a stage the player cannot enter.</summary>

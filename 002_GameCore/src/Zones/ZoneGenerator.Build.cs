@@ -199,7 +199,8 @@ public static partial class ZoneGenerator
             }
 
             for (int i = 0; i < nodes.Count; i++) nodes[i] = nodes[i] with { Height = HeightAt(nodes[i].Position) };
-            if (_tier == ZoneTier.Volcanic) edges = CircleCrater(nodes, edges, null);
+            // The crater's landmark moves round the rim to the side facing the zone's middle, so it stays on the map.
+            if (_tier == ZoneTier.Volcanic) edges = CircleCrater(nodes, edges, Vector2.Zero);
             else if (_biome.Hilltop is not null) edges = RaiseMillHill(nodes, edges, []);
 
             // Portals face in from the sides of their glades that trails leave least.
@@ -231,16 +232,18 @@ public static partial class ZoneGenerator
                 ClaimPlaza(site.Front, HeightAt(site.Front));
             }
 
+            // Trails and plazas are levelled and fields tilled before the walls rise, so the walls
+            // keep to what is left.
             Seal(nodes, edges);
-            RaiseWalls();
             ApplyClaims();
+            List<Plot> plots = _biome.Furrow is null ? [] : PlotFields(nodes);
+            RaiseWalls();
 
             List<BedSample> bed = _biome.Riverbed ? DigRiverbed(nodes, edges) : [];
             List<Pond> ponds = DigPonds(nodes);
             var pick = new PondPick { builder = this, nodes = nodes };
             foreach (Pond pond in ponds)
                 ForColumns(pond.Centre, pond.Centre, PondReach(pond.Radius), new PondFill { pick = pick, pond = pond, shore = pond.Water + TerraceFalloff }.Fill);
-            List<Plot> plots = _biome.Furrow is null ? [] : PlotFields(nodes);
             List<Stream> streams = _crater is not null || _biome.Streams > 0 ? DigLava(nodes, trails, gate) : [];
             int[] heights = Quantize();
 

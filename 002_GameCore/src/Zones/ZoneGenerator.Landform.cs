@@ -94,7 +94,7 @@ public static partial class ZoneGenerator
                     // Projects the column onto the segment, clamped to 0..1, so a + ab·u is the
                     // nearest point on the segment.
                     var u = Math.Clamp(Vector2.Dot(at - a, ab) / lengthSq, 0f, 1f);
-                    if (TrailDistance(a + ab * u - at, half) >= 1f) return;
+                    if (dug[index] || TrailDistance(a + ab * u - at, half) >= 1f) return;
                     dug[index] = true;
                     // The depth is TrailDigMetres scaled by Smooth of how far the column's claim
                     // exceeds 2, measured in TrailShoulderMetres.

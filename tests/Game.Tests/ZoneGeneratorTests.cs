@@ -1,0 +1,100 @@
+using System.Numerics;
+using Game.Core.Presentation;
+using Game.Core.Zones;
+
+namespace Game.Tests;
+
+public class ZoneGeneratorTests
+{
+    const int Size = 96;
+
+    static Zone Make(ZoneTier tier, int seed) => ZoneGenerator.Build(tier, seed, new ZoneLayout(2, true), Size, false);
+
+    static bool Reached(Zone zone, bool[,] beyond, Vector3 at) =>
+        !beyond[((int)MathF.Floor(at.X * 8) - zone.Map.OriginVoxelX) / ZoneReachability.CellColumns,
+                ((int)MathF.Floor(at.Z * 8) - zone.Map.OriginVoxelZ) / ZoneReachability.CellColumns];
+
+    [Fact]
+    public void Z1_same_seed_gives_the_same_zone_and_another_seed_another()
+    {
+        Zone a = Make(ZoneTier.Fields, 7), b = Make(ZoneTier.Fields, 7), c = Make(ZoneTier.Fields, 8);
+        int[] Heights(Zone z) => [.. Enumerable.Range(0, z.Map.SizeX * z.Map.SizeZ).Select(i => z.Map.GetHeight(i % z.Map.SizeX, i / z.Map.SizeX))];
+        Assert.Equal(Heights(a), Heights(b));
+        Assert.Equal(a.Surface, b.Surface);
+        Assert.Equal(a.Props, b.Props);
+        Assert.Equal(a.Points, b.Points);
+        Assert.NotEqual(Heights(a), Heights(c));
+    }
+
+    [Theory]
+    [MemberData(nameof(Tiers))]
+    public void Z1_every_tier_builds_with_its_portals_gate_and_points_reachable(ZoneTier tier)
+    {
+        Zone zone = Make(tier, 11);
+        Assert.Equal(Size, zone.SizeMetres);
+        Assert.Equal(new ZoneLayout(2, true), zone.Layout);
+        var beyond = ZoneReachability.Beyond(zone);
+        var spots = zone.Portals.Select(p => p.Position).Append(zone.DungeonGate!.Value.Position).Concat(zone.PointsOfInterest.Select(p => p.Position));
+        foreach (var at in spots) Assert.True(Reached(zone, beyond, at), $"{tier}: {at} is beyond the entry's reach");
+        // The trails join markers, and every prop is one the catalog holds.
+        Assert.All(zone.Paths, p => Assert.InRange(p.To, 0, zone.Points.Count - 1));
+        Assert.All(zone.Props, p => Assert.NotNull(p.Def));
+    }
+
+    public static TheoryData<ZoneTier> Tiers() => [.. Enum.GetValues<ZoneTier>()];
+
+    [Fact]
+    public void Z1_village_and_gym_build()
+    {
+        Zone village = VillageGenerator.Generate(ZoneTier.Meadow);
+        Assert.Equal(VillageGenerator.SizeMetres, village.SizeMetres);
+        Assert.Equal(256, village.Map.StartColumns);
+        Assert.False(ZoneReachability.Beyond(village)[village.Map.SizeX / 4, village.Map.SizeZ / 4]);
+        Zone gym = GymZone.Build();
+        Assert.Equal(ZonePointKind.Entry, gym.Entry.Kind);
+        Assert.Equal(3, gym.SpawnPoints.Count());
+    }
+
+    [Fact]
+    public void Z1_no_portals_and_no_dungeon_place_neither()
+    {
+        Zone zone = ZoneGenerator.Build(ZoneTier.Meadow, 3, new ZoneLayout(0, false), Size, false);
+        Assert.Empty(zone.Portals);
+        Assert.Null(zone.DungeonGate);
+    }
+
+    [Fact]
+    public void Z1_mill_hill_fields_and_riverbed_keep_to_their_ground()
+    {
+        // The mill hill rises to its top, not to the zone's width; its fields are tilled and sown.
+        Zone fields = ZoneGenerator.Build(ZoneTier.Fields, 4, new ZoneLayout(2, true), 128, false);
+        Assert.InRange(fields.Map.MaxHeight / 8f, 5f, 30f);
+        Assert.Contains(fields.Props, p => p.Def.Role == ZonePropRole.Crop);
+        Assert.Contains(fields.Props, p => p.Def.Id == "zone:windmill");
+        // Each riverbed column is dug once, however many bed segments reach it.
+        Assert.True(Make(ZoneTier.Canyon, 4).Map.MinHeight / 8f > -1f);
+    }
+
+    [Fact]
+    public void Z1_catalog_holds_every_prop_a_biome_names_once()
+    {
+        Assert.Equal(ZonePropCatalog.All.Count, ZonePropCatalog.All.Select(d => d.Id).Distinct().Count());
+        foreach (var tier in Enum.GetValues<ZoneTier>())
+        {
+            var b = ZoneBiome.Of(tier);
+            foreach (var id in b.Trees.Concat(b.Rocks).Concat(b.Plants).Concat(b.Spires).Concat(b.SpikeFields).Concat(b.Shore)
+                         .Append(b.Arch).Append(b.Portal).Append(b.DungeonEntrance).Append(b.Islet))
+                Assert.Equal(id, ZonePropCatalog.All[ZonePropCatalog.IndexOf(id)].Id);
+        }
+    }
+
+    [Fact]
+    public void PS7_map_image_of_a_generated_zone()
+    {
+        Zone zone = Make(ZoneTier.Canyon, 2);
+        var image = ZoneMapImage.Build(zone);
+        Assert.Equal(zone.Map.SizeX / ZoneMapImage.DefaultColumnsPerPixel, image.Width);
+        Assert.Equal(image.Width * image.Height, image.Pixels.Length);
+        Assert.True(image.Pixels.Distinct().Count() > 1);
+    }
+}

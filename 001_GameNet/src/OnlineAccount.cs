@@ -47,7 +47,7 @@ public sealed class OnlineAccount
     }
 
     /// <summary>The name to show and the player id, as read from the identity token.</summary>
-    public string DisplayName { get; private set; }
+    public string? DisplayName { get; private set; }
     public string? PlayerId { get; private set; }
 
     /// <summary>Silent sign-in from the stored token when there is one, the browser once when there is not.</summary>
@@ -207,7 +207,7 @@ public sealed class OnlineAccount
             // JsonException on bytes that are not JSON; both map to null. The signature part is
             // never looked at here.
             using var document = JsonDocument.Parse(Base64Url.DecodeFromChars(parts[1].AsSpan()));
-            return (Claim(document.RootElement, "name"), Claim(document.RootElement, "player_id"));
+            return (Claim(document.RootElement, "name"), Claim(document.RootElement, BackendApi.PlayerIdClaim));
         }
         catch (Exception ex) when (ex is FormatException or JsonException)
         {

@@ -14,4 +14,6 @@ public enum OnlineLoginFailure
     SignInExpired,
     /// <summary>The host's owner could not be resolved.</summary>
     OwnerOffline,
+    /// <summary>The backend refused the access token: refresh once and ask again.</summary>
+    AccessExpired,
 }

@@ -115,7 +115,7 @@ public sealed class OnlineSession : IClientSession
     public ConnectionState State => _phase switch
     {
         Phase.Playing => ConnectionState.Connected,
-        Phase.Closed => ConnectionState.Disconnected,
+        Phase.Closed => ConnectionState.Closed,
         _ => ConnectionState.Connecting,
     };
 
@@ -136,20 +136,20 @@ public sealed class OnlineSession : IClientSession
     /// current phase.
     /// </summary>
     public string Status => _phase == Phase.Closed
-        ? _closedText ?? ConnectionStatus.Describe(ConnectionState.Disconnected, CloseReason, Island.DisplayName, Island.Role)
+        ? _closedText ?? ConnectionStatus.Describe(ConnectionState.Closed, CloseReason, Island.DisplayName, Island.Role)
         : Reconnecting
             ? ConnectionStatus.Reconnecting(_lost)
             : ConnectionStatus.Describe(State, CloseReason.None, Island.DisplayName, Island.Role);
 
     /// <summary>Would a connection lost for this reason come back by itself?</summary>
-    public static bool Reconnects(CloseReason reason) => reason is CloseReason.ServerClosed or CloseReason.ConnectionFailed or CloseReason.Migrating or CloseReason.Superseded;
+    public static bool Reconnects(CloseReason reason) => reason is CloseReason.ServerShutdown or CloseReason.ConnectionFailed or CloseReason.IslandElsewhere or CloseReason.LoggedInElsewhere;
 
     /// <summary>
     /// Would joining again help after this failure? Only for a connection that failed, an
     /// unavailable host, a conflict or a migration; every other failure ends the session.
     /// </summary>
     public static bool RetriesJoin(CloseReason reason) => reason is CloseReason.ConnectionFailed
-        or CloseReason.Unavailable or CloseReason.Conflict or CloseReason.Migrating;
+        or CloseReason.IslandUnavailable or CloseReason.Conflict or CloseReason.IslandElsewhere;
 
     public void Send(IClientMessage message)
     {
@@ -180,7 +180,7 @@ public sealed class OnlineSession : IClientSession
 
             case Phase.Playing:
                 _connection!.Poll();
-                if (_connection.State == ConnectionState.Disconnected)
+                if (_connection.State == ConnectionState.Closed)
                 {
                     Dropped(_connection.CloseReason);
                 }
@@ -205,7 +205,7 @@ public sealed class OnlineSession : IClientSession
         // A session that already closed keeps its first reason and text.
         if (_phase != Phase.Closed)
         {
-            Close(CloseReason.Closed);
+            Close(CloseReason.ClientQuit);
         }
     }
 
@@ -241,7 +241,7 @@ public sealed class OnlineSession : IClientSession
             // retried: they close with the lost reason when reconnecting, otherwise with
             // Unavailable.
             _log($"The connect token request failed: {request.Exception?.GetBaseException().Message ?? "it was cancelled."}");
-            Close(_lost != CloseReason.None ? _lost : CloseReason.Unavailable);
+            Close(_lost != CloseReason.None ? _lost : CloseReason.IslandUnavailable);
             return;
         }
 
@@ -251,18 +251,18 @@ public sealed class OnlineSession : IClientSession
             case OnlineLoginFailure.Unavailable:
                 // The only token failure that is retried. Retry gives Unavailable the plain
                 // spacing, not the conflict backoff.
-                Retry(CloseReason.Unavailable);
+                Retry(CloseReason.IslandUnavailable);
                 break;
             case OnlineLoginFailure.SignInExpired:
                 // Not worth trying again; a restart signs in afresh.
-                Close(_lost != CloseReason.None ? _lost : CloseReason.Expired, "Disconnected: please restart to sign in");
+                Close(_lost != CloseReason.None ? _lost : CloseReason.TokenExpired, ConnectionStatus.SignInExpired);
                 break;
             case OnlineLoginFailure.OwnerOffline:
                 // Waiting longer would not help; why, in plain words, is exactly what this says.
                 Close(CloseReason.OwnerOffline);
                 break;
             default:
-                Close(_lost != CloseReason.None ? _lost : CloseReason.Unavailable, $"Disconnected: {failure.Message}");
+                Close(_lost != CloseReason.None ? _lost : CloseReason.IslandUnavailable, $"Disconnected: {failure.Message}");
                 break;
         }
     }
@@ -282,7 +282,7 @@ public sealed class OnlineSession : IClientSession
         {
             // A connection the socket cannot even be prepared for: same as a refused join.
             _log($"Could not join: {ex.Message}");
-            Close(CloseReason.Unavailable);
+            Close(CloseReason.IslandUnavailable);
             return;
         }
         _phase = Phase.Joining;
@@ -315,7 +315,7 @@ public sealed class OnlineSession : IClientSession
         // waiting.
         var failure = connection.State switch
         {
-            ConnectionState.Disconnected => connection.CloseReason == CloseReason.None ? CloseReason.Unavailable : connection.CloseReason,
+            ConnectionState.Closed => connection.CloseReason == CloseReason.None ? CloseReason.IslandUnavailable : connection.CloseReason,
             _ when _time.GetUtcNow() - _joinStart >= WelcomeTimeout => CloseReason.ConnectionFailed,
             _ => CloseReason.None,
         };

@@ -40,6 +40,7 @@ public static class CloseReasons
         Protocol.CloseReason.VisitNotAllowed => "You cannot visit that island now.",
         Protocol.CloseReason.SentAway => "The owner sent you away.",
         Protocol.CloseReason.Defeated => "You fell and were carried home to your island.",
+        Protocol.CloseReason.Conflict => "The island is busy on another server.",
         _ => throw new ArgumentOutOfRangeException(nameof(reason), reason, "Unmapped close reason."),
     };
 }

@@ -89,6 +89,8 @@ public enum CloseReason : byte
     VisitNotAllowed = 24,
     SentAway = 25,
     Defeated = 26,
+    /// <summary>The island was held up elsewhere for the moment; joining again after a pause helps.</summary>
+    Conflict = 27,
 }
 
 /// <summary>The kinds of command a client sends.</summary>

@@ -191,7 +191,7 @@ public sealed class OnlineAccount
     /// backend verifies the signature, this side merely shows what it says. A claim that is missing
     /// or not a string comes back as null; a malformed token gives null altogether.
     /// </summary>
-    public static (string Name, string? Id)? ReadIdentity(string? identityToken)
+    public static (string? Name, string? Id)? ReadIdentity(string? identityToken)
     {
         // A null token becomes an empty array and returns null below. The check demands exactly
         // three dot-separated parts: "a.b.c" goes on to decoding, while "a.b" or a token with four

@@ -5,6 +5,7 @@
  * messages with TryDequeue and closes the connection when Receive reports the limit.
  */
 using System.Buffers;
+using Game.Core.Security;
 using LiteNetLib;
 
 namespace Game.Net;

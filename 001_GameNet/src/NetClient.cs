@@ -12,6 +12,7 @@ using Game.Core.Protocol;
 using Game.Core.Security;
 using LiteNetLib;
 using LiteNetLib.Utils;
+using ConnectionState = Game.Core.Protocol.ConnectionState;
 
 namespace Game.Net;
 
@@ -32,13 +33,13 @@ namespace Game.Net;
 /// </param>
 /// <param name="MaxBadPackets">
 /// Undecodable or unauthenticated server packets to drop before closing with
-/// <see cref="CloseReason.BadPacketLimitExceeded"/>.
+/// <see cref="CloseReason.TooManyBadPackets"/>.
 /// </param>
 public sealed record NetClientOptions(
    NetworkConditions? Simulation = null,
    int SimulationSeed = 1,
-   int TimeoutMs = 5000,
-   int MaxBadPackets = 16);
+   int TimeoutMs = NetDefaults.TimeoutMs,
+   int MaxBadPackets = NetDefaults.MaxBadPackets);
 
 /// <summary>
 /// A network game client over UDP. Invoke on the main thread.
@@ -101,7 +102,7 @@ public sealed partial class NetClient : IConnection<IClientMessage, IServerMessa
       if (!Aead.IsSupported(token.Algorithm))
       {
          log($"The token's cipher {token.Algorithm} is not supported on this machine.");
-         Fail(CloseReason.PolicyRejected);
+         Fail(CloseReason.InvalidToken);
          return;
       }
 
@@ -110,11 +111,11 @@ public sealed partial class NetClient : IConnection<IClientMessage, IServerMessa
       if (destination is null)
       {
          log($"Could not resolve the server address {token.ServerAddress}.");
-         Fail(CloseReason.ConnectionLost);
+         Fail(CloseReason.ConnectionFailed);
          return;
       }
 
-      _channel = new SecureChannel(token.Algorithm, token.ClientToServerKey, token.ServerToClientKey);
+      _channel = new SecureChannel(token.Algorithm, token.ClientToServerKey, token.ServerToClientKey, NetDefaults.MaxServerPacketBytes);
       // The receiver gets the channel, the server decoder, the validator and the bad packet cap.
       // BadPackets and TryReceive both read from it.
       _receiver = new MessageReceiver<IServerMessage>(_channel, MessageCodec.DecodeServer, MessageValidation.IsValid, options.MaxBadPackets);
@@ -133,12 +134,12 @@ public sealed partial class NetClient : IConnection<IClientMessage, IServerMessa
       // Bind to the local loopback while the host is this machine. A simulated run with the
       // proxy in front of it also binds to the loopback, where the proxy listens.
       var bind = System.Net.IPAddress.IsLoopback(destination.Address) ? System.Net.IPAddress.Loopback : System.Net.IPAddress.Any;
-      // Port 0 picks any free local port. A false return closes with ConnectionLost before any
+      // Port 0 picks any free local port. A false return closes with ConnectionFailed before any
       // connect attempt is made.
       if (!_manager.Start(bind, System.Net.IPAddress.IPv6Loopback, 0))
       {
          log($"Could not open a UDP socket on {bind}.");
-         Fail(CloseReason.ConnectionLost);
+         Fail(CloseReason.ConnectionFailed);
          return;
       }
 
@@ -146,7 +147,7 @@ public sealed partial class NetClient : IConnection<IClientMessage, IServerMessa
       _peer = _manager.Connect(destination, token.SealedClaims);
       // A null peer closes at once. Otherwise State changes only when a callback runs during a
       // later Poll.
-      if (_peer is null) Fail(CloseReason.ConnectionLost);
+      if (_peer is null) Fail(CloseReason.ConnectionFailed);
    }
 
    /// <summary>
@@ -219,7 +220,7 @@ public sealed partial class NetClient : IConnection<IClientMessage, IServerMessa
    }
 
    /// <summary>
-   /// Disconnects the peer and closes with <see cref="CloseReason.LocalClosed"/>.
+   /// Disconnects the peer and closes with <see cref="CloseReason.ClientQuit"/>.
    /// </summary>
    public void Close()
    {
@@ -227,10 +228,10 @@ public sealed partial class NetClient : IConnection<IClientMessage, IServerMessa
       if (State == ConnectionState.Closed) return;
 
       // The peer's disconnect event may still arrive on a later Poll. State is already Closed by
-      // then, so OnPeerDisconnected leaves LocalClosed in place.
+      // then, so OnPeerDisconnected leaves ClientQuit in place.
       _peer?.Disconnect();
 
-      Fail(CloseReason.LocalClosed);
+      Fail(CloseReason.ClientQuit);
    }
 
    public void Dispose()
@@ -238,7 +239,7 @@ public sealed partial class NetClient : IConnection<IClientMessage, IServerMessa
       if (_disposed) return;
       _disposed = true;
 
-      // Close runs first so that the peer is told to disconnect and State reads LocalClosed before
+      // Close runs first so that the peer is told to disconnect and State reads ClientQuit before
       // the socket stops.
       Close();
 
@@ -326,7 +327,7 @@ public sealed partial class NetClient : IConnection<IClientMessage, IServerMessa
       if (_receiver.Receive(reader.GetRemainingBytesSpan()))
       {
          _peer?.Disconnect();
-         Fail(CloseReason.BadPacketLimitExceeded);
+         Fail(CloseReason.TooManyBadPackets);
       }
    }
 
@@ -340,23 +341,23 @@ public sealed partial class NetClient : IConnection<IClientMessage, IServerMessa
       var data = info.AdditionalData;
       if (data is not null && data.AvailableBytes > 0)
       {
-         // For example, a first byte equal to a defined CloseReason other than Unknown is returned
-         // as is. A byte that matches no member, or matches Unknown, falls through to the
+         // For example, a first byte equal to a defined CloseReason other than None is returned
+         // as is. A byte that matches no member, or matches None, falls through to the
          // transport mapping below.
          var written = (CloseReason)data.PeekByte();
-         if (written is not CloseReason.Unknown && Enum.IsDefined(written))
+         if (written is not CloseReason.None && Enum.IsDefined(written))
             return written;
       }
 
-      // DisconnectPeerCalled is this side's own Disconnect, hence LocalClosed. Every unlisted
-      // transport reason counts as ConnectionLost.
+      // DisconnectPeerCalled is this side's own Disconnect, hence ClientQuit. Every unlisted
+      // transport reason counts as ConnectionFailed.
       return info.Reason switch
       {
-         DisconnectReason.ConnectionRejected => CloseReason.PolicyRejected,
-         DisconnectReason.RemoteConnectionClose => CloseReason.ShutDown,
+         DisconnectReason.ConnectionRejected => CloseReason.InvalidToken,
+         DisconnectReason.RemoteConnectionClose => CloseReason.ServerShutdown,
          DisconnectReason.Timeout => CloseReason.TimedOut,
-         DisconnectReason.DisconnectPeerCalled => CloseReason.LocalClosed,
-         _ => CloseReason.ConnectionLost,
+         DisconnectReason.DisconnectPeerCalled => CloseReason.ClientQuit,
+         _ => CloseReason.ConnectionFailed,
       };
    }
 }

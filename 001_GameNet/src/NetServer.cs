@@ -11,6 +11,7 @@ using System.Net;
 using Game.Core.Protocol;
 using Game.Core.Security;
 using LiteNetLib;
+using ConnectionState = LiteNetLib.ConnectionState;
 
 namespace Game.Net
 {
@@ -211,7 +212,8 @@ namespace Game.Net
             }
 
             // Só agora nasce o canal cifrado, com as chaves levadas no ticket validado.
-            SecureChannel channel = new(claims.Algorithm, claims.ServerToClientKey, claims.ClientToServerKey);
+            SecureChannel channel = new(claims.Algorithm, claims.ServerToClientKey, claims.ClientToServerKey,
+                NetDefaults.MaxClientPacketBytes);
 
             // The connection is dropped if Accept yields no connected peer or a peer that already
             // has a session. The new channel is disposed and the ticket is not marked used, so the
@@ -226,7 +228,7 @@ namespace Game.Net
             // The ticket is recorded only after a session is certain, and the entry is kept until
             // the ticket expires.
             _replay.MarkUsed(claims.TokenId, claims.ExpiresAt);
-            CommandRateLimit limiter = new(20, 40, _time);
+            CommandRateLimit limiter = new(NetDefaults.CommandsPerSecond, NetDefaults.CommandBurst, _time);
             PeerSession session = new(peer, claims, channel, _options.MaxBadPackets, limiter,
                 _options.MaxReliableQueue);
             // ContainsKey was checked above, so Add cannot throw on a duplicate peer.
@@ -254,16 +256,16 @@ namespace Game.Net
         private void OnPeerDisconnected(NetPeer peer, DisconnectInfo info)
         {
             // Peers that were accepted but never got a session are ignored. Otherwise Timeout maps
-            // to Timeout, RemoteConnectionClose maps to Quit, and every other library reason maps
-            // to InvalidProtocol.
+            // to TimedOut, RemoteConnectionClose maps to ClientQuit, and every other library reason
+            // maps to ConnectionFailed.
             if (!_sessions.TryGetValue(peer, out PeerSession? session)) return;
 
             // Razão já registrada pela aplicação; a da biblioteca traduz as que dizem respeito ao par.
             ReportClosed(session, session.ClosedBy ?? info.Reason switch
             {
-                DisconnectReason.Timeout => CloseReason.Timeout,
-                DisconnectReason.RemoteConnectionClose => CloseReason.Quit,
-                _ => CloseReason.InvalidProtocol
+                DisconnectReason.Timeout => CloseReason.TimedOut,
+                DisconnectReason.RemoteConnectionClose => CloseReason.ClientQuit,
+                _ => CloseReason.ConnectionFailed
             });
         }
 
@@ -277,13 +279,11 @@ namespace Game.Net
         }
 
         /// <summary>
-        /// Expired maps to TokenExpired and ProtocolMismatch maps to ProtocolOutdated; every other
-        /// rejection is reported as InvalidToken.
+        /// Expired maps to TokenExpired; every other rejection is reported as InvalidToken.
         /// </summary>
         private static CloseReason RefusalFor(TokenRejection rejection) => rejection switch
         {
             TokenRejection.Expired => CloseReason.TokenExpired,
-            TokenRejection.ProtocolMismatch => CloseReason.ProtocolOutdated,
             _ => CloseReason.InvalidToken
         };
     }

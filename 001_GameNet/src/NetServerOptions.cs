@@ -20,6 +20,6 @@ namespace Game.Net
     /// <param name="MaxBadPackets">Limite de pacotes inválidos por sessão.</param>
     /// <param name="MaxReliableQueue">Mensagens de gameplay pendentes por jogador.</param>
     public sealed record NetServerOptions(int Port, IPAddress? BindAddress = null, string? PublicAddress = null,
-        NetworkConditions? Simulation = null, int SimulationSeed = 1, int TimeoutMs = 5000,
-        int MaxBadPackets = 16, int MaxReliableQueue = 2048);
+        NetworkConditions? Simulation = null, int SimulationSeed = 1, int TimeoutMs = NetDefaults.TimeoutMs,
+        int MaxBadPackets = NetDefaults.MaxBadPackets, int MaxReliableQueue = NetDefaults.MaxReliableQueue);
 }

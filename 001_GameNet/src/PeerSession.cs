@@ -40,7 +40,7 @@ public sealed class PeerSession : IConnection<IServerMessage, IClientMessage>, I
         _commands = commands;
         _maxReliableQueue = maxReliableQueue;
         // Admit is passed in, so a command the rate limit refuses counts as a bad packet as well.
-        // Enough refusals close the session as InvalidPackets.
+        // Enough refusals close the session as TooManyBadPackets.
         _receiver = new MessageReceiver<IClientMessage>(
             channel,
             MessageCodec.DecodeClient,
@@ -54,8 +54,8 @@ public sealed class PeerSession : IConnection<IServerMessage, IClientMessage>, I
     public int BadPackets => _receiver.BadPackets;
 
     /// <summary>Reliable packets still waiting for the wire: the backlog a slow link lets pile up.</summary>
-    internal int QueuedReliable => Peer.GetPacketsCountInReliableQueue(0, unordered: true)
-        + Peer.GetPacketsCountInReliableQueue(0, unordered: false);
+    internal int QueuedReliable => Peer.GetPacketsCountInReliableQueue(0, ordered: false)
+        + Peer.GetPacketsCountInReliableQueue(0, ordered: true);
 
     /// <summary>
     /// Why the player left, when they did - even when LiteNetLib reports its own reason instead
@@ -90,9 +90,9 @@ public sealed class PeerSession : IConnection<IServerMessage, IClientMessage>, I
         // Checked after the send, so the message that crosses the limit is still queued. Movement
         // sends skip the check, since their sequenced delivery does not go into the reliable
         // queues counted here.
-        if (lane != Lane.Movement && QueuedReliable > _maxReliableQueue)
+        if (lane != Lane.Unreliable && QueuedReliable > _maxReliableQueue)
         {
-            Close(CloseReason.SlowConnection);
+            Close(CloseReason.SendQueueFull);
         }
     }
 
@@ -119,10 +119,10 @@ public sealed class PeerSession : IConnection<IServerMessage, IClientMessage>, I
     internal void Receive(ReadOnlySpan<byte> packet)
     {
         // Packets arriving after Close are dropped without being counted. The packet that reaches
-        // the bad-packet limit closes the session with InvalidPackets.
+        // the bad-packet limit closes the session with TooManyBadPackets.
         if (IsOpen && _receiver.Receive(packet))
         {
-            Close(CloseReason.InvalidPackets);
+            Close(CloseReason.TooManyBadPackets);
         }
     }
 
@@ -141,22 +141,22 @@ public sealed class PeerSession : IConnection<IServerMessage, IClientMessage>, I
 internal static class LaneDelivery
 {
     /// <summary>
-    /// Messages may ride the movement lane - but beyond the largest single datagram they would be
-    /// dropped whole, so larger ones fall back to the reliable replication lane.
+    /// Messages may ride the unreliable lane - but beyond the largest single datagram they would be
+    /// dropped whole, so larger ones fall back to the reliable lane.
     /// </summary>
     public static Lane Choose(Lane preferred, int payloadLength, NetPeer peer) =>
-        preferred == Lane.Movement && payloadLength + 25 > peer.GetMaxSinglePacketSize(DeliveryMethod.Sequenced)
-            ? Lane.Replication
+        preferred == Lane.Unreliable && payloadLength + 25 > peer.GetMaxSinglePacketSize(DeliveryMethod.Sequenced)
+            ? Lane.Reliable
             : preferred;
 
     /// <summary>
-    /// Every lane other than Replication and Chat goes Sequenced, Movement included: lost packets
+    /// Every lane other than Reliable and Urgent goes Sequenced, Unreliable included: lost packets
     /// are not resent, and older ones arriving after newer ones are dropped.
     /// </summary>
     public static DeliveryMethod MethodOf(Lane lane) => lane switch
     {
-        Lane.Replication => DeliveryMethod.ReliableOrdered,
-        Lane.Chat => DeliveryMethod.ReliableUnordered,
+        Lane.Reliable => DeliveryMethod.ReliableOrdered,
+        Lane.Urgent => DeliveryMethod.ReliableUnordered,
         _ => DeliveryMethod.Sequenced,
     };
 }

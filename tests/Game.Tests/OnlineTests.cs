@@ -1,7 +1,13 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Net;
+using System.Numerics;
+using Game.Core.Content;
 using Game.Core.Island;
+using Game.Core.Physics;
 using Game.Core.Protocol;
 using Game.Core.Security;
+using Game.Core.Terrain;
 using Game.Core.Zones;
 using Game.Net;
 using Microsoft.AspNetCore.Builder;
@@ -15,7 +21,7 @@ public sealed class OnlineTests : IAsyncLifetime
     private readonly string _dir = Directory.CreateTempSubdirectory("online").FullName;
     private readonly Clock _clock = new();
     private readonly Recorder _recorder = new();
-    private readonly List<string> _log = [];
+    private readonly ConcurrentQueue<string> _log = new();
     private WebApplication _backend = null!;
     private Uri _url = null!;
     private byte[] _key = null!;
@@ -48,13 +54,19 @@ public sealed class OnlineTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _backend = BackendStandIn.Create([
+        (_backend, _url) = await StartAsync(GameServer);
+        _key = File.ReadAllBytes(Path.Combine(_dir, "server.key"));
+    }
+
+    /// <summary>A stand-in that signs in Ada and issues tokens for the given game server.</summary>
+    private async Task<(WebApplication, Uri)> StartAsync(string gameServer)
+    {
+        var backend = BackendStandIn.Create([
             "--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning",
             "--Backend:PlayerId=ada", "--Backend:DisplayName=Ada", "--Backend:AccessTokenLifetime=00:10:00",
-            $"--Backend:GameServer={GameServer}", $"--Backend:ServerKeyFile={Path.Combine(_dir, "server.key")}"], _clock);
-        await _backend.StartAsync();
-        _url = new Uri(_backend.Urls.First());
-        _key = File.ReadAllBytes(Path.Combine(_dir, "server.key"));
+            $"--Backend:GameServer={gameServer}", $"--Backend:ServerKeyFile={Path.Combine(_dir, "server.key")}"], _clock);
+        await backend.StartAsync();
+        return (backend, new Uri(backend.Urls.First()));
     }
 
     public async Task DisposeAsync()
@@ -64,7 +76,7 @@ public sealed class OnlineTests : IAsyncLifetime
     }
 
     /// <summary>The browser's part: follow the sign-in page, which sends it on to the game's callback.</summary>
-    private DesktopLogin Login(TimeSpan? timeout = null) => new(new HttpClient(_recorder), _url, authorize: page =>
+    private DesktopLogin Login(TimeSpan? timeout = null, Uri? backend = null) => new(new HttpClient(_recorder), backend ?? _url, authorize: page =>
     {
         _authorizations++;
         _ = new HttpClient().GetStringAsync(page);
@@ -82,11 +94,11 @@ public sealed class OnlineTests : IAsyncLifetime
     {
         var store = new RefreshTokenStore(_dir, _url);
         var login = Login();
-        var account = await OnlineAccount.SignInAsync(login, store, _log.Add);
+        var account = await OnlineAccount.SignInAsync(login, store, _log.Enqueue);
         Assert.Equal(("Ada", "ada"), (account.DisplayName, account.PlayerId));
         Assert.NotNull(store.Load());
 
-        account = await OnlineAccount.SignInAsync(login, store, _log.Add);
+        account = await OnlineAccount.SignInAsync(login, store, _log.Enqueue);
         Assert.Equal(1, _authorizations);
         Assert.Contains("Signed in with the stored sign-in.", _log);
 
@@ -115,7 +127,7 @@ public sealed class OnlineTests : IAsyncLifetime
     public async Task N4_an_expired_access_token_is_refreshed_once()
     {
         var store = new RefreshTokenStore(_dir, _url);
-        var account = await OnlineAccount.SignInAsync(Login(), store, _log.Add);
+        var account = await OnlineAccount.SignInAsync(Login(), store, _log.Enqueue);
         var spent = store.Load();
         _clock.Now += TimeSpan.FromMinutes(11);
         _recorder.Paths.Clear();
@@ -130,10 +142,10 @@ public sealed class OnlineTests : IAsyncLifetime
     {
         var store = new RefreshTokenStore(_dir, _url);
         var login = Login();
-        await OnlineAccount.SignInAsync(login, store, _log.Add);
+        await OnlineAccount.SignInAsync(login, store, _log.Enqueue);
         await login.RefreshAsync(store.Load()!);
 
-        await OnlineAccount.SignInAsync(login, store, _log.Add);
+        await OnlineAccount.SignInAsync(login, store, _log.Enqueue);
         Assert.Equal(2, _authorizations);
 
         var kept = store.Load()!;
@@ -147,7 +159,7 @@ public sealed class OnlineTests : IAsyncLifetime
     [Fact]
     public async Task N4_failures_map_to_what_the_callers_branch_on()
     {
-        var account = await OnlineAccount.SignInAsync(Login(), new RefreshTokenStore(_dir, _url), _log.Add);
+        var account = await OnlineAccount.SignInAsync(Login(), new RefreshTokenStore(_dir, _url), _log.Enqueue);
         var offline = await Assert.ThrowsAsync<OnlineLoginException>(() => account.RequestConnectTokenAsync("bob"));
         Assert.Equal(OnlineLoginFailure.OwnerOffline, offline.Failure);
 
@@ -184,6 +196,71 @@ public sealed class OnlineTests : IAsyncLifetime
 
         var abandoned = new DesktopLogin(new HttpClient(), _url, _ => Task.CompletedTask, TimeSpan.FromMilliseconds(200));
         Assert.Equal(OnlineLoginFailure.Unavailable, (await Assert.ThrowsAsync<OnlineLoginException>(() => abandoned.SignInAsync())).Failure);
+    }
+
+    [Fact]
+    public async Task N5_a_session_joins_with_a_token_from_the_backend_and_rejoins_after_a_drop()
+    {
+        using var server = new NetServer(new NetServerOptions(0), _key, _ => CloseReason.None, TimeProvider.System, _log.Enqueue);
+        server.Start();
+        var (backend, url) = await StartAsync(server.PublicAddress);
+        await using var _ = backend;
+        var account = await OnlineAccount.SignInAsync(Login(backend: url), new RefreshTokenStore(_dir, url), _log.Enqueue);
+
+        // The game server's part: welcome every join, and drop the player once when asked.
+        int joins = 0;
+        bool drop = false;
+        using var stop = new CancellationTokenSource();
+        var host = Task.Run(() =>
+        {
+            while (!stop.IsCancellationRequested)
+            {
+                server.Poll();
+                foreach (var peer in server.Sessions.ToArray())
+                {
+                    if (Volatile.Read(ref drop))
+                    {
+                        Volatile.Write(ref drop, false);
+                        peer.Close(CloseReason.ServerShutdown);
+                        continue;
+                    }
+                    while (peer.TryReceive(out var message))
+                        if (message is JoinRequest)
+                        {
+                            Interlocked.Increment(ref joins);
+                            peer.Send(new Welcome(7, DateTimeOffset.UtcNow, [], InventoryChanged.Empty,
+                                new CharacterState(Vector3.Zero, Vector3.Zero, true, 0), "Ada", IslandRole.Owner));
+                        }
+                }
+                Thread.Sleep(1);
+            }
+        });
+
+        using var session = new OnlineSession(new ClientIsland(new ContentRegistry(), new HeightMap(8, 8, 0)),
+            stopping => account.RequestConnectTokenAsync("ada", stopping),
+            (token, island) => new NetClientSession(token, island, new NetClientOptions(), TimeProvider.System, _log.Enqueue),
+            TimeProvider.System, _log.Enqueue);
+        bool Until(Func<bool> done)
+        {
+            for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(10); Thread.Sleep(2))
+            {
+                session.Poll();
+                if (done()) return true;
+            }
+            return false;
+        }
+
+        Assert.True(Until(() => session.State == ConnectionState.Connected));
+        Assert.Equal("Online as Ada (owner)", session.Status);
+        Volatile.Write(ref drop, true);
+        Assert.True(Until(() => session.Reconnecting));
+        Assert.Equal("Reconnecting: The server shut down.", session.Status);
+        Assert.True(Until(() => session.State == ConnectionState.Connected));
+        stop.Cancel();
+        await host;
+
+        Assert.Equal(2, joins);
+        Assert.Contains(_log, line => line.StartsWith("Reconnected after"));
     }
 
     [Fact]

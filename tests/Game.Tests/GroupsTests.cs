@@ -1,4 +1,5 @@
 using System.Numerics;
+using Game.Core.Content;
 using Game.Core.Dungeons;
 using Game.Core.Groups;
 using Game.Core.Hub;
@@ -15,12 +16,12 @@ public class GroupsTests
     static readonly DateTimeOffset T0 = new(2030, 1, 1, 0, 0, 0, TimeSpan.Zero);
     static readonly ZoneStage Meadow3 = new(ZoneTier.Meadow, 3);
 
-    static DungeonThemeDef Theme(DungeonTheme theme) => new(theme, theme.ToString(), theme.ToString(), ["mob"], "boss", "core", 1, 2, "print");
+    static DungeonThemeDef Theme(DungeonTheme theme) => new(theme, theme.ToString(), theme.ToString(), ["mob"], "boss", "core:shard", 1, 2, "core:print");
 
     static readonly DungeonRules Rules = new(
         [Theme(DungeonTheme.SunkenCrypt), Theme(DungeonTheme.EmberForge), Theme(DungeonTheme.ObsidianVault)],
         [new DungeonDifficulty(1, "Normal", 2, 1, 1, 1, 1, 0.5f, 0.25f, 0.1)],
-        new DungeonPlayRules(6, 1, 10, 3, 2, 0.5f, 5, 60, 30), "scrap", new FinderRules(),
+        new DungeonPlayRules(6, 1, 10, 3, 2, 0.5f, 5, 60, 30), "core:scrap", new FinderRules(),
         [new DungeonSizeDef(DungeonSize.Small, 3, 4, 3, 1, 3, 5, 1, 1, 2),
          new DungeonSizeDef(DungeonSize.Medium, 5, 6, 4, 2, 4, 6, 1.25f, 1.5f, 3),
          new DungeonSizeDef(DungeonSize.Large, 6, 8, 5, 3, 5, 7, 1.5f, 2, 4)]);
@@ -32,13 +33,15 @@ public class GroupsTests
     [Fact]
     public void D1_SameAddressGivesSameFloor_EveryRoomReachable()
     {
-        var address = DungeonAddress.Create(Meadow3, 1, new Random(7));
+        var zones = new ZoneRules(40, 30, 2, 1, 4, "kill", [], []);
+        var address = DungeonAddress.Create(new ZoneStage(ZoneTier.Meadow, 1), 1, new Random(7));
         Assert.True(DungeonAddress.TryParse(address.Id, out var parsed));
         Assert.Equal(address, parsed);
         Assert.Equal(DungeonTheme.SunkenCrypt, parsed.Theme);
 
-        var a = Floor(parsed.Theme, parsed.Seed, DungeonSize.Large);
-        var b = Floor(address.Theme, address.Seed, DungeonSize.Large);
+        var a = DungeonGenerator.Generate(Rules, zones, parsed);
+        var b = DungeonGenerator.Generate(Rules, zones, address);
+        Assert.Equal(DungeonSize.Large, a.Size);
         Assert.Equal(a.Pieces, b.Pieces);
         Assert.Equal(a.Entrance, b.Entrance);
         AssertReachable(a);
@@ -119,18 +122,17 @@ public class GroupsTests
         var around = new Aabb(door.Position - new Vector3(0.5f, -0.5f, 0.5f), door.Position + new Vector3(0.5f, 2, 0.5f));
         List<Aabb> solids = [];
         world.Collect(around, solids);
-        Assert.Empty(solids.Where(s => s.Intersects(around)));
+        Assert.Empty(solids);
 
         d.SetDoors(world, door.Room, closed: true);
         world.Collect(around, solids);
-        Assert.Contains(solids, s => s.Intersects(around));
+        Assert.NotEmpty(solids);
 
-        solids.Clear();
         d.SetDoors(world, door.Room, closed: false);
         world.Collect(around, solids);
-        Assert.Empty(solids.Where(s => s.Intersects(around)));
+        Assert.Empty(solids);
 
-        // A mob steers inside its room and never toward a wall.
+        // A mob steers inside its room; outside it nothing is open to it.
         var nav = new DungeonNav(d);
         var room = d.Rooms[door.Room];
         var from = d.Centre(room.Cells[0]);
@@ -183,6 +185,37 @@ public class GroupsTests
 
         book.RemoveServer("w1");
         Assert.Equal(0, book.RunsOn("w1"));
+    }
+
+    [Fact]
+    public void D3_ChestHoldsTheThemesCoreAndABlueprintOrScrap()
+    {
+        var content = new ContentRegistry();
+        var (shard, print, scrap) = (content.AddItem(new ItemDef("core:shard", "Shard", default)),
+            content.AddItem(new ItemDef("core:print", "Print", default)), content.AddItem(new ItemDef("core:scrap", "Scrap", default)));
+        var zones = new ZoneRules(40, 30, 2, 1, 4, "kill", [], []);
+        var stage = new ZoneStage(ZoneTier.Meadow, 1);
+        Assert.Equal(DungeonSize.Large, zones.DungeonSizeOf(stage));
+
+        var sure = Rules.Difficulty(1) with { Loot = 3, BlueprintChance = 1 };
+        var reward = DungeonChest.Roll(Rules, zones, stage, sure, content, "run-1");
+        Assert.Equal(shard, reward.Stacks[0].Item);
+        Assert.Contains(reward.Stacks[0].Count, new[] { 3, 6 });   // CoreMin 1 to CoreMax 2, times loot 3
+        Assert.Equal(new ItemStack(print, 1), reward.Stacks[1]);
+        Assert.Equal(reward.Stacks, DungeonChest.Roll(Rules, zones, stage, sure, content, "run-1").Stacks);
+        Assert.Equal(scrap, DungeonChest.Roll(Rules, zones, stage, sure with { BlueprintChance = 0 }, content, "run-2").Stacks[1].Item);
+        Assert.Throws<ArgumentException>(() => DungeonChest.Roll(Rules, zones, stage, sure, content, ""));
+    }
+
+    [Fact]
+    public void D3_AtDifficultyScalesOnlyTheEpicWeight()
+    {
+        var chest = new LootTableDef("chest", [], new LootGearDef(1, ["sword"], [60, 30, 10]));
+        Assert.Same(chest, DungeonChest.AtDifficulty(chest, Rules.Difficulty(1), 2));
+        var harder = Rules.Difficulty(1) with { Loot = 1.25f };
+        Assert.Equal(new[] { 600, 300, 125 }, DungeonChest.AtDifficulty(chest, harder, 2).Gear!.RarityWeights);
+        // No epic entry: left as it is.
+        Assert.Equal(new[] { 60, 30, 10 }, DungeonChest.AtDifficulty(chest, harder, 3).Gear!.RarityWeights);
     }
 
     // ----- G1 -----------------------------------------------------------

@@ -173,6 +173,7 @@ public static class BackendStandIn
             return Results.Ok();
         });
 
+        app.MapDownloads();
         return app;
     }
 }

@@ -1,58 +1,41 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Text.Json;
 using Game.Net;
+using Microsoft.AspNetCore.Builder;
 
 namespace Game.Tests;
 
-public sealed class LauncherTests : IDisposable
+/// <summary>L4 against the backend stand-in on 127.0.0.1, which serves a temporary folder as the game.</summary>
+public sealed class LauncherTests : IAsyncLifetime
 {
-    private readonly string _published = Directory.CreateTempSubdirectory("published").FullName;
-    private readonly string _installed = Directory.CreateTempSubdirectory("installed").FullName;
-    private readonly HttpListener _server = new();
+    private readonly string _dir = Directory.CreateTempSubdirectory("launcher").FullName;
+    private readonly string _published, _installed;
     private readonly Counting _counting = new();
-    private readonly HttpClient _http;
-    private readonly Uri _feed;
+    private WebApplication _backend = null!;
+    private HttpClient _http = null!;
+    private Uri _feed = null!;
 
     public LauncherTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _server.Prefixes.Add($"http://127.0.0.1:{port}/");
-        _server.Start();
-        _ = Task.Run(ServeAsync);
-        _feed = new Uri($"http://127.0.0.1:{port}/download/game/");
+        _published = Path.Combine(_dir, "published");
+        _installed = Path.Combine(_dir, "installed");
+    }
+
+    public async Task InitializeAsync()
+    {
+        _backend = BackendStandIn.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning",
+            $"--Backend:ServerKeyFile={Path.Combine(_dir, "server.key")}",
+            $"--Backend:GameFolder={_published}", "--Backend:GameVersion=1.2.0"]);
+        await _backend.StartAsync();
+        _feed = new Uri(new Uri(_backend.Urls.First()), "download/game/");
         _http = new HttpClient(_counting);
     }
 
-    public void Dispose()
+    public async Task DisposeAsync()
     {
         _http.Dispose();
-        _server.Close();
-        Directory.Delete(_published, true);
-        Directory.Delete(_installed, true);
+        await _backend.DisposeAsync();
+        Directory.Delete(_dir, true);
     }
-
-    private async Task ServeAsync()
-    {
-        while (_server.IsListening)
-        {
-            var context = await _server.GetContextAsync();
-            var path = Uri.UnescapeDataString(context.Request.Url!.AbsolutePath["/download/game/".Length..]);
-            var bytes = path == GameInstall.ManifestName
-                ? JsonSerializer.SerializeToUtf8Bytes(Manifest(), JsonSerializerOptions.Web)
-                : await File.ReadAllBytesAsync(Path.Combine(_published, path));
-            await context.Response.OutputStream.WriteAsync(bytes);
-            context.Response.Close();
-        }
-    }
-
-    private GameManifest Manifest() => new("1.2.0", Directory.GetFiles(_published, "*", SearchOption.AllDirectories)
-        .Select(file => new GameFile(Path.GetRelativePath(_published, file).Replace('\\', '/'), new FileInfo(file).Length,
-            Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(file))))).ToArray());
 
     private void Publish(string path, byte[] content)
     {
@@ -91,19 +74,24 @@ public sealed class LauncherTests : IDisposable
     }
 
     [Fact]
-    public async Task L4_CancelledOrWrongDownloadLeavesNoPartialFile()
+    public async Task L4_CancelledOrWrongDownloadLeavesTheOldFileInPlace()
     {
+        var installed = Path.Combine(_installed, "Game.Client.exe");
+        Publish("Game.Client.exe", [1]);
+        await SyncAsync();
+
         Publish("Game.Client.exe", RandomNumberGenerator.GetBytes(2_000_000));
-        var target = Path.Combine(_installed, "Game.Client.exe");
         using var cancel = new CancellationTokenSource();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => SyncAsync(cancelMidway: cancel));
-        Assert.Empty(Directory.GetFiles(_installed));
+        Assert.Equal([installed], Directory.GetFiles(_installed));
+        Assert.Equal([1], File.ReadAllBytes(installed));
 
         // A file that arrives other than the manifest says is not moved into place.
         var manifest = await GameInstall.FetchManifestAsync(_http, _feed);
         Publish("Game.Client.exe", [9]);
         await Assert.ThrowsAsync<InvalidDataException>(() => SyncAsync(manifest));
-        Assert.Empty(Directory.GetFiles(_installed));
+        Assert.Equal([installed], Directory.GetFiles(_installed));
+        Assert.Equal([1], File.ReadAllBytes(installed));
 
         // A path climbing out of the game folder is refused before anything is fetched.
         await Assert.ThrowsAsync<InvalidDataException>(() => SyncAsync(manifest with { Files = [new("../evil.dll", 1, "00")] }));

@@ -203,9 +203,9 @@ public sealed class Mixer
             if (at >= count)
             {
                 if (!voice.Loop) return false;
-                // Subtracting the length keeps the fractional position, so the step stays even
-                // across the seam.
-                voice.Position -= count;
+                // Wrapping by the length keeps the fractional position, so the step stays even
+                // across the seam, however many lengths one step spans.
+                voice.Position %= count;
                 at = (int)voice.Position;
             }
             // Linear interpolation -- what pitch shifting needs not to sound grainy.

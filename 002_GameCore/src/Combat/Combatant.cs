@@ -30,6 +30,17 @@ public sealed class Combatant
     /// </summary>
     private IReadOnlyList<GearEffect> _effects = Array.Empty<GearEffect>();
 
+    /// <summary>A fighter at full health on its sheet, with no effects, buffs or statuses and every slot ready.</summary>
+    public Combatant(int entityId, CombatTeam team, int maxHealth, StatSheet stats, HitVolume volume, float respawnSeconds = 0f)
+    {
+        ArgumentOutOfRangeException.ThrowIfLessThan(maxHealth, 1);
+        (EntityId, Team, Stats, Volume, RespawnSeconds) = (entityId, team, stats, volume, respawnSeconds);
+        _maxHealth = Health = maxHealth;
+        Buffs = new List<Buff>();
+        EffectReady = Array.Empty<uint>();
+        ReadyTick = new uint[4];
+    }
+
     /// <summary>The entity id this combatant fights as.</summary>
     public int EntityId { get; }
 

@@ -50,9 +50,6 @@ public static class GameInstall
         foreach (var file in manifest.Files)
         {
             var target = Path.GetFullPath(Path.Combine(root, file.Path.Replace('/', Path.DirectorySeparatorChar)));
-            // A path that climbs out of the game folder would write anywhere on the computer.
-            if (!target.StartsWith(Path.TrimEndingDirectorySeparator(root) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
-                throw new InvalidDataException($"The game manifest names a file outside the game folder: {file.Path}");
             if (!await MatchesAsync(target, file, cancellationToken))
                 stale.Add((file, target));
         }

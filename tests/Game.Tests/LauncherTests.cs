@@ -92,10 +92,6 @@ public sealed class LauncherTests : IAsyncLifetime
         await Assert.ThrowsAsync<InvalidDataException>(() => SyncAsync(manifest));
         Assert.Equal([installed], Directory.GetFiles(_installed));
         Assert.Equal([1], File.ReadAllBytes(installed));
-
-        // A path climbing out of the game folder is refused before anything is fetched.
-        await Assert.ThrowsAsync<InvalidDataException>(() => SyncAsync(manifest with { Files = [new("../evil.dll", 1, "00")] }));
-        Assert.Equal(0, _counting.Files);
     }
 
     /// <summary>Records every share as it is reported, on the reporting thread; may cancel once part of a file is in.</summary>

@@ -33,6 +33,11 @@ public sealed class HeightMap
 	/// _heights, so one index serves both.
 	/// </summary>
 	private byte[]? _paint;
+	/// <summary>
+	/// The map whose _paint every read and write goes through: this one, or for a view the whole map,
+	/// so paint laid on either side after the view was made is seen by both.
+	/// </summary>
+	private readonly HeightMap _whole;
 	private readonly int _fullX;
 	private readonly int _fullZ;
 	/// <summary>
@@ -61,6 +66,7 @@ public sealed class HeightMap
 		_fullX = sizeX;
 		_fullZ = sizeZ;
 		BaseY = baseY;
+		_whole = this;
 
 		_heights = new int[sizeX * sizeZ];
 		// One layer above BaseY is the lowest height SetHeight accepts, so a fresh map is flat and
@@ -71,7 +77,7 @@ public sealed class HeightMap
 	/// <summary>A view of the middle columns of another map, sharing its storage.</summary>
 	private HeightMap( HeightMap whole, int sizeX, int sizeZ )
 	{
-		(_heights, _paint, _fullX, _fullZ, BaseY, StartColumns, Look, Paints) = (whole._heights, whole._paint, whole._fullX, whole._fullZ, whole.BaseY, whole.StartColumns, whole.Look, whole.Paints);
+		(_heights, _whole, _fullX, _fullZ, BaseY, StartColumns, Look, Paints) = (whole._heights, whole._whole, whole._fullX, whole._fullZ, whole.BaseY, whole.StartColumns, whole.Look, whole.Paints);
 
 		// Window has checked that the leftover is even, so this halves exactly: a 256-wide map
 		// viewed 200 wide skips 28 columns on each side.
@@ -100,7 +106,7 @@ public sealed class HeightMap
 	public TerrainLook? Look { get; init; }
 
 	/// <summary>Whether any column has been given a paint.</summary>
-	public bool Painted => _paint != null;
+	public bool Painted => _whole._paint != null;
 
 	/// <summary>The paint number of a column — zero is the terrain's own material.</summary>
 	public byte GetPaint(int x, int z)
@@ -109,7 +115,7 @@ public sealed class HeightMap
 		// than returning zero.
 		var index = Index(x, z);
 
-		return _paint is null ? (byte) 0 : _paint[index];
+		return _whole._paint is null ? (byte) 0 : _whole._paint[index];
 	}
 
 	/// <summary>
@@ -124,11 +130,11 @@ public sealed class HeightMap
 		ArgumentOutOfRangeException.ThrowIfGreaterThan( value, Paints.Count );
 
 		// Storing zero on an unpainted map allocates nothing, so Painted stays false.
-		if ( value != 0 && _paint is null )
-			_paint = new byte[ _heights.Length ];
+		if ( value != 0 && _whole._paint is null )
+			_whole._paint = new byte[ _heights.Length ];
 
-		if ( _paint is not null )
-			_paint[ index ] = value;
+		if ( _whole._paint is not null )
+			_whole._paint[ index ] = value;
 	}
 
 	/// <summary>A view of the middle of this island, at most <paramref name="columns"/> by <paramref name="columns"/> columns — nothing of it is copied.</summary>

@@ -33,7 +33,8 @@ public static class ZoneReachability
             for (var x = 0; x < map.SizeX; x++)
             {
                 int cx = x / CellColumns, cz = z / CellColumns;
-                top[cx, cz] = Math.Max(top[cx, cz], map.GetHeight(x, z) / 8f);
+                // A cell's first column sets its top, so ground below the zero layer is not read as zero.
+                top[cx, cz] = x % CellColumns == 0 && z % CellColumns == 0 ? map.GetHeight(x, z) / 8f : Math.Max(top[cx, cz], map.GetHeight(x, z) / 8f);
                 blocked[cx, cz] |= Guarded(zone, x, z);
             }
         }
@@ -100,7 +101,7 @@ public static class ZoneReachability
                 var start = x;
                 while (x + 1 < unitsX && walled(x + 1, z)) x++;
                 // The highest ground of the run and one unit around it.
-                var high = 0;
+                var high = int.MinValue;
                 for (var gz = Math.Max(0, (z - 1) * columns); gz < Math.Min(map.SizeZ, (z + 2) * columns); gz++)
                     for (var gx = Math.Max(0, (start - 1) * columns); gx < Math.Min(map.SizeX, (x + 2) * columns); gx++)
                         high = Math.Max(high, map.GetHeight(gx, gz));

@@ -20,7 +20,7 @@ public sealed partial class NetClient
       int colon = address.LastIndexOf(':');
       if (colon <= 0
           || !int.TryParse(address.AsSpan(colon + 1), NumberStyles.None, CultureInfo.InvariantCulture, out int port)
-          || port is < IPEndPoint.MinPort + 1 or > IPEndPoint.MaxPort)
+          || port is < 1 or > IPEndPoint.MaxPort)
          return null;
 
       string host = address[..colon];

@@ -14,7 +14,7 @@ namespace Game.Net;
 /// <summary>
 /// A UDP relay between clients and a server that shapes the traffic between the two under <see cref="NetworkConditions"/>, so a
 /// developer can feel latency, jitter, loss, duplication and reordering. Clients dial its <see cref="ListenEndPoint"/>; each client
-/// source gets its own loopback socket toward the server, its own pair of <see cref="NetworkSimulator"/>s and a thread reading the
+/// source gets its own socket toward the server, its own pair of <see cref="NetworkSimulator"/>s and a thread reading the
 /// server's replies. Scheduled datagrams wait in one shared queue for the dispatcher thread.
 /// </summary>
 public sealed partial class SimulatedUdpProxy : IDisposable
@@ -151,9 +151,10 @@ public sealed partial class SimulatedUdpProxy : IDisposable
 
     private Mapping CreateMapping(IPEndPoint source, int upSeed, int downSeed)
     {
-        // One socket per client, so the server's reply comes back to the right place.
+        // One socket per client, so the server's reply comes back to the right place. It binds to
+        // the loopback only while the server is on this machine, as NetClient does.
         var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        socket.Bind(new IPEndPoint(IPAddress.IsLoopback(_upstream.Address) ? IPAddress.Loopback : IPAddress.Any, 0));
         var up = new NetworkSimulator(_conditions, upSeed);
         var down = new NetworkSimulator(_conditions, downSeed);
         var mapping = new Mapping(socket, up, down);

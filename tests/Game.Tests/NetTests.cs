@@ -14,11 +14,11 @@ namespace Game.Tests;
 public sealed class NetTests : IDisposable
 {
     private readonly byte[] _key = RandomNumberGenerator.GetBytes(32);
-    private readonly List<IDisposable> _owned = [];
+    private readonly List<Action> _owned = [];
 
     public void Dispose()
     {
-        foreach (var d in Enumerable.Reverse(_owned)) d.Dispose();
+        foreach (var dispose in Enumerable.Reverse(_owned)) dispose();
     }
 
     /// <summary>A clock that stands still, so the command bucket never refills during a test.</summary>
@@ -32,7 +32,7 @@ public sealed class NetTests : IDisposable
     {
         var server = new NetServer(options ?? new NetServerOptions(0), _key, admit ?? (_ => CloseReason.None),
             time ?? TimeProvider.System, _ => { });
-        _owned.Add(server);
+        _owned.Add(server.Dispose);
         server.Start();
         return server;
     }
@@ -44,7 +44,7 @@ public sealed class NetTests : IDisposable
     private NetClient Client(ConnectToken token, NetClientOptions? options = null)
     {
         var client = new NetClient(token, options ?? new NetClientOptions(), _ => { });
-        _owned.Add(client);
+        _owned.Add(client.Dispose);
         return client;
     }
 
@@ -109,6 +109,11 @@ public sealed class NetTests : IDisposable
         Assert.Equal(CloseReason.TokenExpired, expired.CloseReason);
         Assert.Equal(CloseReason.VisitNotAllowed, refused.CloseReason);
         Assert.Single(server.Sessions);
+
+        // An address without a port resolves to nothing, and the client closes before sending.
+        var nowhere = Client(ConnectTokens.Issue(new PlayerIdentity("alice", "Alice", IslandRole.Owner), "alice",
+            "127.0.0.1", _key, DateTimeOffset.UtcNow, TimeSpan.FromMinutes(10)));
+        Assert.Equal((ConnectionState.Closed, CloseReason.ConnectionFailed), (nowhere.State, nowhere.CloseReason));
     }
 
     [Fact]
@@ -131,7 +136,7 @@ public sealed class NetTests : IDisposable
         Assert.True(Pump(server, () =>
         {
             while (chattySession.TryReceive(out _)) admitted++;
-            return noisy.State == ConnectionState.Closed && chatty.State == ConnectionState.Closed;
+            return closed.Count == 2 && noisy.State == ConnectionState.Closed && chatty.State == ConnectionState.Closed;
         }, clients: [noisy, chatty]));
         Assert.Equal(NetDefaults.CommandBurst, admitted);
         Assert.Equal(CloseReason.TooManyBadPackets, closed["bob"]);
@@ -157,15 +162,21 @@ public sealed class NetTests : IDisposable
     [Fact]
     public void N2_ReliableMessagesArriveOnceInOrderThroughLossAndDuplication()
     {
-        var lossy = NetworkConditions.FromFlags(20, null, 15, 15);
+        var lossy = NetworkConditions.FromFlags(20, null, 20, 20);
         var server = Server(options: new NetServerOptions(0, Simulation: lossy, SimulationSeed: 5));
         var client = Client(Token(server), new NetClientOptions(lossy, SimulationSeed: 9));
         Assert.True(Pump(server, () => client.State == ConnectionState.Connected && server.Sessions.Count == 1, 10000, client));
 
         var session = server.Sessions.Single();
-        for (int level = 1; level <= 60; level++) session.Send(new IslandGrown(level));
         var got = new List<int>();
-        Assert.True(Pump(server, () => { got.AddRange(Drain(client)); return got.Count >= 60; }, 10000, client));
+        int sent = 0;
+        // Spread out, so the messages travel in many datagrams rather than a few merged ones.
+        Assert.True(Pump(server, () =>
+        {
+            if (sent < 60) { session.Send(new IslandGrown(++sent)); Thread.Sleep(8); }
+            got.AddRange(Drain(client));
+            return got.Count >= 60;
+        }, 10000, client));
         Pump(server, () => false, 200, client);
         got.AddRange(Drain(client));
 
@@ -205,7 +216,7 @@ public sealed class NetTests : IDisposable
     }
 
     [Fact]
-    public void N3_ClientSessionJoinsOnWelcome()
+    public async Task N3_ClientSessionJoinsOnWelcome()
     {
         var server = Server();
         var joins = 0;
@@ -231,7 +242,7 @@ public sealed class NetTests : IDisposable
             new NetClientOptions(), TimeProvider.System, _ => { });
         var joined = client.WaitUntilJoined(TimeSpan.FromSeconds(5));
         stop.Cancel();
-        host.Wait();
+        await host;
 
         Assert.True(joined);
         Assert.Equal(7, client.Island.PlayerEntityId);
@@ -240,7 +251,7 @@ public sealed class NetTests : IDisposable
     }
 
     [Fact]
-    public void N3_WaitUntilJoinedGivesUpWhenRefused()
+    public async Task N3_WaitUntilJoinedGivesUpWhenRefused()
     {
         var server = Server();
         var token = Token(server, now: DateTimeOffset.UtcNow.AddHours(-1));
@@ -251,7 +262,7 @@ public sealed class NetTests : IDisposable
             new NetClientOptions(), TimeProvider.System, _ => { });
         var joined = client.WaitUntilJoined(TimeSpan.FromSeconds(5));
         stop.Cancel();
-        host.Wait();
+        await host;
 
         Assert.False(joined);
         Assert.Equal(CloseReason.TokenExpired, client.CloseReason);

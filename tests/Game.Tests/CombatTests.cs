@@ -221,7 +221,7 @@ public class CombatTests
     public void Cooldowns_turn_into_whole_ticks_shortened_by_attack_speed(float seconds, double attackSpeed, uint ticks) =>
         Assert.Equal(ticks, CombatRules.CooldownTicks(new AbilityDef("core:a", "A", AbilityKind.Melee, AbilityAnimation.Swing, 100, 2, 0, seconds), attackSpeed));
 
-    sealed class FakeSession(ClientIsland island) : IClientSession
+    internal sealed class FakeSession(ClientIsland island) : IClientSession
     {
         public List<IClientMessage> Sent { get; } = [];
         public ClientIsland Island => island;

@@ -119,19 +119,6 @@ public class PhysicsTests
         Assert.Equal(new Vector3(0, 2, 2), CameraBoom.Clear(world, new Vector3(0, 2, 0), new Vector3(0, 2, 2)));
     }
 
-    sealed class Session(ClientIsland island) : IClientSession
-    {
-        public List<IClientMessage> Sent { get; } = [];
-        public ClientIsland Island => island;
-        public DateTimeOffset Now => DateTimeOffset.UnixEpoch;
-        public ConnectionState State => ConnectionState.Connected;
-        public CloseReason CloseReason => CloseReason.None;
-        public void Send(IClientMessage message) => Sent.Add(message);
-        public void Tick() { }
-        public void Poll() { }
-        public void Dispose() { }
-    }
-
     static ClientIsland Welcomed(int self = 1)
     {
         var island = new ClientIsland(new ContentRegistry(), new HeightMap(160, 160, -1));
@@ -144,7 +131,7 @@ public class PhysicsTests
     public void SI1_movement_predicts_sends_redundant_inputs_and_smooths_a_correction()
     {
         var island = Welcomed();
-        var session = new Session(island);
+        var session = new CombatTests.FakeSession(island);
         var movement = new PlayerMovement(session);
         var smoother = new CorrectionSmoother();
         movement.Predicted.Corrected += smoother.Correct;

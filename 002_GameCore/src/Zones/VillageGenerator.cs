@@ -32,7 +32,7 @@ public static class VillageGenerator
     public static Zone Generate(ZoneTier theme)
     {
         ZoneBiome.Of(theme);
-        return ZoneGenerator.Build(theme, Seed, new ZoneLayout(Seed, false), SizeMetres, true);
+        return ZoneGenerator.Build(theme, Seed, new ZoneLayout(0, false), SizeMetres, true);
     }
 
     /// <summary>The village of <paramref name="theme"/>, built once and shared by every caller.</summary>

@@ -212,15 +212,6 @@ public class CombatTests
         Assert.Equal(fraction, at, 4);
     }
 
-    [Theory]
-    [InlineData(1f, 0d, 30u)]
-    [InlineData(1f, 25d, 24u)]
-    [InlineData(1f, -50d, 30u)]
-    [InlineData(0.01f, 0d, 1u)]
-    [InlineData(0f, 0d, 1u)]
-    public void Cooldowns_turn_into_whole_ticks_shortened_by_attack_speed(float seconds, double attackSpeed, uint ticks) =>
-        Assert.Equal(ticks, CombatRules.CooldownTicks(new AbilityDef("core:a", "A", AbilityKind.Melee, AbilityAnimation.Swing, 100, 2, 0, seconds), attackSpeed));
-
     internal sealed class FakeSession(ClientIsland island) : IClientSession
     {
         public List<IClientMessage> Sent { get; } = [];

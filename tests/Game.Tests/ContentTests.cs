@@ -24,6 +24,8 @@ public class ContentTests
                 { Set = true, Mod = new WeaponModDef(WeaponMod.Heat) }],
             WeaponSets = [new WeaponSetDef("core:ember", "Ember", "core:ember_passive", "core:storm")
                 { Abilities = new Dictionary<string, string> { ["core:lunge"] = "core:flame_lunge" } }],
+            // A coin tier has no Items.
+            Collections = new CollectionRules([new CollectionDef("core:ore", [10], [new(Coins: 5)])], BestiaryRules.None),
         };
         var ore = c.AddItem(Res("core:ore"));
         c.AddItem(Res("core:ore_t2") with { CompressedFrom = "core:ore", TierOf = "core:ore", Tier = 2 });

@@ -360,6 +360,9 @@ public class GroupsTests
         Assert.Equal(zone.Id, s.Trips.ZoneFor("b"));
         // c declined: its seat is given back to the zone.
         Assert.Equal(new[] { "c" }, Assert.Single(s.Trips.TakeReleased()).Players);
+        // The departed trip is replaced by one elsewhere: b, who went, gives back her seat.
+        Assert.Equal(RuleError.None, s.StartZone(P("a"), new ZoneAddress(ZoneTier.Meadow, 3, "def456"), T0));
+        Assert.Equal(new[] { "b" }, Assert.Single(s.Trips.TakeReleased()).Players);
     }
 
     [Fact]

@@ -109,6 +109,15 @@ public class IslandTests
     }
 
     [Fact]
+    public void I1_a_new_island_can_choose_its_layout_once()
+    {
+        var s = new IslandWorld().S;
+        Assert.True(s.CanChooseLayout);
+        s.Layout = "coast";
+        Assert.False(s.CanChooseLayout);
+    }
+
+    [Fact]
     public void I1_transfer_tops_up_swaps_whole_stacks_and_sort_merges()
     {
         var w = new IslandWorld();

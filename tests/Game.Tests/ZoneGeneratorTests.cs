@@ -97,4 +97,16 @@ public class ZoneGeneratorTests
         Assert.Equal(image.Width * image.Height, image.Pixels.Length);
         Assert.True(image.Pixels.Distinct().Count() > 1);
     }
+
+    [Fact]
+    public void PS7_world_map_lays_each_stage_inside_its_territory()
+    {
+        var map = WorldMap.Layout(new ZoneRules(40, 30, 2, 1, 4, "kill", [], []));
+        // A point is inside an outline when a ray from it crosses the outline an odd number of times.
+        static bool Inside(IReadOnlyList<Vector2> o, Vector2 p) => Enumerable.Range(0, o.Count).Count(i =>
+            (o[i].Y > p.Y) != (o[(i + 1) % o.Count].Y > p.Y)
+            && p.X < o[i].X + (p.Y - o[i].Y) / (o[(i + 1) % o.Count].Y - o[i].Y) * (o[(i + 1) % o.Count].X - o[i].X)) % 2 == 1;
+        Assert.NotEmpty(map.Nodes);
+        Assert.All(map.Nodes, n => Assert.Contains(map.Regions[n.Region].Outlines, o => Inside(o, n.Centre)));
+    }
 }

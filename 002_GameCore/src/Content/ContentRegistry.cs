@@ -537,10 +537,10 @@ public sealed class ContentRegistry
                 problems.Add($"{owner} counts no first-tier resource.");
             foreach (var reward in collection.Rewards)
             {
-                CheckAmounts(owner, reward.Items);
+                CheckAmounts(owner, reward.Items ?? []);
                 // Reward items that are gear are reported, even when their amounts are otherwise
                 // valid.
-                if (reward.Items.Any(i => _items.TryGet(i.Item, out var at)
+                if ((reward.Items ?? []).Any(i => _items.TryGet(i.Item, out var at)
                                           && Items[at].Kind == ItemKind.Gear))
                     problems.Add($"{owner} rewards a gear item.");
             }

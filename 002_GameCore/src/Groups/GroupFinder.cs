@@ -96,7 +96,7 @@ public sealed class GroupFinder(GroupBook groups, TripBook trips,
         if (mayGo != RuleError.None) return mayGo;
 
         var group = _groups.GroupOf(player.PlayerId);
-        // Group members are copied with SubIsland as their place. A player without a group queues
+        // Group members are copied with their own place. A player without a group queues
         // alone under a null group id.
         GroupPlayer[] members = group == null
             ? [player]

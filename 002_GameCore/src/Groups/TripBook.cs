@@ -342,13 +342,13 @@ public sealed class TripBook
         _groups.Changed();
     }
 
-    // Queues for the caller the given seats of this trip, then clears its seats
+    // Queues for the caller the given seats of this trip, then takes them out of its seats
     private void Release(Trip trip, IReadOnlyList<string> players)
     {
-        // The players are copied before Seats is cleared, which matters when the caller passes
+        // The players are copied before they leave Seats, which matters when the caller passes
         // trip.Seats itself.
         if (players.Count > 0) _released.Add(new ReleasedSeats(trip.Goal.Instance, [.. players]));
-        trip.Seats.Clear();
+        trip.Seats.RemoveAll(players.ToArray().Contains);
     }
 
     // The state of a trip: until answered by its players, after that in transit

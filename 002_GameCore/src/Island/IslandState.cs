@@ -160,7 +160,7 @@ public sealed class IslandState
     public bool IsEquipped(Guid gear) => EquippedGear == gear || Worn.Contains(gear);
 
     /// <summary>The island layout - the answer to "which target does the season lead you to" (03 §6.2(a)).</summary>
-    public string Layout { get; set; }
+    public string Layout { get; set; } = Unchosen;
 
     /// <summary>The layout can be chosen only while it is still <see cref="Unchosen"/>.</summary>
     public bool CanChooseLayout => Layout == Unchosen;

@@ -408,7 +408,7 @@ public sealed record WorldMap(IReadOnlyList<MapRegion> Regions, IReadOnlyList<Ma
                     // its successor from exactly one cell and every outline keeps one winding.
                     if (!(field[corners[crossed[i]]] > 0)) continue;
                     // Two crossings pair with each other; a saddle cell pairs by whether its centre is covered.
-                    next[sides[crossed[i]]] = sides[count == 2 ? 1 - i : inside ? (i + 1) % 4 : (i + 3) % 4];
+                    next[sides[crossed[i]]] = sides[count == 2 ? crossed[1 - i] : inside ? (i + 1) % 4 : (i + 3) % 4];
                 }
             }
 

@@ -405,11 +405,11 @@ public sealed class ClientIsland
     public event Action? CollectionsChanged;
 
     /// <summary>
-    /// Null while the trip phase is Idle.
+    /// Null while the trip phase is None.
     /// </summary>
     public TripChanged? Trip { get; private set; }
     /// <summary>
-    /// Null while the finder phase is Idle.
+    /// Null while the finder phase is None.
     /// </summary>
     public FinderChanged? Finder { get; private set; }
     /// <summary>

@@ -1,4 +1,5 @@
 using System.Numerics;
+using Game.Core.Island;
 using Game.Core.Presentation;
 using Game.Core.Zones;
 
@@ -64,15 +65,32 @@ public class ZoneGeneratorTests
     }
 
     [Fact]
-    public void Z1_mill_hill_fields_and_riverbed_keep_to_their_ground()
+    public void Z1_landforms_ponds_and_scenery_keep_to_their_ground()
     {
         // The mill hill rises to its top, not to the zone's width; its fields are tilled and sown.
         Zone fields = ZoneGenerator.Build(ZoneTier.Fields, 4, new ZoneLayout(2, true), 128, false);
         Assert.InRange(fields.Map.MaxHeight / 8f, 5f, 30f);
         Assert.Contains(fields.Props, p => p.Def.Role == ZonePropRole.Crop);
         Assert.Contains(fields.Props, p => p.Def.Id == "zone:windmill");
+        // The hill falls off beyond its crown: most of a ring 14 m out lies over a metre below the top.
+        Vector3 hill = fields.Points[^1].Position;
+        Assert.True(Enumerable.Range(0, 36).Count(a => IslandGeometry.SurfaceHeight(fields.Map,
+            hill.X + (14f * MathF.Cos(a * MathF.PI / 18f)), hill.Z + (14f * MathF.Sin(a * MathF.PI / 18f))) < hill.Y - 1f) > 18);
         // Each riverbed column is dug once, however many bed segments reach it.
-        Assert.True(Make(ZoneTier.Canyon, 4).Map.MinHeight / 8f > -1f);
+        Zone canyon = Make(ZoneTier.Canyon, 4);
+        Assert.True(canyon.Map.MinHeight / 8f > -1f);
+        // The canyon's landmark stands on its mesa: the top over every terrace, MesaMetres over the terrace it stood on.
+        ZoneBiome rock = canyon.Biome;
+        Assert.InRange(canyon.Points[^1].Position.Y - rock.MesaMetres, 0f, rock.Terraces * rock.TerraceMetres);
+        Assert.True(canyon.Points[^1].Position.Y > rock.Terraces * rock.TerraceMetres);
+        // A meadow holds trees, shrubs and a pond with reeds on its shore, and nothing stands on a trail.
+        Zone meadow = ZoneGenerator.Build(ZoneTier.Meadow, 15, new ZoneLayout(2, true), 256, false);
+        Assert.Contains(meadow.Props, p => meadow.Biome.Trees.Contains(p.Def.Id));
+        Assert.Contains(meadow.Props, p => meadow.Biome.Shrubs.Contains(p.Def.Id));
+        Assert.Contains(meadow.Surface, s => s == (byte)ZoneSurface.Special);
+        Assert.Contains(meadow.Props, p => meadow.Biome.Shore.Contains(p.Def.Id));
+        Vector2[] trail = [.. meadow.Paths.SelectMany(t => t.Points).Select(q => new Vector2(q.X, q.Z))];
+        Assert.All(meadow.Props, p => Assert.True(trail.Min(q => Vector2.Distance(q, new(p.Position.X, p.Position.Z))) >= 2f, p.Def.Id));
     }
 
     [Fact]

@@ -33,10 +33,11 @@ public static partial class ZoneGenerator {
 			nodes[^1] = hilltop with { Height = top };
 			_occupied.Add((centre, foot));
 			_binding = (centre, foot + 1.5f);
+			// The ground rises to the top over the crown and falls away over the brow.
+			ForColumns(centre, centre, foot + 1f, new Crown { builder = this, centre = centre, top = top, crown = crown }.Raise);
 
 			// The lane that would have come through the hilltop is turned aside above it, to the shoulder where
 			// its next heading costs the least turn.
-			ForColumns(centre, centre, foot + 1f, (index, p) => _h[index] = top);
 			int toHill = edges.FindIndex(e => e.To == nodes.Count - 1);
 			Vector2[] old = edges[toHill].Curve;
 			// The old lane is cut at its first point within foot + brow of the centre. The curve
@@ -370,6 +371,9 @@ public static partial class ZoneGenerator {
 					ForColumns(centre, centre, reach, (i, p) => {
 						float level = _h[i];
 						float rim = OutsidePond(spot, p);
+						// No water lies on the levelled core of a trail or plaza.
+						if (rim < 0 && _claim[i] <= 2f)
+							fits = false;
 						// The test is on the cell's own block, which is where the water is laid; block and
 						// column centre only agree in the column's middle.
 						if (rim < 0 && (lo = MathF.Min(lo, level)) < (hi = MathF.Max(hi, level))

@@ -314,7 +314,7 @@ public static partial class ZoneGenerator
             public float radius;
             public float top;
             public float floor;
-            private bool EndsAtLandmark(Edge e) => e.To == nodes.Count - 1;
+            internal bool EndsAtLandmark(Edge e) => e.To == nodes.Count - 1;
             internal bool OnRamp(Vector2 p) => Vector2.Distance(p, centre) < ramp + 5f;
             /// <summary>
             /// Returns the largest cosine between the direction from the centre to any feature and

@@ -1,11 +1,12 @@
 /*
  * The main part of the zone generator. Build makes a Builder for one tier, seed, layout and size,
  * and Run takes it through the stages in a fixed order: the floor, the layout of glades (nodes) and
- * corridors (edges) with its terraces and its landmark (mill hill or crater), the trails graded and
- * claimed, the open outline sealed and frayed, the rock walls raised, the claims levelled, then the
- * riverbed, ponds, fields and streams dug. Quantize fixes the heights, and only then are props set
- * down, so every prop stands on the ground the zone keeps. Every random choice comes from Next() or
- * a hash of the seed, so the same inputs give the same zone.
+ * corridors (edges) with its terraces, its pond glades levelled and its landmark (mill hill, mesa or
+ * crater), the trails graded and claimed, the open outline sealed and frayed, the rock walls raised,
+ * the claims levelled, then the riverbed, ponds, fields and streams dug. Quantize fixes the heights,
+ * and only then are props set down, the named pieces first and the biome's scenery last, so every
+ * prop stands on the ground the zone keeps. Every random choice comes from Next() or a hash of the
+ * seed, so the same inputs give the same zone.
  */
 using System;
 using System.Collections.Generic;
@@ -199,8 +200,16 @@ public static partial class ZoneGenerator
             }
 
             for (int i = 0; i < nodes.Count; i++) nodes[i] = nodes[i] with { Height = HeightAt(nodes[i].Position) };
+            // The glades ponds are dug from are levelled to their floor, so DigPonds finds level ground in them.
+            foreach (Node node in nodes.Where(n => _biome.Ponds > 0 && n.Lifespan > 0))
+            {
+                ForColumns(node.Position, node.Position, node.Radius + TrailShoulderMetres, (i, p) =>
+                    _h[i] = node.Height + ((_h[i] - node.Height) * Smooth((Vector2.Distance(p, node.Position) - node.Radius) / TrailShoulderMetres)));
+            }
+
             // The crater's landmark moves round the rim to the side facing the zone's middle, so it stays on the map.
             if (_tier == ZoneTier.Volcanic) edges = CircleCrater(nodes, edges, Vector2.Zero);
+            else if (_biome.MesaMetres > 0f) edges = RaiseMesa(nodes, edges, []);
             else if (_biome.Hilltop is not null) edges = RaiseMillHill(nodes, edges, []);
 
             // Portals face in from the sides of their glades that trails leave least.
@@ -266,11 +275,99 @@ public static partial class ZoneGenerator
             RaiseSpires(nodes, heights);
             RaiseSpikeFields(nodes, heights);
             RaiseBindingStones(nodes, heights, gate is { } d ? [d.Centre] : []);
+            StrewScenery(heights);
             ShadeUnderTrees();
 
             var map = Map(heights);
             // One marker per node, in node order, so the trails' ends index the markers.
             return new Zone(_tier, _seed, map, _surface, [.. nodes.Select(n => Point(map, n.Kind, n.Position))], trails, _props);
+        }
+
+        /// <summary>
+        /// The last node is lifted onto a mesa MesaMetres over its floor, its glade the top, and the edge
+        /// that ends there is cut short of it onto a ramp: it closes in to the ramp's radius as it sweeps
+        /// 1.6 rad round the mesa, to the side whose end faces fewer of <paramref name="features"/> (+1 on
+        /// a tie), then runs straight in onto the top. A hilltop stands there as the mill does on its hill.
+        /// </summary>
+        private List<Edge> RaiseMesa(List<Node> nodes, List<Edge> edges, IReadOnlyList<Vector2> features)
+        {
+            Node last = nodes[^1];
+            // The ramp winds round clear of the ledges.
+            var mesa = new Mesa
+            {
+                builder = this, nodes = nodes, features = features, centre = last.Position, radius = last.Radius,
+                ramp = last.Radius + 7f, floor = last.Height, top = last.Height + _biome.MesaMetres,
+            };
+            nodes[^1] = last with { Height = mesa.top };
+            ForColumns(mesa.centre, mesa.centre, mesa.ramp, mesa.Raise);
+            ForColumns(mesa.centre, mesa.centre, mesa.ramp, mesa.MarkRim);
+
+            int toMesa = edges.FindIndex(mesa.EndsAtLandmark);
+            Vector2[] old = edges[toMesa].Curve;
+            int stopped = Array.FindIndex(old, mesa.OnRamp);
+            mesa.arrive = Angle(old[stopped] - mesa.centre);
+            float sweep = mesa.Clearance(1f) <= mesa.Clearance(-1f) ? 1f : -1f;
+            float from = Vector2.Distance(old[stopped], mesa.centre);
+            List<Vector2> ramp = [];
+            for (int steps = (int)MathF.Ceiling(1.6f * from / 0.5f), j = 0; j < steps; j++)
+            {
+                float f = (float)j / steps;
+                ramp.Add(mesa.centre + ((from + ((mesa.ramp - from) * f)) * Direction(mesa.arrive + (sweep * 1.6f * f))));
+            }
+
+            Vector2 brink = mesa.centre + (mesa.ramp * Direction(mesa.arrive + (sweep * 1.6f)));
+            for (int steps = (int)MathF.Ceiling(mesa.ramp / 0.5f), j = 0; j <= steps; j++) ramp.Add(Vector2.Lerp(brink, mesa.centre, (float)j / steps));
+            if (_biome.Hilltop is not null)
+            {
+                byte entry = (byte)Enumerable.Range(0, 4).MaxBy(q => Vector2.Dot(Outward((byte)q), mesa.centre - brink));
+                _mill = (mesa.centre + (Outward(entry) * 5.5f), mesa.top, entry);
+            }
+
+            List<Edge> rewired = [.. edges];
+            rewired[toMesa] = rewired[toMesa] with { Curve = [.. old[..stopped], .. ramp] };
+            return rewired;
+        }
+
+        /// <summary>
+        /// The biome's scenery, one try at a seeded spot in every 2 m cell: islets floating over the
+        /// sea of an isle zone, blooms on the flower patches, trees on the woods (past the rock, or past
+        /// the outline on isles), outcrops, overhangs and caves at the wall's edge with their backs to
+        /// it, and shrubs, undergrowth, deadwood and plants over the rest of the floor. Each stands on
+        /// unclaimed ground clear of every prop before it; an empty list places nothing.
+        /// </summary>
+        private void StrewScenery(int[] heights)
+        {
+            int cells = (int)(_size / ChunkMetres);
+            for (int cz = 0; cz < cells; cz++)
+            {
+                for (int cx = 0; cx < cells; cx++)
+                {
+                    Vector2 at = (new Vector2(cx + Hash.Unit(cx, cz, 181, _seed), cz + Hash.Unit(cx, cz, 182, _seed)) * ChunkMetres) - new Vector2(_size / 2f);
+                    int i = Index(at);
+                    float open = _open[i];
+                    bool sea = _biome.Isles && _h[i] < 0f, edge = !sea && open > -1f && open < 1f;
+                    bool woods = !sea && open > (_biome.Isles ? 1f : RidgeMetres);
+                    string[] kinds = sea ? [_biome.Islet]
+                        : _surface[i] == (byte)TerrainMaterial.Flower ? _biome.Blooms
+                        : woods ? _biome.Trees
+                        : edge ? [.. _biome.Outcrops, _biome.Overhang, _biome.Cave]
+                        : open < 0f ? [.. _biome.Shrubs, .. _biome.Undergrowth, .. _biome.Deadwood, .. _biome.Plants]
+                        : [];
+                    // A low share of cells is tried; trees grow as thick as the biome's woods, and islets far sparser.
+                    if (kinds.Length == 0 || Hash.Unit(cx, cz, 183, _seed) >= WindSlope * (sea ? WindSlope * WindSlope : woods ? _biome.Woods : 1f)) continue;
+                    ZonePropDef def = ZonePropCatalog.All[ZonePropCatalog.IndexOf(kinds[(int)(Hash.Unit(cx, cz, 184, _seed) * kinds.Length)])];
+                    float half = MathF.Max(def.Size.X, def.Size.Z) / 2f;
+                    if (!Free(at, half, half) || !Clear(at, half) || !Roomy(at, Footprint(def))) continue;
+                    (int ground, _) = GroundUnder(heights, at, MathF.Min(half * 0.8f, 1f));
+                    // An islet floats six to twelve metres over the sea floor.
+                    float lift = sea ? RidgeMetres * (1f + Hash.Unit(cx, cz, 185, _seed)) : 0f;
+                    byte quarter = edge
+                        ? (byte)Enumerable.Range(0, 4).MaxBy(q => _open[Index(at + (Outward((byte)q) * 4f))])
+                        : (byte)(Hash.Unit(cx, cz, 186, _seed) * 4f);
+                    _props.Add(new ZoneProp(ZonePropCatalog.IndexOf(def.Id), new Vector3(at.X, (ground / 8f) + lift, at.Y), quarter));
+                    Take(at, Footprint(def));
+                }
+            }
         }
 
         /// <summary>The village: its open outline, walls round it and the levelled square.</summary>

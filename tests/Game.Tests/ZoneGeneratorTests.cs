@@ -93,6 +93,26 @@ public class ZoneGeneratorTests
         Assert.All(meadow.Props, p => Assert.True(trail.Min(q => Vector2.Distance(q, new(p.Position.X, p.Position.Z))) >= 2f, p.Def.Id));
     }
 
+    [Theory]
+    [InlineData(ZoneTier.Blossom)]
+    [InlineData(ZoneTier.Wildwood)]
+    [InlineData(ZoneTier.Mirefen)]
+    public void Z1_wild_crops_grow_as_their_biome_sets_them_and_a_swing_cuts_one(ZoneTier tier)
+    {
+        Zone zone = ZoneGenerator.Build(tier, 11, new ZoneLayout(2, true), 256, false);
+        string crop = zone.Biome.BloomCrop ?? zone.Biome.RingCrop ?? zone.Biome.MarshCrop;
+        int[] crops = ZoneCrops.Of(zone);
+        int[] wild = [.. crops.Where(i => zone.Props[i].Def.Id == crop)];
+        Assert.NotEmpty(wild);
+        // Rings stand whole, eight to a ring; the marsh crop stands on the marsh's gravel.
+        if (tier == ZoneTier.Wildwood) Assert.Equal(0, wild.Length % 8);
+        if (tier == ZoneTier.Mirefen)
+            Assert.All(wild, i => Assert.Equal(ZoneSurface.Gravel, zone.SurfaceAt((int)MathF.Floor(zone.Props[i].Position.X * 8) - zone.Map.OriginVoxelX,
+                (int)MathF.Floor(zone.Props[i].Position.Z * 8) - zone.Map.OriginVoxelZ)));
+        Vector3 at = zone.Props[wild[0]].Position;
+        Assert.Contains(wild[0], ZoneCrops.InSweep(zone, crops, at - Vector3.UnitX, Vector3.UnitX));
+    }
+
     [Fact]
     public void Z1_catalog_holds_every_prop_a_biome_names_once()
     {

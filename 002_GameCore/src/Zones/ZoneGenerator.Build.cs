@@ -330,10 +330,12 @@ public static partial class ZoneGenerator
 
         /// <summary>
         /// The biome's scenery, one try at a seeded spot in every 2 m cell: islets floating over the
-        /// sea of an isle zone, blooms on the flower patches, trees on the woods (past the rock, or past
-        /// the outline on isles), outcrops, overhangs and caves at the wall's edge with their backs to
-        /// it, and shrubs, undergrowth, deadwood and plants over the rest of the floor. Each stands on
-        /// unclaimed ground clear of every prop before it; an empty list places nothing.
+        /// sea of an isle zone, the marsh crop on the marsh, blooms on the floor where the lush noise
+        /// reaches BloomThreshold (in drifts, of the BloomCrop if named, where BloomDrifts), groves of the
+        /// GroveCrop and trees on the woods (past the rock, or past the outline on isles), outcrops,
+        /// overhangs and caves at the wall's edge with their backs to it, and rings of the RingCrop,
+        /// shrubs, undergrowth, deadwood and plants over the rest of the floor. Each stands on unclaimed
+        /// ground clear of every prop before it; an empty list places nothing.
         /// </summary>
         private void StrewScenery(int[] heights)
         {
@@ -347,25 +349,44 @@ public static partial class ZoneGenerator
                     float open = _open[i];
                     bool sea = _biome.Isles && _h[i] < 0f, edge = !sea && open > -1f && open < 1f;
                     bool woods = !sea && open > (_biome.Isles ? 1f : RidgeMetres);
+                    bool marsh = !sea && _biome.MarshCrop is not null && _surface[i] == (byte)TerrainMaterial.Fine;
+                    bool bloom = !sea && !marsh && open < 0f && Fbm(at.X, at.Y, 18f, 2, _seed + 51) >= _biome.BloomThreshold;
+                    // A share of the woods grows a grove, and of the open floor a ring, where the biome names their crop.
+                    bool patch = Hash.Unit(cx, cz, 187, _seed) < WindSlope;
+                    bool grove = woods && patch && _biome.GroveCrop is not null;
+                    bool ring = !sea && !marsh && !bloom && open <= -1f && patch && _biome.RingCrop is not null;
                     string[] kinds = sea ? [_biome.Islet]
-                        : _surface[i] == (byte)TerrainMaterial.Flower ? _biome.Blooms
+                        : marsh ? [_biome.MarshCrop]
+                        : bloom ? (_biome.BloomDrifts && _biome.BloomCrop is not null ? [_biome.BloomCrop] : _biome.Blooms)
+                        : grove ? [_biome.GroveCrop]
                         : woods ? _biome.Trees
                         : edge ? [.. _biome.Outcrops, _biome.Overhang, _biome.Cave]
+                        : ring ? [_biome.RingCrop]
                         : open < 0f ? [.. _biome.Shrubs, .. _biome.Undergrowth, .. _biome.Deadwood, .. _biome.Plants]
                         : [];
-                    // A low share of cells is tried; trees grow as thick as the biome's woods, and islets far sparser.
-                    if (kinds.Length == 0 || Hash.Unit(cx, cz, 183, _seed) >= WindSlope * (sea ? WindSlope * WindSlope : woods ? _biome.Woods : 1f)) continue;
+                    // A drift or a grove is three to six of its kind strewn round the spot, a ring eight round it.
+                    int members = ring ? 8 : (bloom && _biome.BloomDrifts) || grove ? 3 + (int)(Hash.Unit(cx, cz, 188, _seed) * 4f) : 1;
+                    // A low share of cells is tried; trees grow as thick as the biome's woods, and islets, drifts and groves far sparser.
+                    if (kinds.Length == 0 || Hash.Unit(cx, cz, 183, _seed) >= WindSlope * (sea ? WindSlope * WindSlope : woods ? _biome.Woods : 1f) * (members > 1 && !ring ? WindSlope : 1f)) continue;
                     ZonePropDef def = ZonePropCatalog.All[ZonePropCatalog.IndexOf(kinds[(int)(Hash.Unit(cx, cz, 184, _seed) * kinds.Length)])];
                     float half = MathF.Max(def.Size.X, def.Size.Z) / 2f;
-                    if (!Free(at, half, half) || !Clear(at, half) || !Roomy(at, Footprint(def))) continue;
-                    (int ground, _) = GroundUnder(heights, at, MathF.Min(half * 0.8f, 1f));
-                    // An islet floats six to twelve metres over the sea floor.
-                    float lift = sea ? RidgeMetres * (1f + Hash.Unit(cx, cz, 185, _seed)) : 0f;
-                    byte quarter = edge
-                        ? (byte)Enumerable.Range(0, 4).MaxBy(q => _open[Index(at + (Outward((byte)q) * 4f))])
-                        : (byte)(Hash.Unit(cx, cz, 186, _seed) * 4f);
-                    _props.Add(new ZoneProp(ZonePropCatalog.IndexOf(def.Id), new Vector3(at.X, (ground / 8f) + lift, at.Y), quarter));
-                    Take(at, Footprint(def));
+                    // A ring stands whole on free ground.
+                    if (ring && (!Free(at, 1.75f + half, 1.75f + half) || !Clear(at, 1.75f + half) || !Roomy(at, 1.75f + half))) continue;
+                    for (int k = 0; k < members; k++)
+                    {
+                        Vector2 spot = members == 1 ? at
+                            : ring ? at + (1.75f * Direction(MathF.Tau * k / members))
+                            : at + (2f * MathF.Sqrt(Hash.Unit(cx, cz, 189, _seed + k)) * Direction(MathF.Tau * Hash.Unit(cx, cz, 190, _seed + k)));
+                        if (!Free(spot, half, half) || !Clear(spot, half) || !Roomy(spot, Footprint(def))) continue;
+                        (int ground, _) = GroundUnder(heights, spot, MathF.Min(half * 0.8f, 1f));
+                        // An islet floats six to twelve metres over the sea floor.
+                        float lift = sea ? RidgeMetres * (1f + Hash.Unit(cx, cz, 185, _seed)) : 0f;
+                        byte quarter = edge
+                            ? (byte)Enumerable.Range(0, 4).MaxBy(q => _open[Index(spot + (Outward((byte)q) * 4f))])
+                            : (byte)(Hash.Unit(cx, cz, 186, _seed + k) * 4f);
+                        _props.Add(new ZoneProp(ZonePropCatalog.IndexOf(def.Id), new Vector3(spot.X, (ground / 8f) + lift, spot.Y), quarter));
+                        Take(spot, Footprint(def));
+                    }
                 }
             }
         }

@@ -135,9 +135,10 @@ public class ContentTests
         Assert.Empty(Melee("core:a").Problems());
         var boss = new EnemyDef("core:boar", "Boar", "m", 100, 2, 10, 8, 5, 1, 2,
             [new EnemyAttackDef("Gore", TelegraphShape.Cone, TelegraphPlacement.Target, 10, 2, 0.5f, 0.5f, 2, Length: 3, ArcDegrees: 90)],
-            Phases: [new EnemyPhaseDef(1, [0]), new EnemyPhaseDef(0.5f, [1])]);
+            Phases: [new EnemyPhaseDef(1, [0]), new EnemyPhaseDef(0.5f, [1])]) { Lore = new string('x', EnemyDef.MaxLoreLength + 1) };
         Assert.Equal(
         [
+            "Enemy 'core:boar' has lore of 161 characters (at most 160).",
             "Enemy 'core:boar' has a leash of 8 m (its aggro radius to 200 m).",
             "Enemy 'core:boar' attack 'Gore' is a cone that does not start at the enemy.",
             "Enemy 'core:boar' phase 2 names no attack, or one it does not have.",

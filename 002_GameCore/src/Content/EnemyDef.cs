@@ -162,6 +162,11 @@ public sealed record EnemyDef
             yield return Invariant($"{owner} has no model.");
         }
 
+        if (Lore is { Length: > MaxLoreLength })
+        {
+            yield return Invariant($"{owner} has lore of {Lore.Length} characters (at most {MaxLoreLength}).");
+        }
+
         // Both ends are inclusive: 0 and 1000001 are reported, while 1 and 1000000 pass.
         if (MaxHealth <= 0 || MaxHealth > MaxHealthLimit)
         {

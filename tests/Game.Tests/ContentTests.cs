@@ -203,10 +203,10 @@ public class ContentTests
     [Fact]
     public void A_turned_shape_swaps_its_footprint_and_keeps_contact_and_boxes_inside_it()
     {
-        var shape = new ObjectShape(2, 1, new(0, 0, 2, 1), 0, [new Aabb(Vector3.Zero, new(0.25f, 1, 0.125f))]);
+        var shape = new ObjectShape(2, 1, new(0, 0, 1, 0), 0, [new Aabb(Vector3.Zero, new(0.25f, 1, 0.125f))]);
         var turned = shape.Turned(1);
         Assert.Equal((1, 2), (turned.FootprintX, turned.FootprintZ));
-        Assert.Equal(new CellRect(0, 0, 1, 2), turned.Contact);
+        Assert.Equal(new CellRect(0, 0, 0, 1), turned.Contact);
         Assert.Equal(new Vector3(0.125f, 1, 0.25f), turned.Boxes[0].Max);
         Assert.Equal(Vector3.Zero, turned.Boxes[0].Min);
         Assert.Equal(shape.Turned(3).Contact, shape.Turned(-1).Contact);

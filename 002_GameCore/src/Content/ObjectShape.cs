@@ -67,8 +67,8 @@ public sealed record ObjectShape(
             default: (cos, sin, tx, tz) = (1f, 0f, 0f, 0f); break;
         }
         // Vector3.Transform treats points as row vectors, so (x, z) maps to (x·cos + z·sin + tx,
-        // z·cos − x·sin + tz); for rotation 1 that is (z, cx − x), the same form as TurnPoint's
-        // (z, sizeX − x).
+        // z·cos − x·sin + tz); for rotation 1 that is (z, cx − x), the continuous counterpart of
+        // TurnPoint's (z, sizeX − 1 − x) on inclusive cells.
         return new Matrix4x4(
             cos, 0, -sin, 0,
             0, 1, 0, 0,
@@ -78,9 +78,9 @@ public sealed record ObjectShape(
 
     private static (int X, int Z) TurnPoint(int x, int z, int rotation, int sizeX, int sizeZ) => rotation switch
     {
-        1 => (z, sizeX - x),
-        2 => (sizeX - x, sizeZ - z),
-        3 => (sizeZ - z, x),
+        1 => (z, sizeX - 1 - x),
+        2 => (sizeX - 1 - x, sizeZ - 1 - z),
+        3 => (sizeZ - 1 - z, x),
         _ => (x, z),
     };
 }

@@ -1,7 +1,7 @@
 /*
  * Stands a shape on the terrain. A point is a cell in 8-per-metre terrain columns, the corner of a
- * footprint. The base height is the highest terrain column under the contact rectangle (its max
- * edges exclusive, read every step columns), so nothing sinks into a bump it stands on; the
+ * footprint. The base height is the highest terrain column under the contact rectangle (inclusive
+ * at both ends, read every step columns), so nothing sinks into a bump it stands on; the
  * origin is the footprint corner in metres at that height, lowered by the buried depth, which is
  * where ObjectShape.Turn measures its boxes from.
  */
@@ -25,9 +25,9 @@ public static class AssetScatter
         ArgumentNullException.ThrowIfNull(map);
         step = Math.Max(1, step);
         var top = int.MinValue;
-        for (var x = contact.MinX; x < Math.Max(contact.MaxX, contact.MinX + 1); x += step)
+        for (var x = contact.MinX; x <= contact.MaxX; x += step)
         {
-            for (var z = contact.MinZ; z < Math.Max(contact.MaxZ, contact.MinZ + 1); z += step)
+            for (var z = contact.MinZ; z <= contact.MaxZ; z += step)
             {
                 int column = at.CellX + x - map.OriginVoxelX, row = at.CellZ + z - map.OriginVoxelZ;
                 if (map.Contains(column, row)) top = Math.Max(top, map.GetHeight(column, row));

@@ -281,13 +281,15 @@ public sealed class GroupFinder(GroupBook groups, TripBook trips,
         foreach (var left in ticket.Members.Where(m => members.All(n => n.PlayerId != m.PlayerId)).ToList())
             End(left.PlayerId, ticket, FinderEnd.GroupChanged, now);
 
-        // Members who still hold another ticket give it up.
+        // Members who still hold another ticket give up their place on it.
         foreach (var other in members.Select(m => TicketOf(m.PlayerId))
             .OfType<Ticket>().Where(t => t != ticket).Distinct().ToList())
         {
             // For example, a player who queued alone and then joined this group loses their solo
             // ticket and is carried in this one.
-            Remove(other, now, _ => FinderEnd.GroupChanged);
+            EndCheck(other);
+            other.Members.RemoveAll(m => members.Any(n => n.PlayerId == m.PlayerId));
+            if (other.Members.Count == 0) _tickets.Remove(other);
         }
 
         ticket.Members.Clear();

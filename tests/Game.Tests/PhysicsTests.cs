@@ -57,6 +57,12 @@ public class PhysicsTests
         Assert.Equal(0.25f, up.Position.Y, 3);
         Assert.True(up.Grounded);
 
+        // Standing with its centre past a ledge's edge, a body slides off and lands below.
+        world.SetObject(1, [new Aabb(new(-2, 0, -3), new(2, 1, -0.1f))]);
+        var slid = Run(Standing with { Position = new(0, 1, 0) }, default, world, 30);
+        Assert.Equal(0f, slid.Position.Y, 3);
+        Assert.True(slid.Grounded);
+
         world.RemoveObject(1);
         Assert.True(Run(Standing, Forward, world, 120).Position.Z >= -10f + CharacterMotor.Radius - 1e-3f);
     }

@@ -267,8 +267,8 @@ public static class CharacterMotor
    else if (distanceSq > 0f && distanceSq < 0.09f)
     push += Vector2.Normalize(centre - Vector2.Clamp(centre, new Vector2(solid.Min.X, solid.Min.Z), new Vector2(solid.Max.X, solid.Max.Z)));
   }
-  // A slide is produced only when something near is blocked and some low solid pushes.
-  return blocked && push != Vector2.Zero ? Vector2.Normalize(push) : Vector2.Zero;
+  // A slide is produced only when nothing near blocks it and some low solid pushes.
+  return !blocked && push != Vector2.Zero ? Vector2.Normalize(push) : Vector2.Zero;
  }
 
  private static float HighestSupport(Vector2 centre, float minTop, float maxTop, CollisionWorld world, List<Aabb> solids)

@@ -294,7 +294,7 @@ public class ContentTests
     public void Talent_problems_catch_duplicate_and_unknown_ids_and_cycles()
     {
         TalentNodeDef Node(string id, params string[] requires) => new(id, id, TalentBranch.Character, 1, [], [], requires);
-        var rules = Talents with { Branches = [new(TalentBranch.Character, "C", [Node("core:a", "core:b"), Node("core:b", "core:a"), Node("core:a"), Node("core:c", "core:z")])] };
+        var rules = Talents with { Branches = [new(TalentBranch.Character, "C", [Node("core:a", "core:b"), Node("core:b", "core:a"), Node("core:a"), Node("core:c", "core:z"), Node("core:d", "core:b")])] };
         Assert.Equal(
         [
             "The talent 'core:a' has no id or one that appears twice.",

@@ -201,7 +201,11 @@ public sealed record TalentRules(
             foreach (var required in node.Requires)
             {
                 var next = Node(required);
-                if (next is not null && Cycles(next)) return true;
+                if (next is not null && Cycles(next))
+                {
+                    state[node.Id] = true;
+                    return true;
+                }
             }
 
             state[node.Id] = true;

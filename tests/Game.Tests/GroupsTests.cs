@@ -26,7 +26,7 @@ public class GroupsTests
          new DungeonSizeDef(DungeonSize.Medium, 5, 6, 4, 2, 4, 6, 1.25f, 1.5f, 3),
          new DungeonSizeDef(DungeonSize.Large, 6, 8, 5, 3, 5, 7, 1.5f, 2, 4)]);
 
-    static Dungeon Floor(DungeonTheme theme, int seed, DungeonSize size) => DungeonGenerator.Generate(Rules, theme, 1, seed, size);
+    internal static Dungeon Floor(DungeonTheme theme, int seed, DungeonSize size) => DungeonGenerator.Generate(Rules, theme, 1, seed, size);
 
     // ----- D1 -----------------------------------------------------------
 

@@ -79,14 +79,25 @@ public class ProtocolTests
         island.PlayerLeft += id => events.Add("left " + id);
         island.BuffsChanged += () => events.Add("buffs");
         var now = DateTimeOffset.UtcNow;
-        island.Apply(new Welcome(1, now, [], InventoryChanged.Empty, new CharacterState(Vector3.Zero, Vector3.Zero, true, 0), "Alice",
-            Game.Core.Island.IslandRole.Owner), now);
+        var welcome = new Welcome(1, now, [], InventoryChanged.Empty, new CharacterState(Vector3.Zero, Vector3.Zero, true, 0), "Alice",
+            Game.Core.Island.IslandRole.Owner);
+        island.Apply(welcome, now);
         island.Apply(new PlayerJoined(2, "Bob", Game.Core.Island.IslandRole.Visitor, null), now);
         Assert.Contains(2, island.Players.Keys);
         island.Apply(new PlayerLeft(2), now);
         island.Apply(new BuffsChanged([new BuffState("Rage", StatKind.Attack, 5, 1, 10f)]), now);
         Assert.Equal(["welcome", "joined Bob", "left 2", "buffs"], events);
         Assert.Empty(island.Players);
+
+        // A full welcome after a dungeon takes the dungeon's walls out of the collision world.
+        island.EnterDungeon(GroupsTests.Floor(Game.Core.Dungeons.DungeonTheme.SunkenCrypt, 3, Game.Core.Dungeons.DungeonSize.Medium), 100);
+        var everywhere = new Aabb(new(-500, 0.5f, -500), new(500, 50, 500));
+        List<Aabb> solids = [];
+        island.Collision.Collect(everywhere, solids);
+        Assert.NotEmpty(solids);
+        island.Apply(welcome, now);
+        island.Collision.Collect(everywhere, solids);
+        Assert.Empty(solids);
     }
 
     [Theory]

@@ -107,6 +107,8 @@ public sealed class ClientIsland
     /// Null until EnterDungeon. While it is null, room changes update _rooms and move no doors.
     /// </summary>
     private Dungeon? _dungeonLayout;
+    /// <summary>The collision id EnterDungeon gave the layout's first solid piece.</summary>
+    private uint _dungeonFirstPiece;
 
     /// The slow and the push last put on this client's player, over a range of
     /// its inputs.
@@ -372,6 +374,7 @@ public sealed class ClientIsland
     {
         // Throws before the collision world is touched, so a null layout adds nothing.
         _dungeonLayout = layout ?? throw new ArgumentNullException(nameof(layout));
+        _dungeonFirstPiece = firstPieceId;
         // Object ids from firstPieceId upward go to the dungeon's solids.
         layout.AddSolids(Collision, firstPieceId);
         // When the dungeon welcome came first, this sets its doors now. When EnterDungeon comes
@@ -976,6 +979,14 @@ public sealed class ClientIsland
         MarketCandles = null;
         AuctionAccount = null;
         Dungeon = null;
+        if (_dungeonLayout is { } left)
+        {
+            // The dungeon's solid pieces and its doors leave the collision world with the layout.
+            var pieces = (uint)left.Pieces.Count(p => p.WorldBoxes() is { Length: > 0 });
+            for (var id = _dungeonFirstPiece; id != _dungeonFirstPiece + pieces; id++) Collision.RemoveObject(id);
+            for (var door = 0; door < left.Doors.Count; door++) Collision.RemoveObject(Game.Core.Dungeons.Dungeon.DoorId(door));
+        }
+        _dungeonLayout = null;
         _rooms = Array.Empty<DungeonRoomState>();
         Hub = null;
         _downed.Clear();

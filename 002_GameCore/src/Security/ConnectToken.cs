@@ -202,6 +202,11 @@ public static class ConnectTokens
             RandomNumberGenerator.GetBytes(ConnectTokens.KeySize),
             RandomNumberGenerator.GetBytes(ConnectTokens.KeySize), atDungeonGate);
         byte[] claimBytes = MemoryPackSerializer.Serialize(claims);
+        if (HeaderSize + 12 + claimBytes.Length + 16 > MaxSealedBytes)
+        {
+            CryptographicOperations.ZeroMemory(claimBytes);
+            throw new ArgumentException("The claims are too large for the sealed hull.");
+        }
 
         // Layout: version byte, algorithm byte, 12-byte nonce, ciphertext as long as the claims,
         // then the 16-byte tag.

@@ -409,7 +409,8 @@ public static partial class ZoneGenerator
                     // 5 to 8 followers sit 1.6 to 3.4 from the head, and each success lowers
                     // count.
                     var count = 5 + (int)(4f * Hash.Unit(n, 134, 0, _seed));
-                    for (var k = 1; k < 4 * count && count > 0; k++)
+                    var tries = 4 * count;
+                    for (var k = 1; k < tries && count > 0; k++)
                     {
                         var a = Hash.Unit(n, k, 136, _seed) * MathF.PI * 2f;
                         var far = 1.6f + 1.8f * Hash.Unit(n, k, 137, _seed);

@@ -277,6 +277,8 @@ public sealed partial class MainWindow : Window
 
     private async void SignOut_Click(object sender, RoutedEventArgs e) => await RunAsync(async () =>
     {
+        // A disabled Play button means a step is still running, so sign-out waits for it to end.
+        if (!PlayButton.IsEnabled) return;
         Busy("Signing out...");
         try
         {

@@ -10,19 +10,19 @@ using System.Linq;
 namespace Game.Core.Zones;
 
 /// <param name="Chance">Per-entry chance gate in the same 0..1 data space as every loot percent in
-///     content (TD-073): 1 = guaranteed, 0 = never. Combat converts authored `%` to this via /100.</param>
+///     content: 1 = guaranteed, 0 = never. Combat converts authored `%` to this via /100.</param>
 /// <param name="Items">Item ids to draw from; empty = no gear this entry.</param>
 public sealed record LootGearDef(double Chance, IReadOnlyList<string> Items,
     IReadOnlyList<int>? RarityWeights = null, IReadOnlyList<string>? Sets = null,
     IReadOnlyList<string>? Weapons = null)
 {
-    /// <summary>TD-078: weights for Weapons entries (R1..R12); null = use RarityWeights. Each table authors its own weapon odds.</summary>
+    /// <summary>Weights for Weapons entries (R1..R12); null = use RarityWeights. Each table authors its own weapon odds.</summary>
     public IReadOnlyList<int>? WeaponRarityWeights { get; init; }
 
-    /// <summary>Rarity weights for the entry kind: weapon entries may author their own (TD-078).</summary>
+    /// <summary>Rarity weights for the entry kind: weapon entries may author their own.</summary>
     public IReadOnlyList<int>? WeightsOf(bool weapon) => weapon ? WeaponRarityWeights ?? RarityWeights : RarityWeights;
     /// <summary>Rarities a gear entry may generate — by the author's weight table; weapon entries may
-    ///     author their own weights (TD-078). Null or empty table = none.</summary>
+    ///     author their own weights. Null or empty table = none.</summary>
     public IEnumerable<int> RaritiesOf(bool weapon)
     {
         // Only weapon entries consider WeaponRarityWeights; other entries always read

@@ -2,10 +2,10 @@ namespace Game.Core.Zones;
 
 /// <summary>
 /// A live tier's own loot – the authored <c>KillLoot</c>, <c>EliteLoot</c>, <c>EventLoot</c> and
-/// <c>NodeLoot</c> a rank may replace with its own (<see cref="ZoneRankLootDef"/>, Stretch 2).
+/// <c>NodeLoot</c> a rank may replace with its own (<see cref="ZoneRankLootDef"/>).
 /// </summary>
 /// <remarks>
-/// Per <b>tier</b>, never per band: a band's economy is tier-keyed (it owns no loot of its own, Stretch 2),
+/// Per <b>tier</b>, never per band: a band's economy is tier-keyed (it owns no loot of its own),
 /// so a rank above the ladder names which tier's line it measures against and the loot that tier names
 /// unless it replaces it. One gear overlay a refine accumulates – sub-slots union, a named list
 /// union-discriminant, and the table's own eligible-key stream (weapons here) last-writer-wins – so the

@@ -8,7 +8,7 @@ namespace Game.Core.Zones;
 /// <para>
 /// A rank is a level, not a range and not a rate, and each authored one is override-once state - the
 /// levels a tier's foes may stand at are complete in the ladder itself and a mod names only the one it
-/// changes (<c>docs/testing/mods-plan.md</c> §13x). The ladder is partial on purpose: it names the
+/// changes. The ladder is partial on purpose: it names the
 /// <em>extreme</em> ranks and leaves the interior to the keeper, so a tier's foes stand at an authored
 /// level or, when the ladder names none, at the tier's own line. The combat level is the monster's one
 /// clock - role, rewards, and the dungeon driver are all read off it - so the sampler fits the

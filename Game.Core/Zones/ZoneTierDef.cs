@@ -100,10 +100,10 @@ public sealed record ZoneTierDef(
     /// </summary>
     /// <remarks>
     /// <para>
-    /// Lever 4's minimum (<c>docs/testing/mods-plan.md</c> §8 decision 5): one overlay on the table we
+    /// One overlay on the table we
     /// already have, reusing the machinery the band-gear overlay uses. Tables are returned, never
     /// inlined - <see cref="ZoneExpander"/> may consult a tier's table but never copies an entry into it
-    /// (Principle 6) - so this is the only place a tier's gear is derived, and it derives enough to keep.
+    /// - so this is the only place a tier's gear is derived, and it derives enough to keep.
     /// </para>
     /// <para>
     /// RareWeapons is per-<em>region</em>, not per-zone: mainland and the sea reward different materials,

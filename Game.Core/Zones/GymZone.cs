@@ -86,7 +86,7 @@ public static class GymZone
         Raise(-10, 20, -9, 44, 3);
 
         // Floor markings on the plain: a grid every 5 m and a patch around the firing spot.
-        var floorz = new byte[Base * Base];
+        var surface = new byte[Base * Base];
         int fx = Column(map, FiringSpot.X), fz = Column(map, FiringSpot.Z);
         for (int z = 0; z < Base; z++)
             for (int x = 0; x < Base; x++)
@@ -97,7 +97,7 @@ public static class GymZone
                 bool strip = Mod(x + map.OriginVoxelX, 40) < 2 || Mod(z + map.OriginVoxelZ, 40) < 2;
                 // A 15 by 15 voxel square, under 2 m across, centred on the firing spot.
                 bool cross = Math.Abs(x - fx) < 8 && Math.Abs(z - fz) < 8;
-                if (strip || cross) floorz[x + (Base * z)] = 1;
+                if (strip || cross) surface[x + (Base * z)] = 1;
             }
 
         var spawns = new[]
@@ -108,7 +108,7 @@ public static class GymZone
             new ZonePoint(ZonePointKind.EnemyGroup, new Vector3(40, FloorMetres, 26)),
             new ZonePoint(ZonePointKind.EnemyGroup, new Vector3(40, FloorMetres, 40)),
         };
-        return new Zone(ZoneTier.Meadow, Seed, map, floorz, spawns, [], []);
+        return new Zone(ZoneTier.Meadow, Seed, map, surface, spawns, [], []);
     }
 
     static List<(Vector3 Position, float Facing)> BuildDummies()

@@ -55,22 +55,22 @@ public static class LootRoller
         }
 
         var gear = new List<GearItem>();
-        var item = table.Gear;
-        if (item is { Items.Count: > 0 } && random.NextDouble() < item.Chance)
+        var gearDef = table.Gear;
+        if (gearDef is { Items.Count: > 0 } && random.NextDouble() < gearDef.Chance)
         {
-            var id = content.Item(item.Items[random.Next(item.Items.Count)]);
+            var id = content.Item(gearDef.Items[random.Next(gearDef.Items.Count)]);
             var weapon = content[id].Gear?.Weapon is not null;
-            var weights = item.WeightsOf(weapon);
+            var weights = gearDef.WeightsOf(weapon);
             var rarity = weights is { Count: > 0 } ? Pick(weights) : 0;
             // A set is drawn only for gear outside the weapon slot when sets are listed. Otherwise
             // 0 is passed as the override and nothing is drawn.
-            var set = item.Sets is { Count: > 0 } && content[id].Gear is { Slot: not GearSlot.Weapon }
-                ? content.Progression.SetIndex(item.Sets[random.Next(item.Sets.Count)])
+            var set = gearDef.Sets is { Count: > 0 } && content[id].Gear is { Slot: not GearSlot.Weapon }
+                ? content.Progression.SetIndex(gearDef.Sets[random.Next(gearDef.Sets.Count)])
                 : 0;
             // When no weapon pool is listed, an empty pool goes to WeaponOf, which then returns
             // the drawn weapon itself.
             var variant = weapon
-                ? WeaponOf(content, id, item.Weapons ?? [], rarity, random)
+                ? WeaponOf(content, id, gearDef.Weapons ?? [], rarity, random)
                 : content.Variant(id, rarity, set: set);
             gear.Add(GearRules.New(content, new(new ReadOnlySpan<byte>(hash, 16, 16)), variant));
         }

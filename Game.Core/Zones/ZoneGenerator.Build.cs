@@ -575,7 +575,7 @@ public static partial class ZoneGenerator
         }
 
         /// <summary>Whether a point lies on the way from the landmark to one of its doors.</summary>
-        private bool At(List<Node> nodes, Vector2[] doors, Vector2 at) =>
+        private bool OnApproach(List<Node> nodes, Vector2[] doors, Vector2 at) =>
             new Doorways { nodes = nodes, doors = doors, half = TrailShoulderMetres }.OnApproach(at);
 
         /// <summary>The centre of the half-metre block a point lies in.</summary>

@@ -120,8 +120,8 @@ public static partial class ZoneGenerator {
 				// half the size is added.
 				Vector2 c = node.Position + new Vector2(_size / 2);
 				for (int attempt = 0; attempt < 3; attempt++) {
-					int[] free = BlockTo(ring);
-					int[] inside = BlockTo(blend);
+					int[] free = PrefixCounts(ring);
+					int[] inside = PrefixCounts(blend);
 					// Which fits, in whole furrows, and whether it is the largest by what it buries
 					(float Burial, int X, int Y, int W, int H, bool Along, float Low, float High)? best = null;
 					foreach ((int Width, int Height) in PlotSizes)
@@ -172,14 +172,14 @@ public static partial class ZoneGenerator {
 					int fence = 2;
 					// The two-cell fence band is marked taken so that no later plot is laid across
 					// it.
-					NotBanked(ring, x - fence, y - fence, x + width + fence, y + height + fence);
-					NotBanked(blend, x - 1, y - 1, x + width + 1, y + height + 1);
+					MarkTaken(ring, x - fence, y - fence, x + width + fence, y + height + fence);
+					MarkTaken(blend, x - 1, y - 1, x + width + 1, y + height + 1);
 				}
 			}
 			return plots;
 
 			// Counts of the taken cells above and left of each corner, so that any box is tested at once.
-			int[] BlockTo(bool[] taken) {
+			int[] PrefixCounts(bool[] taken) {
 				int stride = cells + 1;
 				// Entry (z+1, x+1) holds the count over rows 0..z and columns 0..x. It is built by
 				// inclusion and exclusion from its three earlier neighbours, and row and column
@@ -202,7 +202,7 @@ public static partial class ZoneGenerator {
 			}
 
 			// The box is clipped to the grid here, rather than rejected as in Vacant.
-			void NotBanked(bool[] taken, int x0, int y0, int x1, int y1) {
+			void MarkTaken(bool[] taken, int x0, int y0, int x1, int y1) {
 				for (int z = Math.Max(0, y0); z < Math.Min(cells, y1); z++)
 					for (int x = Math.Max(0, x0); x < Math.Min(cells, x1); x++)
 						taken[z * cells + x] = true;
@@ -254,16 +254,16 @@ public static partial class ZoneGenerator {
 				Vector2 open = edge.MaxBy(s => Vector2.Dot(s, plot.Glade - middle));
 				float land = plot.Trough / 8f;
 				bool wheat = Hash.Unit(k, 151, 0, _seed) < 0.5f;
-				Vector2? bound = null;                       // where the scarecrow stands
+				Vector2? scarecrow = null;                    // where the scarecrow stands
 				if (Hash.Unit(k, 152, 0, _seed) < 0.5f) {
 					// The scarecrow stands at the middle of the width, three quarters of a metre
 					// past halfway across. The 0.9 m test below leaves out the crop nearest to it.
-					bound = plot.Min + along * (width / 2) + across * (depth / 2 + 0.75f);
+					scarecrow = plot.Min + along * (width / 2) + across * (depth / 2 + 0.75f);
 					// Its rotation is whichever of the four Outward directions points most nearly
 					// away from the glade.
 					byte entry = (byte)Enumerable.Range(0, 4).MaxBy(q => Vector2.Dot(Outward((byte)q), -open));
 					_props.Add(new ZoneProp(ZonePropCatalog.IndexOf("zone:scarecrow"),
-						new Vector3(bound.Value.X, land + 0.125f, bound.Value.Y), entry));
+						new Vector3(scarecrow.Value.X, land + 0.125f, scarecrow.Value.Y), entry));
 				}
 				int kind = ZonePropCatalog.IndexOf(wheat ? "zone:crop_wheat" : "zone:crop_flax");
 				for (int z = 0; z < depth; z++)
@@ -272,7 +272,7 @@ public static partial class ZoneGenerator {
 						// quarters in across. Each is raised an eighth of a metre, to ridge
 						// height.
 						Vector2 at = plot.Min + along * (x + 0.5f) + across * (z + 0.75f);
-						if (bound != null && Vector2.Distance(at, bound.Value) < 0.9f)
+						if (scarecrow != null && Vector2.Distance(at, scarecrow.Value) < 0.9f)
 							continue;
 						_props.Add(new ZoneProp(kind, new Vector3(at.X, land + 0.125f, at.Y),
 							(byte)(Hash.Unit(k * 64 + z, x, 153, _seed) * 4)));
@@ -294,9 +294,9 @@ public static partial class ZoneGenerator {
 					// Pieces are whole fence lengths centred on the side. For example, a 6 m side
 					// with 2 m pieces gives three, at -2, 0 and 2 m, and any remainder is left
 					// open equally at both ends.
-					int gaps = (int)(MathF.Abs(Vector2.Dot(size, lengthWise)) / fence.Size.X);
-					for (int g = 0; g < gaps; g++) {
-						Vector2 at = middle + edgeOut * runs + lengthWise * ((g - (gaps - 1) / 2f) * fence.Size.X);
+					int pieces = (int)(MathF.Abs(Vector2.Dot(size, lengthWise)) / fence.Size.X);
+					for (int g = 0; g < pieces; g++) {
+						Vector2 at = middle + edgeOut * runs + lengthWise * ((g - (pieces - 1) / 2f) * fence.Size.X);
 						_props.Add(new ZoneProp(ZonePropCatalog.IndexOf(fence.Id),
 							new Vector3(at.X, land, at.Y), (byte)(edgeOut.X != 0 ? 1 : 0)));
 						Take(at, Footprint(fence));
@@ -306,13 +306,13 @@ public static partial class ZoneGenerator {
 				if (!wheat || Hash.Unit(k, 155, 0, _seed) >= CrustMetres)
 					continue;
 				ZonePropDef stack = ZonePropCatalog.All[ZonePropCatalog.IndexOf("zone:haystack")];
-				Vector2 truth = new(open.Y, open.X);
+				Vector2 alongSide = new(open.Y, open.X);
 				// The stack stands 2.5 m beyond the glade side and 1.5 m in from either end of it.
 				float outward = MathF.Abs(Vector2.Dot(size, open)) / 2 + 1f + 1.5f;
-				float sideways = MathF.Abs(Vector2.Dot(size, truth)) / 2 - 1.5f;
+				float sideways = MathF.Abs(Vector2.Dot(size, alongSide)) / 2 - 1.5f;
 				// Either corner on the glade side, whichever fits first.
 				foreach (float side in (float[])[1f, -1f]) {
-					Vector2 at = middle + open * outward + truth * (side * sideways);
+					Vector2 at = middle + open * outward + alongSide * (side * sideways);
 					if (!Free(at, 1.25f, 1.25f, 4.5f, false) || !Clear(at, 1.25f))
 						continue;
 					if (!Roomy(at, Footprint(stack)))

@@ -169,10 +169,10 @@ public static partial class ZoneGenerator
             for (var n = 0; n < nodes.Count; n++)
             {
                 var node = nodes[n];
-                var closed = n == nodes.Count - 1;
+                var last = n == nodes.Count - 1;
                 // The last node gets 7 + (int)(3·hash) spires, and any other node gets 1 +
                 // (int)(2·hash). At most 48 attempts are made per node.
-                var count = closed
+                var count = last
                     ? 7 + (int)(3f * Hash.Unit(n, 0, 111, _seed))
                     : 1 + (int)(2f * Hash.Unit(n, 0, 111, _seed));
                 var reach = node.Kind == ZonePointKind.EnemyGroup ? 10f : 8f;
@@ -181,7 +181,7 @@ public static partial class ZoneGenerator
                     // Round the last node the first three spires use palette 2, the next three
                     // palette 1, and the rest palette 0. Elsewhere a hash of 0.625 or more picks
                     // palette 1. The index is capped at the palette's end.
-                    var palette = closed
+                    var palette = last
                         ? Math.Max(0, 2 - placed / 3)
                         : (int)(1.6f * Hash.Unit(n, attempt, 112, _seed));
                     var def = ZonePropCatalog.All[ZonePropCatalog.IndexOf(
@@ -197,9 +197,9 @@ public static partial class ZoneGenerator
                     if (_open[Index(at)] > -radius - 0.5f) continue;
                     if (!Free(at, radius * 0.8f, radius * 0.8f, 4.5f) || !Clear(at, radius + 0.5f)
                         || !Roomy(at, Footprint(def) + 1.5f)) continue;
-                    var (ground, lowest) = GroundUnder(heights, at, radius * 0.7f);
-                    // The site is rejected when lowest exceeds ground by more than 8.
-                    if (lowest - ground > 8) continue;
+                    var (ground, highest) = GroundUnder(heights, at, radius * 0.7f);
+                    // The site is rejected when highest exceeds ground by more than 8.
+                    if (highest - ground > 8) continue;
                     _props.Add(new(ZonePropCatalog.IndexOf(def.Id), new(at.X,
                         ground / 8f, at.Y),
                         (byte)(Hash.Unit(n, attempt, 115, _seed) * 4f)));
@@ -377,8 +377,8 @@ public static partial class ZoneGenerator
                 var radius = MathF.Max(def.Size.X, def.Size.Z) / 2f;
                 if (!self.Free(at, radius, radius, 5.5f)
                     || !self.Clear(at, radius) || !self.Roomy(at, Footprint(def))) return false;
-                var (ground, lowest) = self.GroundUnder(heights, at, MathF.Min(radius * 0.8f, 1f));
-                if (lowest - ground > 6) return false;
+                var (ground, highest) = self.GroundUnder(heights, at, MathF.Min(radius * 0.8f, 1f));
+                if (highest - ground > 6) return false;
                 self._props.Add(new(ZonePropCatalog.IndexOf(id), new(at.X,
                     ground / 8f, at.Y),
                     (byte)(Hash.Unit(salt, 135, 0, self._seed) * 4f)));
@@ -444,10 +444,10 @@ public static partial class ZoneGenerator
                 var angle = phase + ray * MathF.PI * 2f / 6f
                     + (i + 1) / 2 * (i % 2 == 0 ? -1f : 1f) * LakeWobble;
                 var at = centre + (radius + slot / 5) * Direction(angle);
-                if (_open[Index(at)] > -half || At(nodes, doors, at) || !Free(at, half, half, TrailShoulderMetres)
+                if (_open[Index(at)] > -half || OnApproach(nodes, doors, at) || !Free(at, half, half, TrailShoulderMetres)
                     || !Clear(at, half) || !Roomy(at, Footprint(def) + 0.5f)) continue;
-                var (ground, lowest) = GroundUnder(heights, at, half);
-                if (lowest - ground > 4) continue;
+                var (ground, highest) = GroundUnder(heights, at, half);
+                if (highest - ground > 4) continue;
                 var facing = (byte)Enumerable.Range(0, 4)
                     .MaxBy(f => BaySeed(_seed, 0, ray, f, 0, slot, 162));
                 _props.Add(new(ZonePropCatalog.IndexOf(def.Id), new(at.X,

@@ -248,16 +248,16 @@ public static partial class ZoneGenerator
 
             float[] height = curve.Select(HeightAt).ToArray();
 
-            float[] hall = new float[count];
-            // hall is the running arc length along the curve; hall[0] is 0 and hall[^1] is the
+            float[] arcLength = new float[count];
+            // arcLength is the running arc length along the curve; arcLength[0] is 0 and arcLength[^1] is the
             // trail's length.
-            for (int i = 1; i < count; i++) hall[i] = hall[i - 1] + Vector2.Distance(curve[i - 1], curve[i]);
+            for (int i = 1; i < count; i++) arcLength[i] = arcLength[i - 1] + Vector2.Distance(curve[i - 1], curve[i]);
             float rising = nodes[edge.From].Height;
             float falling = nodes[edge.To].Height;
             // The grade is the end-height difference over the length beyond VillageBlendMetres (at
             // least 1 m), with a 5% margin, clamped to between 0.45 and 1. For example, 12 m over
             // 20 m gives 0.6, and 0.63 after the margin.
-            float overall = MathF.Min(1f, MathF.Max(0.45f, MathF.Abs(rising - falling) / MathF.Max(1f, hall[^1] - VillageBlendMetres) * 1.05f));
+            float overall = MathF.Min(1f, MathF.Max(0.45f, MathF.Abs(rising - falling) / MathF.Max(1f, arcLength[^1] - VillageBlendMetres) * 1.05f));
             var profile = new float[count];
             for (int i = 0; i < count; i++)
             {
@@ -274,8 +274,8 @@ public static partial class ZoneGenerator
                 float smooth = sum / points;
                 // Within 6 m of each end, the allowed band shrinks to that node's height, so
                 // trails meet glades level.
-                float fromRise = MathF.Max(0f, hall[i] - 6f);
-                float toFall = MathF.Max(0f, hall[^1] - 6f - hall[i]);
+                float fromRise = MathF.Max(0f, arcLength[i] - 6f);
+                float toFall = MathF.Max(0f, arcLength[^1] - 6f - arcLength[i]);
                 float low = MathF.Max(rising - (overall * fromRise), falling - (overall * toFall));
                 float high = MathF.Min(rising + (overall * fromRise), falling + (overall * toFall));
                 // The band is what both ends can reach at the grade. When the ends are too far
@@ -288,7 +288,7 @@ public static partial class ZoneGenerator
             // already-capped previous point.
             for (int i = 1; i < count; i++)
             {
-                float limit = overall * (hall[i] - hall[i - 1]);
+                float limit = overall * (arcLength[i] - arcLength[i - 1]);
                 profile[i] = Math.Clamp(profile[i], profile[i - 1] - limit, profile[i - 1] + limit);
             }
 

@@ -83,7 +83,7 @@ namespace Game.Core.Zones
             // level, and takes its enemies from the biome's pool.
             var levelDef = World.Levels.GetValueOrDefault(stage);
             var level = levelDef?.Rank ?? 1;
-            var milder = levelDef?.Side ?? false;
+            var side = levelDef?.Side ?? false;
 
             tier = defined with
             {
@@ -99,36 +99,36 @@ namespace Game.Core.Zones
             // EliteEvery drops by one for each step up within a tier but never below the smaller
             // of itself and 2. Example: EliteEvery 6 on the third rank of a tier gives max(min(6,
             // 2), 6 - 2) = 4; EliteEvery 1 stays 1.
-            var tiersAboveFloored = Ranks.Take(level - 1).Count(r => r.Tier == rank.Tier);
+            var earlierInTier = Ranks.Take(level - 1).Count(r => r.Tier == rank.Tier);
             tier = tier with
             {
                 CombatLevel = rank.CombatLevel,
                 Health = rank.Health,
                 Damage = rank.Damage,
                 Experience = rank.Experience,
-                EliteEvery = Math.Max(Math.Min(tier.EliteEvery, 2), tier.EliteEvery - tiersAboveFloored),
+                EliteEvery = Math.Max(Math.Min(tier.EliteEvery, 2), tier.EliteEvery - earlierInTier),
             };
 
             // All four conditions must hold: the stage is a catalog level, a gear entry exists for
             // the rank's tier, the biome has a boss level, and this level's rank is strictly above
             // the boss's; the boss level and anything at or below its rank keep the tier's loot.
             if (levelDef is not null &&
-                (GearLoot?.FirstOrDefault(l => l.Tier == rank.Tier) is { } seam) &&
+                (GearLoot?.FirstOrDefault(l => l.Tier == rank.Tier) is { } gearLoot) &&
                 BossLevelOf(stage.Biome) is { } boss && level > World.Levels[boss].Rank)
             {
                 // Only the four loot tables change; the combat level, health, damage and
                 // experience set from the rank above remain.
                 tier = tier with
                 {
-                    KillLoot = seam.KillLoot,
-                    EliteLoot = seam.EliteLoot,
-                    EventLoot = seam.EventLoot,
-                    NodeLoot = seam.NodeLoot,
+                    KillLoot = gearLoot.KillLoot,
+                    EliteLoot = gearLoot.EliteLoot,
+                    EventLoot = gearLoot.EventLoot,
+                    NodeLoot = gearLoot.NodeLoot,
                 };
             }
 
             // A side level: elites twice as often, and twice the node rolls so it is worth the walk.
-            return milder
+            return side
                 ? tier with { EliteEvery = Math.Max(1, tier.EliteEvery / 2), NodeRolls = tier.NodeRolls * 2 }
                 : tier;
         }
@@ -253,23 +253,23 @@ namespace Game.Core.Zones
                 return stage.Level.ToString(CultureInfo.InvariantCulture);
 
             // The numeral counts the biome's distinct ranks up to and including the level's own.
-            var below = World.Stages.Where(s => s.Biome == stage.Biome).ToList();
+            var inBiome = World.Stages.Where(s => s.Biome == stage.Biome).ToList();
             // Example: a biome whose levels have ranks 1, 2, 2 and 4 gives a rank-4 level the
             // distinct set {1, 2, 4}, count 3, so "III"; the count is at least 1 because the
             // level's own rank is always in the set.
-            var rank = below.Select(stage => World.Levels[stage].Rank).Distinct()
+            var rank = inBiome.Select(stage => World.Levels[stage].Rank).Distinct()
                 .Count(rank => rank <= level.Rank);
             var numeral = rank <= Numerals.Length
                 ? Numerals[rank - 1]
                 : rank.ToString(CultureInfo.InvariantCulture);
 
             // Levels sharing a rank each get a letter, in the order of their ids.
-            if (below.Where(stage => World.Levels[stage].Rank == level.Rank)
-                .Select(stage => stage.Level).OrderBy(levelId => levelId).ToList() is not { Count: > 1 } parent)
+            if (inBiome.Where(stage => World.Levels[stage].Rank == level.Rank)
+                .Select(stage => stage.Level).OrderBy(levelId => levelId).ToList() is not { Count: > 1 } sharingRank)
                 return numeral;
             // Example: two rank-2 levels with ids 5 and 3 sort to [3, 5], so id 5 sits at index 1
             // and reads "II-B".
-            var letter = (char)('A' + parent.IndexOf(stage.Level));
+            var letter = (char)('A' + sharingRank.IndexOf(stage.Level));
             return $"{numeral}-{letter}";
         }
 

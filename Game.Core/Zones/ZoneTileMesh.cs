@@ -45,7 +45,7 @@ public sealed class ZoneMeshSet
 
         var palette = zone.Biome.Palette(materials);
         var chunks = ZoneTerrain.ChunksPerSide(zone);
-        var out_ = new ZoneTileMesh[ZoneTerrain.Levels][][];
+        var byLevel = new ZoneTileMesh[ZoneTerrain.Levels][][];
         var levels = ZoneTerrain.Build(zone);
 
         for (var z = 0; z < ZoneTerrain.Levels; z++)
@@ -86,9 +86,9 @@ public sealed class ZoneMeshSet
                     buckets[jobs[i].Chunk].Add(mesh);
             }
 
-            out_[z] = buckets.Select(list => list.ToArray()).ToArray();
+            byLevel[z] = buckets.Select(list => list.ToArray()).ToArray();
         }
 
-        return new ZoneMeshSet(chunks, out_);
+        return new ZoneMeshSet(chunks, byLevel);
     }
 }

@@ -21,8 +21,7 @@ public static partial class ZoneGenerator {
 		/// which only that edge's curve differs.
 		/// </summary>
 		private List<Edge> RaiseMillHill(List<Node> nodes, List<Edge> edges, IReadOnlyList<Vector2> features) {
-			List<Node> run = nodes;
-			Node hilltop = run[^1];
+			Node hilltop = nodes[^1];
 			Vector2 centre = hilltop.Position;
 			float crown = 9f + Next();
 			float top = hilltop.Height + _biome.HillMetres + Next();
@@ -595,8 +594,7 @@ public static partial class ZoneGenerator {
 					// Flat requires all four corners to be near some shape, but open tests only
 					// the top-left corner. An open cell that is not flat keeps step 0.
 					bool flat = sample.All(s => s < float.MaxValue / 2);
-					bool inside = outside[k] < 1 / 65536f;
-					open[z * _n + x] = inside;
+					open[z * _n + x] = outside[k] < 1 / 65536f;
 					if (!flat)
 						continue;
 					steps[z * _n + x] = (int)MathF.Round(sample.Min() / ledge);

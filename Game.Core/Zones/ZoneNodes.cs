@@ -63,8 +63,7 @@ public static class ZoneNodes
         // count never yields zero-count pieces.
         if (n > 0)
         {
-          var picked = stack with { Count = n };
-          hands[h].Add(picked);
+          hands[h].Add(stack with { Count = n });
         }
       }
       // Continuing the example, turn becomes 1, so a following stack of 3 (each 1, rem 1) gives

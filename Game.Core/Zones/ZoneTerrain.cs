@@ -100,7 +100,7 @@ public static class ZoneTerrain
                 heights[x + size * z] = Math.Max(baseY + 1, (int)MathF.Round((float)sum / (scale * scale) / scale));
                 // Each cell takes the surface at its centre fine column, offset by half the scale,
                 // which is no offset at scale 1.
-                surface[x + size * z] = (byte)zone.Surface[x * scale + scale / 2 + fine * (z * scale + scale / 2)];
+                surface[x + size * z] = zone.Surface[x * scale + scale / 2 + fine * (z * scale + scale / 2)];
             }
         });
         return new Level(scale, size, baseY, heights, surface);

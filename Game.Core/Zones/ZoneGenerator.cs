@@ -207,7 +207,7 @@ public static partial class ZoneGenerator
             // example, with scale 4 and a floor of 10.3: 82.4 / 4 is 20.6, which rounds to 21, and
             // 21 * 4 / 8 gives 10.5.
             float level = MathF.Round(Floor(0f, 0f) * 8f / scale) * scale / 8f;
-            float half = 68f;
+            float half = VillageGenerator.FlatHalfMetres;
             Parallel.For(0, _n, z =>
             {
                 // dx and dz measure how far a column lies outside the square of half-width 68 m.

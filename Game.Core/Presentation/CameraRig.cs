@@ -12,23 +12,23 @@ using Game.Core.Physics;
 
 namespace Game.Core.Presentation;
 
-/// First person with no model to look out of (ADR-017): the rig follows the feet, the look
+/// First person with no model to look out of: the rig follows the feet, the look
 /// angles are the player's own, and everything added here is spring, dip and trauma that
 /// decays. Presentation and never simulation - no test needs this class, and a fixture that
-/// does is holding the wrong line (ADR-025).
+/// does is holding the wrong line.
 public sealed class CameraRig
 {
     /// A step past this is a teleport, not a step up: snap.
     public const float SnapMetres = 8f;
 
-    /// Trauma paid back per second. Readable, not damping (ADR-030).
+    /// Trauma paid back per second. Readable, not damping.
     public const float TraumaPerSecond = 1.5f;
 
-    /// A hit - you, or your bond (ADR-091).
+    /// A hit - you, or your bond.
     public const float HitTrauma = 0.5f;
 
     /// The shake at full trauma: ~ +-3 degrees of yaw and of pitch and +-2 degrees of roll.
-    /// Authored, not defaulted - ADR-027.
+    /// Authored, not defaulted.
     public const float ShakeYaw = 0.05235988f;
     public const float ShakePitch = 0.05235988f;
     public const float ShakeRoll = 0.034906585f;
@@ -45,7 +45,7 @@ public sealed class CameraRig
     public const float DipFromSpeed = 6f;
 
     /// How long the dip takes to reach its depth, and the fall height that counts as a hard
-    /// landing. Both authored - ADR-027.
+    /// landing. Both authored.
     public const float DipSeconds = 0.08f;
     public const float HardLandingMetres = 3f;
 
@@ -111,7 +111,7 @@ public sealed class CameraRig
 
     /// Close the gap from each pivot axis by CameraTuning's rates, advance the pay-back of
     /// trauma and the impact dips, close the FOV kick towards the right target for the moment.
-    /// Time, .NET and IO are read in no part of this (ADR-005) - the frame's delta is what
+    /// Time, .NET and IO are read in no part of this - the frame's delta is what
     /// arrives.
     public void Follow(Vector3 feet, in CharacterState state, float deltaSeconds)
     {
@@ -189,7 +189,7 @@ public sealed class CameraRig
 
     /// Yaw, pitch and roll additions and a positional offset for this instant. Decays for
     /// free, because every term is multiplied by the same squared trauma. Reduced motion
-    /// (ADR-052) quarters the amplitude.
+    /// quarters the amplitude.
     public (float Yaw, float Pitch, float Roll, Vector3 Offset) Shake(bool reduced)
     {
         // Squaring makes small trauma quiet: 0.5 trauma gives a quarter of the amplitude.
@@ -237,6 +237,6 @@ public sealed class CameraRig
     private static float Closing(float seconds, float halfLife) => halfLife <= 0f ? 1f : 1f - MathF.Pow(2f, -seconds / halfLife);
 
     /// Roughly in [-1, 1], different per channel, and a function of time alone - never a new
-    /// phase draw from a generator (ADR-026).
+    /// phase draw from a generator.
     private float Noise(int channel) => 0.6f * MathF.Sin(_time * 71f + channel * 2.1f) + 0.4f * MathF.Sin(_time * 113f + channel * 4.7f);
 }

@@ -9,10 +9,10 @@ using System.Collections.Generic;
 
 namespace Game.Core.Presentation;
 
-/// The divided bars (ADR-108's exceptions to the drawing primitive): fixed cells with an
+/// The divided bars (exceptions to the drawing primitive): fixed cells with an
 /// authored cell-space between them, and a fill that states a fraction of whole cells with at
 /// most one cell partial, from the left. Render-derived resources and vital signs - the design
-/// reads them exactly, so the frame says exactly (ADR-106).
+/// reads them exactly, so the frame says exactly.
 public static class CellBar
 {
     /// A fraction in [0, 1]; a non-positive maximum or a NaN value is empty, never filled.
@@ -21,8 +21,8 @@ public static class CellBar
         : Math.Clamp(value / max, 0f, 1f);
 
     /// The rects of the cells, left to right: equal widths, the whole rect used, the gap
-    /// between, nothing before the first or after the last (ADR-106's kind exception; gap
-    /// counts stay authored - ADR-027).
+    /// between, nothing before the first or after the last (a kind exception; gap
+    /// counts stay authored).
     public static UiRect[] Cells(UiRect rect, int cells, float gap)
     {
         // Zero or negative cell counts throw, so the width division below always has a positive

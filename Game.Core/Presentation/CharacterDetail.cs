@@ -8,14 +8,14 @@ using Game.Core.Progression;
 
 namespace Game.Core.Presentation;
 
-/// A stat's source (ADR-030's character-sheet constitution): what else is behind a figure,
+/// A stat's source: what else is behind a figure,
 /// and by how much - what a player would change to change the number.
 public readonly record struct StatSource(string Source, string Amount);
 
 /// One line of the sheet: a name, its figure, and where the figure came from. Value and Bonus are
-/// the table's words, not labels - a cell builds no strings (ADR-086); Note is for the words a
+/// the table's words, not labels - a cell builds no strings; Note is for the words a
 /// row needs and no table holds. Sources are the expansion behind the line; Dim marks a figure
-/// shown dimmed (ADR-106).
+/// shown dimmed.
 public sealed record StatRow(string Label, string Value, string? Bonus = null, string? Note = null)
 {
     /// <summary>
@@ -28,7 +28,7 @@ public sealed record StatRow(string Label, string Value, string? Bonus = null, s
     public bool Dim { get; init; }
 }
 
-/// The player's read model (ADR-102): everything the view is allowed to say about the body and
+/// The player's read model: everything the view is allowed to say about the body and
 /// the build, flattened into base, advanced and elemental rows - the elemental ones as pairs
 /// of power and resistance.
 public sealed record CharacterAttributes(
@@ -36,6 +36,6 @@ public sealed record CharacterAttributes(
     IReadOnlyList<StatRow> Advanced,
     IReadOnlyList<(StatRow Power, StatRow Resist)> Elemental);
 
-/// One worn set, for the build behind the sheet (ADR-106): the set's table and how many of
+/// One worn set, for the build behind the sheet: the set's table and how many of
 /// its pieces are worn.
 public readonly record struct WornSet(SetDef Set, int Pieces);

@@ -270,6 +270,6 @@ public static class CharacterSheet
         => Math.Round(value, MidpointRounding.AwayFromZero);
 }
 
-/// One worn set, for the build behind the sheet (ADR-106): the set's table and how many of
+/// One worn set, for the build behind the sheet: the set's table and how many of
 /// its pieces are worn.
 public readonly record struct WornSet(SetDef Set, int Pieces);

@@ -170,8 +170,8 @@ public sealed class Mixer
     private (float Left, float Right) Spatial(Vector3? at)
     {
         // Unpositioned voices sit centred at equal power, about 0.707 per side.
-        if (at is not Vector3 at_) return (MathF.Cos(MathF.PI / 4f), MathF.Sin(MathF.PI / 4f));
-        Vector3 toward = at_ - _listener;
+        if (at is not Vector3 source) return (MathF.Cos(MathF.PI / 4f), MathF.Sin(MathF.PI / 4f));
+        Vector3 toward = source - _listener;
         float distance = toward.Length();
         // Falloff runs from 0 at 2 m to 1 at 36 m and is squared into gain: 19 m gives falloff 0.5
         // and gain 0.25.

@@ -200,20 +200,20 @@ public sealed class SoundBank
     private static float[] Sweep(float seconds, Random random, float low, float high, float gain)
     {
         var s = new float[(int)(seconds * Rate)];
-        float band = 0f, last = 0f;
+        float lowPass = 0f, bandPass = 0f;
         for (int i = 0; i < s.Length; i++)
         {
             // Time is normalised to 0..1 over the clip, so the shape is the same at any length.
             float t = i / (float)s.Length;
             float frequency = low + (high - low) * MathF.Sin(MathF.PI * t);
             float white = (float)(random.NextDouble() * 2.0 - 1.0);
-            // A state-variable filter: band is the low-pass stage and last is the band-pass stage
-            // whose centre follows frequency, while 0.6 sets the damping.
-            band += frequency * last;
-            float high_pass = white - band - 0.6f * last;
-            last += frequency * high_pass;
+            // A state-variable filter: lowPass is the low-pass stage and bandPass is the band-pass
+            // stage whose centre follows frequency, while 0.6 sets the damping.
+            lowPass += frequency * bandPass;
+            float highPass = white - lowPass - 0.6f * bandPass;
+            bandPass += frequency * highPass;
             // The sin(πt) window is zero at both ends, so the sweep swells in and out.
-            s[i] = last * MathF.Sin(MathF.PI * t) * gain;
+            s[i] = bandPass * MathF.Sin(MathF.PI * t) * gain;
         }
         return s;
     }
@@ -279,9 +279,9 @@ public sealed class SoundBank
             buffer[a] = damping * 0.5f * (buffer[a] + buffer[b]);
             lowpass += 0.5f * (sample - lowpass);
             // A short fade at the end, so a note never clicks off.
-            float attack = Math.Min(1f, (output.Length - i) / 960f);
+            float fade = Math.Min(1f, (output.Length - i) / 960f);
             // The fade multiplier drops below 1 only in the last 960 samples, 20 ms.
-            output[i] = lowpass * 0.8f * attack;
+            output[i] = lowpass * 0.8f * fade;
         }
         return output;
     }
@@ -330,10 +330,10 @@ public sealed class SoundBank
             AudioPlace.Dungeon => (0.04f, 0.2f, 0.12f),
             _ => (0.06f, 0.2f, 0f),
         };
-        // low is a brighter noise band opened by swell and air; high, with a fixed 0.002
+        // bright is a brighter noise band opened by swell and air; deep, with a fixed 0.002
         // coefficient, is a deep rumble that is absent where rumble is 0. Places not listed, such
         // as Hub, take the default levels.
-        float low = 0f, high = 0f;
+        float bright = 0f, deep = 0f;
         for (int i = 0; i < count; i++)
         {
             // the sea comes and goes rather than sitting at one level like static
@@ -344,9 +344,9 @@ public sealed class SoundBank
             float white = (float)(random.NextDouble() * 2.0 - 1.0);
             // The coefficient ranges from 0.015 to 0.015 + 0.02 × air, so windier places and
             // louder swells sound brighter.
-            low += (0.015f + 0.02f * swell * air) * (white - low);
-            high += 0.002f * (white - high);
-            samples[i] = low * level * swell * 6f + high * rumble * 14f;
+            bright += (0.015f + 0.02f * swell * air) * (white - bright);
+            deep += 0.002f * (white - deep);
+            samples[i] = bright * level * swell * 6f + deep * rumble * 14f;
         }
         // events -- birds, vents, drips -- so the place has life rather than white noise
         switch (place)
@@ -539,8 +539,8 @@ public sealed class SoundBank
                 // 0.35 averages 2.8 notes a bar.
                 if (random.NextDouble() > density) continue;
                 int[] tune = [chord + 7, chord + 9, chord + 11, chord + 14, chord + 8];
-                int pitch = tune[random.Next(tune.Length)];
-                AddInto(samples, (int)((b * 4 + i * 0.5f) * beatSeconds * Rate), Pluck(Frequency(ScaleNote(pitch)), beatSeconds * 2f, random, 0.995f), 0.32f);
+                int degree = tune[random.Next(tune.Length)];
+                AddInto(samples, (int)((b * 4 + i * 0.5f) * beatSeconds * Rate), Pluck(Frequency(ScaleNote(degree)), beatSeconds * 2f, random, 0.995f), 0.32f);
             }
             if (beat)
                 for (int i = 0; i < 4; i++)
@@ -574,8 +574,8 @@ public sealed class SoundBank
             // Time restarts at each pad, but the swell is zero at both ends of the bar, which
             // hides the restart.
             float t = i / (float)Rate;
-            float attack = (float)i / length;
-            float swell = MathF.Sin(MathF.PI * attack);
+            float progress = (float)i / length;
+            float swell = MathF.Sin(MathF.PI * progress);
             // Two sines 0.4% apart beat slowly, and the third term is an octave up at quarter
             // level.
             float sound = MathF.Sin(2 * MathF.PI * frequency * t)

@@ -12,5 +12,5 @@ public sealed class Sound
     public Sound(float[] samples) => Samples = samples ?? throw new ArgumentNullException(nameof(samples));
 
     public float[] Samples { get; }
-    public double Seconds => Samples.Length / 48000d;
+    public double Seconds => Samples.Length / (double)Mixer.SampleRate;
 }

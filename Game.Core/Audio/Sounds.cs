@@ -319,7 +319,7 @@ public sealed class SoundBank
         // Seeded per place, so each place's ambience is the same on every build.
         var random = new Random(2000 + (int)place);
         // 576000 samples, twelve seconds, before Seamless shortens the clip by half a second.
-        int count = Rate * 12;
+        int count = (int)(Rate * AmbienceSeconds);
         var samples = new float[count];
         (float level, float air, float rumble) = place switch
         {

@@ -47,9 +47,8 @@ public sealed record Feed(
         ArgumentNullException.ThrowIfNull(piece);
         // Pieces are matched by Id, so toggling removes every fodder entry with that Id, or
         // appends the piece when none is present.
-        var feed = this with { Fodder = Has(piece.Id)
+        return this with { Fodder = Has(piece.Id)
             ? [.. Fodder.Where(g => g.Id != piece.Id)]
             : [.. Fodder, piece] };
-        return feed;
     }
 }

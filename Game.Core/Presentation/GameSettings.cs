@@ -72,9 +72,7 @@ public sealed record GameSettings(VideoSettings Video, ControlSettings Controls,
 
         // e.g. slots ["a","b","",""]: binding "a" to slot 2 gives ["","b","a",""], and binding "b"
         // to slot 1 gives ["a","","",""].
-        var next = this with { QuickSlots = [.. slots.Select((id, i) => i == slot ? off ? "" : item : id == item ? "" : id)] };
-
-        return next;
+        return this with { QuickSlots = [.. slots.Select((id, i) => i == slot ? off ? "" : item : id == item ? "" : id)] };
     }
 
     /// <returns>a copy held inside its bounds; a null inside the record, which is what a file with the key and no

@@ -390,9 +390,8 @@ public static class HudLayout
     /// </summary>
     public static UiPanel TradePanel(Vector2 display)
     {
-        UiPanel stats = RightPanel(display);
         // Only the right panel's left and right edges are kept; the top and bottom are replaced.
-        UiRect stated = stats.Area;
+        UiRect stated = RightPanel(display).Area;
         float top = WindowTop;
         Vector2 min = stated.Min with { Y = top };
         // The bottom is ClusterTop less CombatGap, 936 - 16 = 920 at 1080 high, but never above

@@ -178,12 +178,12 @@ public sealed class CameraRig
     /// towards it at the full length per BoomOutSeconds.
     public float Boom(float clear, float full)
     {
-        float out_ = CameraTuning.Current.BoomOutSeconds;
+        float outSeconds = CameraTuning.Current.BoomOutSeconds;
         // It snaps in when there is no earlier value, when the clear length is shorter than the
         // current boom, or when BoomOutSeconds is not positive. Otherwise it grows at
         // full/BoomOutSeconds per second, capped at the clear length. For example, full 4 and 0.5
         // s give 8 m/s, about 0.13 m per 16 ms frame.
-        _boom = _boom < 0f || clear <= _boom || out_ <= 0f ? clear : MathF.Min(clear, _boom + full / out_ * _delta);
+        _boom = _boom < 0f || clear <= _boom || outSeconds <= 0f ? clear : MathF.Min(clear, _boom + full / outSeconds * _delta);
         return _boom;
     }
 

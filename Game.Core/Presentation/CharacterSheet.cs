@@ -76,31 +76,31 @@ public static class CharacterSheet
         var parts = new Parts(content.Progression);
         // The weapon's name labels both its secondary stat and the ATK baseline source; with no
         // weapon the label falls back to Weapon.
-        string wear = weapon is null ? "Weapon" : content[weapon.Item].Name;
+        string weaponLabel = weapon is null ? "Weapon" : content[weapon.Item].Name;
         if (weapon is not null)
         {
             StatAmount? secondary = WeaponStats.Of(content, weapon)?.Secondary;
             if (secondary.HasValue)
-                parts.Items.Add((wear, secondary.Value));
+                parts.Items.Add((weaponLabel, secondary.Value));
         }
         foreach (GearItem piece in worn)
         {
             // Pieces are labelled by their gear slot, or by item name when the item has no gear
             // data.
-            string wearing = content[piece.Item].Gear?.Slot.ToString()
+            string pieceLabel = content[piece.Item].Gear?.Slot.ToString()
                              ?? content[piece.Item].Name;
             GearRoll rolls = GearStats.Of(content, piece);
             if (rolls.Main is StatAmount main)
-                parts.Items.Add((wearing, main));
+                parts.Items.Add((pieceLabel, main));
             if (rolls.Resistance is StatAmount resist)
-                parts.Items.Add((wearing, resist));
+                parts.Items.Add((pieceLabel, resist));
             foreach (StatAmount roll in rolls.Substats)
-                parts.Items.Add((wearing, roll));
+                parts.Items.Add((pieceLabel, roll));
         }
 
         // Set bonuses count from two worn pieces.
-        foreach ((SetDef set, int looming) in Sets(content, worn.Select(piece => piece.Item)))
-            if (looming >= 2)
+        foreach ((SetDef set, int pieces) in Sets(content, worn.Select(piece => piece.Item)))
+            if (pieces >= 2)
                 foreach (StatAmount bonus in set.TwoPieces)
                     parts.Items.Add(($"{set.Name} 2 pieces", bonus));
 
@@ -155,7 +155,7 @@ public static class CharacterSheet
                 [new StatSource("Character", FormattableString.Invariant($"{myself.BaseHealth:0} HP"))],
                 StatKind.Health, StatKind.HealthPercent),
             Row("ATK", totalAttack, Whole(myself.BaseAttack), "{0}", null, myself.BaseAttack > 0
-                    ? [new StatSource(wear, FormattableString.Invariant($"{myself.BaseAttack:0} base ATK"))]
+                    ? [new StatSource(weaponLabel, FormattableString.Invariant($"{myself.BaseAttack:0} base ATK"))]
                     : noSources,
                 StatKind.Attack, StatKind.AttackPercent),
             Row("DEF", totalDefense, Whole(myself.BaseDefense), "{0}",

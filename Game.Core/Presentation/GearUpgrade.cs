@@ -203,15 +203,15 @@ public static class GearUpgrade
 
         var stats = GearStats.Of(content, before);
         var updated = GearStats.Of(content, after);
-        if (stats.Main is { } was2 && updated.Main is { } now2)
+        if (stats.Main is { } mainBefore && updated.Main is { } mainAfter)
         {
-            rows.Add(new StatChange(GearTooltip.Label(was2.Kind), GearTooltip.Value(was2), GearTooltip.Value(now2)));
+            rows.Add(new StatChange(GearTooltip.Label(mainBefore.Kind), GearTooltip.Value(mainBefore), GearTooltip.Value(mainAfter)));
         }
 
         // The resistance row, like the main stat row, needs the stat on both sides.
-        if (stats.Resistance is { } recovery && updated.Resistance is { } steadier)
+        if (stats.Resistance is { } resistanceBefore && updated.Resistance is { } resistanceAfter)
         {
-            rows.Add(new StatChange(GearTooltip.Label(recovery.Kind), GearTooltip.Value(recovery), GearTooltip.Value(steadier)));
+            rows.Add(new StatChange(GearTooltip.Label(resistanceBefore.Kind), GearTooltip.Value(resistanceBefore), GearTooltip.Value(resistanceAfter)));
         }
 
         if (substats)

@@ -391,12 +391,12 @@ public static class HudLayout
     public static UiPanel TradePanel(Vector2 display)
     {
         // Only the right panel's left and right edges are kept; the top and bottom are replaced.
-        UiRect stated = RightPanel(display).Area;
+        UiRect rightArea = RightPanel(display).Area;
         float top = WindowTop;
-        Vector2 min = stated.Min with { Y = top };
+        Vector2 min = rightArea.Min with { Y = top };
         // The bottom is ClusterTop less CombatGap, 936 - 16 = 920 at 1080 high, but never above
         // the top, so a very short display yields a zero-height window.
-        Vector2 max = stated.Max with { Y = float.Max(top, ClusterTop(display) - CombatGap) };
+        Vector2 max = rightArea.Max with { Y = float.Max(top, ClusterTop(display) - CombatGap) };
         UiRect area = new(min, max);
         // The anchor sits on the right edge at the new vertical middle: floor((74 + 920) / 2) =
         // 497 at 1080 high.

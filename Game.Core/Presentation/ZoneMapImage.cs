@@ -182,9 +182,9 @@ public sealed class ZoneMapImage
                 for (var x = 0; x < width; x++)
                 {
                     var sum = Vector3.Zero;
-                    long height_sum = 0;
+                    long heightSum = 0;
                     var covered = 0;
-                    var walkable = 0;
+                    var visited = 0;
 
                     // The Min bounds clip the last row and column of pixels to the map, so an edge
                     // pixel averages only the columns that exist.
@@ -196,7 +196,7 @@ public sealed class ZoneMapImage
                             // A surface class outside the table falls back to the first entry
                             // rather than throwing.
                             sum += index < surfaces.Length ? surfaces[index] : surfaces[0];
-                            height_sum += map.GetHeight(col, z);
+                            heightSum += map.GetHeight(col, z);
                             if (beyond[col / columnsPerCell, z / columnsPerCell])
                             {
                                 covered++;
@@ -204,18 +204,18 @@ public sealed class ZoneMapImage
 
                             // Counts every column visited, covered or not; since x < width always
                             // leaves at least one column, the divisions below never see zero.
-                            walkable++;
+                            visited++;
                         }
                     }
 
                     var pixel = x + (width * y);
-                    colors[pixel] = sum / walkable;
+                    colors[pixel] = sum / visited;
                     // Averaged and divided by 8 onto the same metre scale as metres and the entry
                     // height.
-                    ground[pixel] = height_sum / (float)walkable / 8f;
+                    ground[pixel] = heightSum / (float)visited / 8f;
                     // The fraction of the pixel's columns in unreachable cells, from 0 to 1;
                     // RoundOff blurs it later.
-                    outside[pixel] = covered / (float)walkable;
+                    outside[pixel] = covered / (float)visited;
                 }
             });
 
@@ -255,11 +255,11 @@ public sealed class ZoneMapImage
         var rock = Colour(materials, palette.Rock);
 
         // Materialised once because it is walked twice, first for shadows and then for shapes.
-        var shapes_in = zone.Props.SelectMany(prop => ShapesOf(prop, rock)).ToList();
+        var shapes = zone.Props.SelectMany(prop => ShapesOf(prop, rock)).ToList();
 
         // Every shadow is painted before any shape, so shadows darken only ground and earlier
         // shadows and never sit on top of another prop.
-        foreach (var shape in shapes_in)
+        foreach (var shape in shapes)
         {
             // Shifted toward +x and +z, the lower right, away from the light; tree shadows fall
             // 0.8 m away.
@@ -268,7 +268,7 @@ public sealed class ZoneMapImage
         }
         // OrderBy is stable, so within a layer props keep their listed order and trees cover
         // rocks, which cover low props.
-        foreach (var shape in shapes_in.OrderBy(s => s.Layer))
+        foreach (var shape in shapes.OrderBy(s => s.Layer))
         {
             Paint(colors, width, height, origin, metres, shape, shadow: false);
         }
@@ -537,12 +537,12 @@ public sealed class ZoneMapImage
                 // the tilt expect.
                 var rel = (p - centre) / half;
                 // Distance inside the shape's edge, in pixels: an ellipse for a round shape, a box for a square one.
-                var round = shape.Round
+                var inside = shape.Round
                     ? (1f - rel.Length()) * MathF.Min(half.X, half.Y)
                     : MathF.Min(half.X - MathF.Abs(p.X - centre.X), half.Y - MathF.Abs(p.Y - centre.Y));
 
                 // The share of the pixel the shape covers, antialiased over the last pixel of its edge.
-                var covered = Math.Clamp(round + 0.5f, 0f, 1f);
+                var covered = Math.Clamp(inside + 0.5f, 0f, 1f);
                 // Pixels in the margin that the shape never reaches are left untouched.
                 if (covered <= 0f)
                 {
@@ -564,7 +564,7 @@ public sealed class ZoneMapImage
                 var tilt = Math.Clamp(-(rel.X + rel.Y) * 0.7071f, -1f, 1f);
                 // tilt is +1 toward the upper-left corner and -1 toward the lower right; pixels
                 // less than a pixel inside the edge also take RimShade.
-                var shaded = shape.Colour * (1f + (Highlight * tilt)) * (round < 1f ? RimShade : 1f);
+                var shaded = shape.Colour * (1f + (Highlight * tilt)) * (inside < 1f ? RimShade : 1f);
 
                 // Blends by coverage, so an edge pixel at distance 0 gets half the shape colour
                 // over half the ground.

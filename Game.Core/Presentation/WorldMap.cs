@@ -370,19 +370,19 @@ public sealed record WorldMap(IReadOnlyList<MapRegion> Regions, IReadOnlyList<Ma
         var crossings = new Dictionary<long, Vector2>();
         // These are scratch arrays reused for every cell, so the loop allocates nothing per cell;
         // corners and sides below are only other names for them.
-        var baseEdge = new int[4];
-        var edge = new long[4];
+        var cornerScratch = new int[4];
+        var sideScratch = new long[4];
         var crossed = new int[4];
         for (var y = 0; y + 1 < ny; y++)
             for (var x = 0; x + 1 < nx; x++) {
-                var corners = baseEdge;
+                var corners = cornerScratch;
                 // Corners go round the cell as (x, y), (x+1, y), (x+1, y+1), (x, y+1), and side i
                 // joins corner i to corner i + 1.
                 corners[0] = y * nx + x;
                 corners[1] = y * nx + x + 1;
                 corners[2] = (y + 1) * nx + x + 1;
                 corners[3] = (y + 1) * nx + x;
-                var sides = edge;
+                var sides = sideScratch;
                 sides[0] = Edge(x, y, 0);
                 sides[1] = Edge(x + 1, y, 1);
                 sides[2] = Edge(x, y + 1, 0);
@@ -418,13 +418,13 @@ public sealed record WorldMap(IReadOnlyList<MapRegion> Regions, IReadOnlyList<Ma
         foreach (var start in next.Keys) {
             if (done.Contains(start)) continue;
             var loop = new List<Vector2>();
-            long edge_ = start;
+            long edge = start;
             do {
-                done.Add(edge_);
+                done.Add(edge);
                 // Coinciding points are dropped.
-                if (loop.Count == 0 || Vector2.DistanceSquared(loop[^1], crossings[edge_]) > 1e-4f) loop.Add(crossings[edge_]);
-                edge_ = next[edge_];
-            } while (edge_ != start);
+                if (loop.Count == 0 || Vector2.DistanceSquared(loop[^1], crossings[edge]) > 1e-4f) loop.Add(crossings[edge]);
+                edge = next[edge];
+            } while (edge != start);
             // The signed area must exceed one cell's area (25), so both loops of the other winding
             // and tiny slivers are dropped.
             if (loop.Count >= 3 && Area(loop) > ContourCell * ContourCell)
@@ -496,18 +496,18 @@ public sealed record WorldMap(IReadOnlyList<MapRegion> Regions, IReadOnlyList<Ma
         float DistanceToOrigin(Vector2 start, Vector2 end)
         {
             var ab = end - start;
-            // length is the parameter of the segment point nearest the origin, clamped to the
+            // t is the parameter of the segment point nearest the origin, clamped to the
             // segment; a near-zero segment uses its start.
-            var length = ab.LengthSquared() < 1e-6f ? 0 : Math.Clamp(-Vector2.Dot(start, ab) / ab.LengthSquared(), 0, 1);
-            return (start + ab * length).Length();
+            var t = ab.LengthSquared() < 1e-6f ? 0 : Math.Clamp(-Vector2.Dot(start, ab) / ab.LengthSquared(), 0, 1);
+            return (start + ab * t).Length();
         }
 
         var p = CentreOf(edge.From); var q = CentreOf(edge.To);
-        var on = p.Length(); var nn = q.Length();
+        var fromRadius = p.Length(); var toRadius = q.Length();
         // A way bends only when its straight line comes within three quarters of the nearer end's
         // radius of the centre. Ends at radius 80 on opposite sides would pass through the centre,
         // so their way arcs.
-        if (edge.From == Hub || DistanceToOrigin(p, q) >= 0.75f * MathF.Min(on, nn))
+        if (edge.From == Hub || DistanceToOrigin(p, q) >= 0.75f * MathF.Min(fromRadius, toRadius))
             return [p, q];
         else {
             // Angles use −y because screen y grows downward, matching Polar, and Wrap makes the
@@ -515,11 +515,11 @@ public sealed record WorldMap(IReadOnlyList<MapRegion> Regions, IReadOnlyList<Ma
             var a = MathF.Atan2(-p.Y, p.X);
             var turn = Wrap(MathF.Atan2(-q.Y, q.X) - a);
             // How far round, in radians, each end eases into the bow.
-            var reachFrom = NodeStep / on;
-            var reachTo = NodeStep / nn;
+            var reachFrom = NodeStep / fromRadius;
+            var reachTo = NodeStep / toRadius;
             // The path gets about one point per 8 units of arc at the larger radius, and never
             // fewer than 8 segments: a quarter turn at radius 80 gives ceil(1.571 × 80 / 8) = 16.
-            var n = Math.Max(8, (int)MathF.Ceiling(MathF.Abs(turn) * MathF.Max(on, nn) / 8));
+            var n = Math.Max(8, (int)MathF.Ceiling(MathF.Abs(turn) * MathF.Max(fromRadius, toRadius) / 8));
             var path = new Vector2[n + 1];
             for (int i = 0; i <= n; i++) {
                 var t = (float)i / n;
@@ -528,7 +528,7 @@ public sealed record WorldMap(IReadOnlyList<MapRegion> Regions, IReadOnlyList<Ma
                 var easing = Smooth(MathF.Abs(turn) * t / reachFrom) * Smooth(MathF.Abs(turn) * (1 - t) / reachTo);
                 // The radius moves linearly from one end's to the other's, dips by up to 32 in the
                 // middle, and is held at HubRadius or more.
-                path[i] = Polar(MathF.Max(HubRadius, on + (nn - on) * t - 32 * easing), a + turn * t);
+                path[i] = Polar(MathF.Max(HubRadius, fromRadius + (toRadius - fromRadius) * t - 32 * easing), a + turn * t);
             }
             // Endpoints exactly at the node positions, free of the trigonometry's drift.
             (path[0], path[^1]) = (p, q);
@@ -570,10 +570,10 @@ public sealed record WorldMap(IReadOnlyList<MapRegion> Regions, IReadOnlyList<Ma
     /// placed) — or <c>null</c> where no such point is found.</summary>
     public Vector2? RingLabelAt(MapRing ring, MapView view, UiRect viewport, Vector2 margin, params ReadOnlySpan<UiRect> avoid) {
         var reserved = LabelAngle * MathF.PI / 180;
-        // hub and corner are the top-left and bottom-right of the viewport after the margin is
-        // taken off.
-        var hub = viewport.Min + margin;
-        var corner = viewport.Max - margin;
+        // topLeft and bottomRight are the corners of the viewport after the margin is taken
+        // off.
+        var topLeft = viewport.Min + margin;
+        var bottomRight = viewport.Max - margin;
         // k runs 0, 2, …, 180 degrees, trying +k then −k, so 181 angles cover the whole ring,
         // starting nearest LabelAngle.
         for (var k = 0; k <= 180; k += 2)   // alternating sides
@@ -581,7 +581,7 @@ public sealed record WorldMap(IReadOnlyList<MapRegion> Regions, IReadOnlyList<Ma
                 var point = view.ToScreen(Polar(ring.Radius, reserved + dir * k * MathF.PI / 180), viewport);
                 // Each avoided rectangle is grown by the margin. The span is copied to an array
                 // because a lambda cannot capture a ref struct.
-                if (point.X >= hub.X && point.Y >= hub.Y && point.X <= corner.X && point.Y <= corner.Y
+                if (point.X >= topLeft.X && point.Y >= topLeft.Y && point.X <= bottomRight.X && point.Y <= bottomRight.Y
                     && !avoid.ToArray().Any(a => point.X > a.Min.X - margin.X && point.X < a.Max.X + margin.X
                         && point.Y > a.Min.Y - margin.Y && point.Y < a.Max.Y + margin.Y))
                     return point;

@@ -159,7 +159,7 @@ public static class GearTooltip
             // apart from the rest of the text.
             return new(rolled.Def.Name, slot, rolled.Def.Element,
                 [.. rolled.Def.Text.Split(' ', StringSplitOptions.RemoveEmptyEntries)
-                    .Select(word => (Text: string.Format(CultureInfo.InvariantCulture, word, value),
+                    .Select(word => (Word: string.Format(CultureInfo.InvariantCulture, word, value),
                         Highlight: word.Contains("{0}", StringComparison.Ordinal)))]);
         }
     }

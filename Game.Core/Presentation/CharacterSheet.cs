@@ -194,7 +194,7 @@ public static class CharacterSheet
         var resistance = new List<(StatRow Bonus, StatRow Resistance)>();
         // Five elements, each giving a bonus row and a resistance row. The .Value calls throw if
         // StatKinds has no kind for an index, so every index below five must map to both.
-        for (int element = 0; element < 5; element++)
+        for (int element = 0; element < StatKinds.ElementStats; element++)
         {
             StatKind bonus = StatKinds.BonusOf(element).Value;
             StatKind res = StatKinds.ResOf(element).Value;

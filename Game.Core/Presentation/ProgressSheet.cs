@@ -142,7 +142,7 @@ public static class ProgressSheet
         {
             // A family is five StatKind values counted up from its first one, so those kinds must
             // stay in a single run in the enum.
-            var kinds = Enumerable.Range(0, 5).Select(e => (StatKind)((int)first + e)).ToHashSet();
+            var kinds = Enumerable.Range(0, StatKinds.ElementStats).Select(e => (StatKind)((int)first + e)).ToHashSet();
             var swept = stats.Where(s => kinds.Contains(s.Kind)).ToList();
             // The family collapses only when all five kinds are present and all carry one value.
             // Four matching kinds stay as separate words.

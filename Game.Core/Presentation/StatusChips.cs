@@ -104,7 +104,7 @@ public static class StatusChips
         // Only element indexes 0 through 4 are checked. A multiplier of exactly 0 counts as
         // neutral and gives no mark, any positive value is a resistance, and any negative one is a
         // weakness.
-        for (int element = 0; element < 5; element++)
+        for (int element = 0; element < StatKinds.ElementStats; element++)
         {
             double mult = enemy.ResistanceTo(element);
             if (mult != 0.0)

@@ -15,7 +15,7 @@ using MemoryPack;
 
 namespace Game.Core.Island;
 
-/// <summary>The mutable island document edited through DD-004 commands.</summary>
+/// <summary>The mutable island document edited through commands.</summary>
 public sealed class IslandState
 {
     /// <summary>
@@ -87,7 +87,7 @@ public sealed class IslandState
         _ => Storage,
     };
 
-    /// <summary>The sum of the versions - it changes when anything changes (D-011)</summary>
+    /// <summary>The sum of the versions - it changes when anything changes</summary>
     public int InventoryVersion => Storage.Version + Bag.Version + Equipment.Version;
 
     /// <summary>The inventory of the piece - or <c>null</c> if there is none.</summary>
@@ -119,7 +119,7 @@ public sealed class IslandState
     public IReadOnlyList<GearItem> AllPieces
         => [.. Equipment.Pieces, .. Bag.Pieces, .. Storage.Pieces];
 
-    /// <summary>IB-003: the "Cintura" and the Storage each have their own level.</summary>
+    /// <summary>The "Cintura" and the Storage each have their own level.</summary>
     public int BagLevel
     {
         get => _bagLevel;
@@ -139,7 +139,7 @@ public sealed class IslandState
         _ => StorageLevel,
     };
 
-    /// <summary>Adjusts the capacities to the levels obtained - live (D-030).</summary>
+    /// <summary>Adjusts the capacities to the levels obtained - live.</summary>
     private void SetCaps()
     {
         // Both sizes come from the same table, keyed by container and level.
@@ -151,7 +151,7 @@ public sealed class IslandState
     /// <summary>The weapon worn - <c>null</c> if there is no fishing rod.</summary>
     public Guid? EquippedGear { get; set; }
 
-    /// <summary>All at once for the paper doll (IB-007) - what has a worn slot. Does not replace <see cref="EquippedGear"/> (Rod, combat).</summary>
+    /// <summary>All at once for the paper doll - what has a worn slot. Does not replace <see cref="EquippedGear"/> (Rod, combat).</summary>
     public WornGear<Guid> Worn { get; set; }
 
     /// <summary>
@@ -159,13 +159,13 @@ public sealed class IslandState
     /// </summary>
     public bool IsEquipped(Guid gear) => EquippedGear == gear || Worn.Contains(gear);
 
-    /// <summary>The island layout - the answer to "which target does the season lead you to" (03 §6.2(a)).</summary>
+    /// <summary>The island layout - the answer to "which target does the season lead you to".</summary>
     public string Layout { get; set; } = Unchosen;
 
     /// <summary>The layout can be chosen only while it is still <see cref="Unchosen"/>.</summary>
     public bool CanChooseLayout => Layout == Unchosen;
 
-    /// <summary>The progress through the letters (D-044) - ordinary save (D-034).</summary>
+    /// <summary>The progress through the letters - ordinary save.</summary>
     public LetterProgress Letters { get; set; }
 
     public string Name { get; set; }
@@ -211,11 +211,11 @@ public sealed class IslandState
     }
 
     /// <summary>
-    /// The levels spent, by node id (D-056) - ordinary save (D-034), starts empty.
+    /// The levels spent, by node id - ordinary save, starts empty.
     /// </summary>
     public IReadOnlyDictionary<string, int> Talents => _talents;
 
-    /// <summary>Sets the level of a node - 0 withdraws it (D-074: withdrawing hands the levels back).</summary>
+    /// <summary>Sets the level of a node - 0 withdraws it (withdrawing hands the levels back).</summary>
     public void SetTalentRank(string node, int rank)
     {
         ArgumentNullException.ThrowIfNull(node);
@@ -226,10 +226,10 @@ public sealed class IslandState
             _talents.Remove(node);
     }
 
-    /// <summary>Clears the tree - every level returns to the defaults (D-074), the levels to be spent were already kept in the Storage (D-075).</summary>
+    /// <summary>Clears the tree - every level returns to the defaults, the levels to be spent were already kept in the Storage.</summary>
     public void ClearTalents() => _talents.Clear();
 
-    /// <summary>Cumulative counts of the collections (D-055), progress - ordinary save (D-034).</summary>
+    /// <summary>Cumulative counts of the collections, progress - ordinary save.</summary>
     public IReadOnlyDictionary<string, long> Collected => _collected;
 
     /// <summary>Registers the item if it belongs to a collection.</summary>
@@ -330,15 +330,15 @@ public sealed class IslandState
 /// The restored state of one placed object. State quantities are deliberately omitted;
 /// they are derived from the object kind, its level, and <see cref="Since"/>.
 /// </summary>
-/// <param name="OffsetY">The cell's elevation, 1/16 m per step (<see cref="MaxOffsetY"/>). 0 = <b>fitted into the terrain</b>: the piece takes the shape of the cell and the slopes around it - the castaway yard (D-054). Different from 0 is <b>off the ground</b> (an ornament afloat, D-065): it is drawn as height and stays out of the ground's mesh.</param>
+/// <param name="OffsetY">The cell's elevation, 1/16 m per step (<see cref="MaxOffsetY"/>). 0 = <b>fitted into the terrain</b>: the piece takes the shape of the cell and the slopes around it - the castaway yard. Different from 0 is <b>off the ground</b> (an ornament afloat): it is drawn as height and stays out of the ground's mesh.</param>
 /// <param name="Boost">
-/// The qualifiers of a productive piece (05 §3.2). The decoratives and the facilities do not carry it.
+/// The qualifiers of a productive piece. The decoratives and the facilities do not carry it.
 /// </param>
 /// <param name="Hopper">
-/// The piece's own hopper - the universal network (D-069). Only a piece with its <b>own</b> hopper has it; the others take
+/// The piece's own hopper - the universal network. Only a piece with its <b>own</b> hopper has it; the others take
 /// the product out and load from the hopper of the first one found on the island, nearest first.
 /// </param>
-/// <param name="Rotation">H-04 [piece]: the world rotation the shell was placed with, in right angles (0-3), counter-clockwise seen from above. The shell is oriented with it, and the direction of the elevator (up/down) turns with it - the behaviour is defined in the forward direction of the piece. Only the productions carry it.</param>
+/// <param name="Rotation">The world rotation the shell was placed with, in right angles (0-3), counter-clockwise seen from above. The shell is oriented with it, and the direction of the elevator (up/down) turns with it - the behaviour is defined in the forward direction of the piece. Only the productions carry it.</param>
 [MemoryPackable(GenerateType.Object)]
 public sealed partial record PlacedObject(
     uint Id,
@@ -353,14 +353,14 @@ public sealed partial record PlacedObject(
     WorkshopHopper? Hopper = null,
     int Rotation = 0)
 {
-    /// <summary>The half-extent of the offset (D-054): ±64 m.</summary>
+    /// <summary>The half-extent of the offset: ±64 m.</summary>
     public const int MaxOffsetY = 1024;
-    /// <summary>The step of the offset - 1/16 m (D-065).</summary>
+    /// <summary>The step of the offset - 1/16 m.</summary>
     public const int OffsetStepsPerMetre = 16;
 
-    /// <summary>Under this the ornament has not left the ground: it stays in the terrain's mesh (D-065).</summary>
+    /// <summary>Under this the ornament has not left the ground: it stays in the terrain's mesh.</summary>
     public const int OffGroundOffsetY = 64;
 
-    /// <summary>Is it <b>on the ground</b>? (D-065: otherwise an ornament afloat, drawn as height).</summary>
+    /// <summary>Is it <b>on the ground</b>? (Otherwise an ornament afloat, drawn as height.)</summary>
     public static bool OnGround(int offsetY) => Math.Abs(offsetY) < OffGroundOffsetY;
 }

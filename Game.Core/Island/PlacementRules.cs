@@ -133,7 +133,7 @@ public static class PlacementRules
             }
         }
 
-        // 42 §What the rules owe: a planned thing may not put the player in somewhere to die
+        // A planned thing may not put the player in somewhere to die
         if (keepClear is { } exit)
         {
             // The origin is taken at lift 0, which matches this branch being reached only for
@@ -184,7 +184,7 @@ public static class PlacementRules
             return RuleError.NotPlaceable;
         }
 
-        // 102 §harvest-boost: a workshop is leveled by one of its own gear pieces, whole and at its
+        // A workshop is leveled by one of its own gear pieces, whole and at its
         // level — the level is its number.
         int pieceLevel = 1;
         // With no piece, at least one plain item must be in storage. With a piece, the gear must
@@ -197,7 +197,7 @@ public static class PlacementRules
             return RuleError.MissingResources;
         }
 
-        // 64: the island's producers share its factory slots — refused here, before anything is used
+        // The island's producers share its factory slots — refused here, before anything is used
         if (IslandRules.IsFactory(content[kind]) && !IslandRules.HasFactorySlot(island, content))
         {
             // Factory slots, uniqueness, grid and footprint are all checked before anything is
@@ -210,7 +210,7 @@ public static class PlacementRules
             return RuleError.AlreadyHaveOne;
         }
 
-        // 42 §Decided: nothing snaps; the action is refused off the grid
+        // Nothing snaps; the action is refused off the grid
         if (cellX % GridCells != 0 || cellZ % GridCells != 0)
         {
             // A coordinate must be an exact multiple of 8: 16 passes, 12 is refused, and nothing
@@ -247,7 +247,7 @@ public static class PlacementRules
         return RuleError.None;
     }
 
-    /// <summary>67: whether an object of this kind lifts and carries at all.</summary>
+    /// <summary>Whether an object of this kind lifts and carries at all.</summary>
     public static bool IsMovable(ObjectDef definition)
     {
         ArgumentNullException.ThrowIfNull(definition);
@@ -259,7 +259,7 @@ public static class PlacementRules
     }
 
     /// <summary>
-    /// 68 §MoveObject: translates a placed object's cell origin and turn — refused off the grid, outside the map, or into another
+    /// Translates a placed object's cell origin and turn — refused off the grid, outside the map, or into another
     /// object, the same as place; keepClear is refused as in place.
     /// </summary>
     public static RuleError Move(IslandState island, ContentRegistry content, HeightMap map, uint objectId, int cellX, int cellZ, int rotation, Aabb? keepClear)
@@ -298,7 +298,7 @@ public static class PlacementRules
         return RuleError.None;
     }
 
-    /// <summary>67: whether a placed object can be taken back up — has the kind, has not harvested this cycle.</summary>
+    /// <summary>Whether a placed object can be taken back up — has the kind, has not harvested this cycle.</summary>
     public static bool IsPickable(ObjectDef definition, PlacedObject obj)
     {
         ArgumentNullException.ThrowIfNull(definition);
@@ -335,7 +335,7 @@ public static class PlacementRules
             return RuleError.NotRegrown;
         }
 
-        // 102 §harvest-boost: a boosted producer cannot be lifted until the boost ends
+        // A boosted producer cannot be lifted until the boost ends
         if (obj.Boost is { Until: var boostUntil } && boostUntil > now)
         {
             // The comparison is strict, so lifting is allowed at the exact Until instant.

@@ -24,7 +24,7 @@ namespace Game.Core.Island;
 /// </summary>
 public static class WeaponEffects
 {
-    // Weapon effects roll on their own draws: adding them keeps the vessel's unchanged (#34).
+    // Weapon effects roll on their own draws: adding them keeps the vessel's unchanged.
     private static readonly byte[] Salt = "stonks/weapon-effects"u8.ToArray();
 
     /// <summary>
@@ -171,7 +171,7 @@ public static class WeaponEffects
     }
 
     /// <summary>
-    /// The weapon's rolled effects, each value times the refinement factor of its rank (#61).
+    /// The weapon's rolled effects, each value times the refinement factor of its rank.
     /// </summary>
     public static IReadOnlyList<RolledEffect> Of(ContentRegistry content, GearItem weapon)
     {
@@ -184,7 +184,7 @@ public static class WeaponEffects
             : [.. rolled.Select(e => e with { Value = e.Value * factor })];
     }
 
-    /// <summary>The refinement factor for a rank (#61) – 1 without refinement rules.</summary>
+    /// <summary>The refinement factor for a rank – 1 without refinement rules.</summary>
     public static double Factor(ContentRegistry content, int rank)
     {
         ArgumentNullException.ThrowIfNull(content);
@@ -192,7 +192,7 @@ public static class WeaponEffects
         return content.Progression.Refine?.FactorAt(rank) ?? 1d;
     }
 
-    /// <summary>Whether the weapon's rolled effects carry refinement factors (#66).</summary>
+    /// <summary>Whether the weapon's rolled effects carry refinement factors.</summary>
     public static bool Refines(ContentRegistry content, GearItem weapon)
     {
         // Rolls in full only to learn whether any effect exists; weapons that roll none do not

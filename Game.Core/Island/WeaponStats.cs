@@ -30,7 +30,7 @@ public sealed record WeaponRoll(
 /// </summary>
 public static class WeaponStats
 {
-    // Weapon stats roll on their own draws: adding them keeps the vessel's unchanged (#34).
+    // Weapon stats roll on their own draws: adding them keeps the vessel's unchanged.
     private static readonly byte[] Salt = "stonks/weapon-stats"u8.ToArray();
 
     /// <summary>The weapon's rolled stats, or null for a vessel without any.</summary>

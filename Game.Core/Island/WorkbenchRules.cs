@@ -40,7 +40,7 @@ public static class WorkbenchRules
             && (content.Collections.Of(need.Collection)
                     ?.TierOf(island.Collected.GetValueOrDefault(need.Collection)) ?? 0) < need.Tier)
             return RuleError.CollectionTooLow;
-        // The instruction is not consumed: it is a teacher, not a cost (#78).
+        // The instruction is not consumed: it is a teacher, not a cost.
         if (def.Blueprint is { } blueprint && island.Storage.Count(content.Item(blueprint)) == 0)
             return RuleError.MissingBlueprint;
 
@@ -73,7 +73,7 @@ public static class WorkbenchRules
     }
 
     /// <summary>
-    /// Feeds gear and, for a weapon, whetstones into a piece of gear (#66): the fodder is
+    /// Feeds gear and, for a weapon, whetstones into a piece of gear: the fodder is
     /// consumed, its exp is added and coins are charged for the exp.
     ///
     /// <paramref name="pay"/>, if given, moves the coins.
@@ -154,7 +154,7 @@ public static class WorkbenchRules
         foreach (var id in fodder)
             island.HolderOf(id).RemoveGear(id);
 
-        // The island's boosts apply to the gain (#75).
+        // The island's boosts apply to the gain.
         var (updated, _) = GearExp.Add(content, gear, GearExp.Boosted(content, island, fodderExp));
         island.HolderOf(gearId).ReplaceGear(updated);
         // XP per level gained: going from 10 to 13 gives 3 × UpgradeXp, and no level gained gives
@@ -164,7 +164,7 @@ public static class WorkbenchRules
     }
 
     /// <summary>
-    /// Ascends gear into its next phase (#66). Needs the level cap reached, the ascension's
+    /// Ascends gear into its next phase. Needs the level cap reached, the ascension's
     /// crafting level and its materials.
     /// </summary>
     public static RuleError AscendGear(IslandState island, ContentRegistry content, Guid gearId)
@@ -202,7 +202,7 @@ public static class WorkbenchRules
     }
 
     /// <summary>
-    /// Refines a weapon with a second one of the same item (#66, #61): the ranks add up to at
+    /// Refines a weapon with a second one of the same item: the ranks add up to at
     /// most 5, the cost is paid and the fodder is consumed.
     /// </summary>
     public static RuleError RefineGear(

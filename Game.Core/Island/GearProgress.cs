@@ -87,7 +87,7 @@ public static class GearProgress
 
         var def = content[item].Gear;
 
-        GearItem v2;
+        GearItem old;
         // Legacy numbers hold only a count, and the tier comes from the stored item id; a weapon
         // whose id gives legacy tier 3 and count 4 becomes level 24, phase 2, while other gear
         // gets two levels per count.
@@ -95,17 +95,17 @@ public static class GearProgress
         {
             var tier = content.LegacyTierOf(storedItem) - 1;
             var number = Math.Max(0, stored);
-            v2 = def?.Slot == GearSlot.Weapon
+            old = def?.Slot == GearSlot.Weapon
                 ? new GearItem(id, item, 10 * tier + number, tier)
                 : new GearItem(id, item, 2 * number, tier);
         }
-        else v2 = Unpack(id, item, stored);
+        else old = Unpack(id, item, stored);
 
         return GearRules.Clamp(
             content,
             def is null
-                ? v2
-                : FromV1(content, def, v2));
+                ? old
+                : FromV1(content, def, old));
     }
 
     static GearItem Unpack(

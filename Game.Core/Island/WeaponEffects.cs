@@ -123,13 +123,13 @@ public static class WeaponEffects
             var j = pool[Math.Min(pool.Count - 1, (int)(draws.Next() * pool.Count))];
             pool.Remove(j);
 
-            var def2 = content.WeaponEffects[j];
+            var effect = content.WeaponEffects[j];
 
-            first |= def2.Slot == WeaponEffectSlot.First;
-            second |= def2.Slot == WeaponEffectSlot.Second;
+            first |= effect.Slot == WeaponEffectSlot.First;
+            second |= effect.Slot == WeaponEffectSlot.Second;
             // Range.At places the second draw in the effect's range, and the rarity's factor then
             // scales the result.
-            effects.Add(new RolledEffect(j, def2, def2.Range.At(draws.Next()) * rarity.EffectFactor));
+            effects.Add(new RolledEffect(j, effect, effect.Range.At(draws.Next()) * rarity.EffectFactor));
         }
         return effects;
     }

@@ -249,11 +249,11 @@ public static class WorkshopRules
         }
         // Cost and coins are those of the target level, and pay is handed on to Payment.Take; a
         // failure returns before any inputs are banked or the level changes.
-        var cost = Payment.Take(
+        var paid = Payment.Take(
             island, content.Resolve(def.CostOf(settled.Level + 1)), def.CoinsOf(settled.Level + 1), pay);
-        if (cost != RuleError.None)
+        if (paid != RuleError.None)
         {
-            return cost;
+            return paid;
         }
         if (turning is not null)
         {

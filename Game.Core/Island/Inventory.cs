@@ -473,41 +473,41 @@ public sealed class Inventory
     private int Fill(ItemId item, int count)
     {
         var stack = StackSize(item);
-        var added = count;
+        var left = count;
         // First pass: top up partial stacks under the capacity.
-        for (var i = 0; i < Math.Min(_slots.Count, _capacity) && added > 0; i++)
+        for (var i = 0; i < Math.Min(_slots.Count, _capacity) && left > 0; i++)
         {
             var slot = _slots[i];
             if (slot.Gear is not null || slot.Count == 0 || slot.Item != item || slot.Count >= stack) continue;
-            var overflow = Math.Min(added, stack - slot.Count);
-            Set(i, slot with { Count = slot.Count + overflow });
-            added -= overflow;
+            var put = Math.Min(left, stack - slot.Count);
+            Set(i, slot with { Count = slot.Count + put });
+            left -= put;
         }
         // Second pass: reuse holes, then open new positions up to the capacity; Set extends the
         // list when i equals its length.
-        for (var i = 0; i < _capacity && added > 0; i++)
+        for (var i = 0; i < _capacity && left > 0; i++)
         {
             if (i < _slots.Count && !_slots[i].IsEmpty) continue;
-            var overflow = Math.Min(added, stack);
-            Set(i, new Slot(item, overflow, null));
-            added -= overflow;
+            var put = Math.Min(left, stack);
+            Set(i, new Slot(item, put, null));
+            left -= put;
         }
 
         // Returns how many were placed; Fill never checks Room itself, so callers limit the count
         // or place the rest with Force.
-        return count - added;
+        return count - left;
     }
 
     private void Force(ItemId item, int count)
     {
         var stack = StackSize(item);
-        var added = count - Fill(item, count);
-        while (added > 0)
+        var left = count - Fill(item, count);
+        while (left > 0)
         {
             // Whatever Fill could not place is appended after the last slot, past the capacity if
             // need be: 45 with stack size 20 and no room gives 20, 20 and 5.
-            Set(_slots.Count, new Slot(item, Math.Min(added, stack), null));
-            added -= stack;
+            Set(_slots.Count, new Slot(item, Math.Min(left, stack), null));
+            left -= stack;
         }
     }
 
@@ -519,9 +519,9 @@ public sealed class Inventory
         {
             var slot = _slots[i];
             if (slot.Gear is not null || slot.Count == 0 || slot.Item != item) continue;
-            var overflow = (int)Math.Min(rest, slot.Count);
-            Set(i, slot with { Count = slot.Count - overflow });
-            rest -= overflow;
+            var taken = (int)Math.Min(rest, slot.Count);
+            Set(i, slot with { Count = slot.Count - taken });
+            rest -= taken;
         }
 
         Trim();

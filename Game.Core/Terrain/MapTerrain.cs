@@ -33,7 +33,7 @@ public static class MapTerrain
 	public const int TestMapSeed = 7;
 
 	/// <summary>Voxel layers per metre.</summary>
-	private const int V = 8;
+	private const int VoxelsPerMetre = 8;
 
 	/// <summary>How many columns the generated island has along each side.</summary>
 	private const int Columns = 256;
@@ -59,15 +59,15 @@ public static class MapTerrain
 			for (var x = 0; x < Columns; x++)
 			{
 				// The column's centre in metres, then its height in voxel layers, rounded to a whole layer.
-				var height = TopHeight( ( origin + x + 0.5f ) / V, ( origin + z + 0.5f ) / V, seed );
+				var height = TopHeight( ( origin + x + 0.5f ) / VoxelsPerMetre, ( origin + z + 0.5f ) / VoxelsPerMetre, seed );
 
 				// Rounds to the nearest layer, with halves going down: 2.5 m gives ceiling(20 -
 				// 0.5) = 20, while 16.5 layers gives ceiling(16) = 16.
-				heights[x + Columns * z] = (int) MathF.Ceiling( height * V - 0.5f );
+				heights[x + Columns * z] = (int) MathF.Ceiling( height * VoxelsPerMetre - 0.5f );
 			}
 
 		// The sea's base lies a metre below the lowest column.
-		map = new HeightMap( Columns, Columns, heights.Min() - V );
+		map = new HeightMap( Columns, Columns, heights.Min() - VoxelsPerMetre );
 
 		// Every height is at least the minimum, which lies eight layers above BaseY, so SetHeight
 		// never rejects one.

@@ -27,96 +27,96 @@ public readonly record struct StatSheet
     };
 
     /// <summary>
-    /// _bh, _ba and _bd back BaseHealth, BaseAttack and BaseDefense, the values the flat and
+    /// _baseHealth, _baseAttack and _baseDefense back BaseHealth, BaseAttack and BaseDefense, the values the flat and
     /// percentage modifiers build on. Neither the indexer nor Add has a case for them, so they
-    /// change only through an initializer or a with expression. Base leaves _ba at 0, so its
+    /// change only through an initializer or a with expression. Base leaves _baseAttack at 0, so its
     /// TotalAttack stays 0 until a flat Attack is added, whatever AttackPercent holds.
     /// </summary>
-    private readonly double _bh, _ba, _bd;
+    private readonly double _baseHealth, _baseAttack, _baseDefense;
     /// <summary>
     /// These are the flat and percentage modifiers for health, attack and defence. A percentage is
     /// a whole number, so 10 means +10%. Repeated Adds sum the percentages before the single
     /// multiply, which makes two +10 health percents ×1.2 rather than ×1.21. A percentage of -100
     /// brings its total to 0.
     /// </summary>
-    private readonly double _fH, _pH, _fA, _pA, _fD, _pD;
+    private readonly double _health, _healthPercent, _attack, _attackPercent, _defense, _defensePercent;
     /// <summary>
-    /// Crit rate, crit damage and mastery feed no total here. Base starts _cr at 5 and _cd at 50,
+    /// Crit rate, crit damage and mastery feed no total here. Base starts _critRate at 5 and _critDamage at 50,
     /// and Add adds onto those values, so adding 3 CritRate to Base gives 8.
     /// </summary>
-    private readonly double _cr, _cd, _mast;
+    private readonly double _critRate, _critDamage, _mastery;
     /// <summary>
     /// These are the per-element damage bonuses, each a percentage. Bonus(element) reads them only
     /// when StatKinds.BonusOf yields a kind for that element, and otherwise returns 0.
     /// </summary>
-    private readonly double _phB, _fiB, _frB, _naB, _acB;
+    private readonly double _physicalBonus, _fireBonus, _frostBonus, _natureBonus, _arcaneBonus;
     /// <summary>
     /// These are the per-element resistances, each a percentage. Res(element) reads them through
     /// StatKinds.ResOf and returns 0 for an element that has no resistance kind.
     /// </summary>
-    private readonly double _phR, _fiR, _frR, _naR, _acR;
+    private readonly double _physicalRes, _fireRes, _frostRes, _natureRes, _arcaneRes;
     /// <summary>
     /// Move speed, attack speed and regeneration enter no total here. They are read through their
     /// properties or the indexer and grow only through Add or an initializer.
     /// </summary>
-    private readonly double _ms, _as, _rg;
+    private readonly double _moveSpeed, _attackSpeed, _regen;
 
     /// <summary>Base max health.</summary>
-    public double BaseHealth { get => _bh; init => _bh = value; }
+    public double BaseHealth { get => _baseHealth; init => _baseHealth = value; }
     /// <summary>Base attack.</summary>
-    public double BaseAttack { get => _ba; init => _ba = value; }
+    public double BaseAttack { get => _baseAttack; init => _baseAttack = value; }
     /// <summary>Base defence.</summary>
-    public double BaseDefense { get => _bd; init => _bd = value; }
+    public double BaseDefense { get => _baseDefense; init => _baseDefense = value; }
 
     // Accumulated modifiers ---------------------------------------------------
 
     /// <summary>Flat health still to add.</summary>
-    public double Health { get => _fH; init => _fH = value; }
+    public double Health { get => _health; init => _health = value; }
     /// <summary>Percentage health still to add.</summary>
-    public double HealthPercent { get => _pH; init => _pH = value; }
+    public double HealthPercent { get => _healthPercent; init => _healthPercent = value; }
     /// <summary>Flat attack still to add.</summary>
-    public double Attack { get => _fA; init => _fA = value; }
+    public double Attack { get => _attack; init => _attack = value; }
     /// <summary>Percentage attack still to add.</summary>
-    public double AttackPercent { get => _pA; init => _pA = value; }
+    public double AttackPercent { get => _attackPercent; init => _attackPercent = value; }
     /// <summary>Flat defence still to add.</summary>
-    public double Defense { get => _fD; init => _fD = value; }
+    public double Defense { get => _defense; init => _defense = value; }
     /// <summary>Percentage defence still to add.</summary>
-    public double DefensePercent { get => _pD; init => _pD = value; }
+    public double DefensePercent { get => _defensePercent; init => _defensePercent = value; }
     /// <summary>Critical hit chance.</summary>
-    public double CritRate { get => _cr; init => _cr = value; }
+    public double CritRate { get => _critRate; init => _critRate = value; }
     /// <summary>Critical hit bonus percentage.</summary>
-    public double CritDamage { get => _cd; init => _cd = value; }
+    public double CritDamage { get => _critDamage; init => _critDamage = value; }
     /// <summary>Weapon mastery.</summary>
-    public double Mastery { get => _mast; init => _mast = value; }
+    public double Mastery { get => _mastery; init => _mastery = value; }
 
     /// <summary>Physical damage bonus percentage.</summary>
-    public double PhysicalBonus { get => _phB; init => _phB = value; }
+    public double PhysicalBonus { get => _physicalBonus; init => _physicalBonus = value; }
     /// <summary>Fire damage bonus percentage.</summary>
-    public double FireBonus { get => _fiB; init => _fiB = value; }
+    public double FireBonus { get => _fireBonus; init => _fireBonus = value; }
     /// <summary>Frost damage bonus percentage.</summary>
-    public double FrostBonus { get => _frB; init => _frB = value; }
+    public double FrostBonus { get => _frostBonus; init => _frostBonus = value; }
     /// <summary>Nature damage bonus percentage.</summary>
-    public double NatureBonus { get => _naB; init => _naB = value; }
+    public double NatureBonus { get => _natureBonus; init => _natureBonus = value; }
     /// <summary>Arcane damage bonus percentage.</summary>
-    public double ArcaneBonus { get => _acB; init => _acB = value; }
+    public double ArcaneBonus { get => _arcaneBonus; init => _arcaneBonus = value; }
 
     /// <summary>Physical resistance percentage.</summary>
-    public double PhysicalRes { get => _phR; init => _phR = value; }
+    public double PhysicalRes { get => _physicalRes; init => _physicalRes = value; }
     /// <summary>Fire resistance percentage.</summary>
-    public double FireRes { get => _fiR; init => _fiR = value; }
+    public double FireRes { get => _fireRes; init => _fireRes = value; }
     /// <summary>Frost resistance percentage.</summary>
-    public double FrostRes { get => _frR; init => _frR = value; }
+    public double FrostRes { get => _frostRes; init => _frostRes = value; }
     /// <summary>Nature resistance percentage.</summary>
-    public double NatureRes { get => _naR; init => _naR = value; }
+    public double NatureRes { get => _natureRes; init => _natureRes = value; }
     /// <summary>Arcane resistance percentage.</summary>
-    public double ArcaneRes { get => _acR; init => _acR = value; }
+    public double ArcaneRes { get => _arcaneRes; init => _arcaneRes = value; }
 
     /// <summary>Movement speed percentage.</summary>
-    public double MoveSpeed { get => _ms; init => _ms = value; }
+    public double MoveSpeed { get => _moveSpeed; init => _moveSpeed = value; }
     /// <summary>Attack speed percentage.</summary>
-    public double AttackSpeed { get => _as; init => _as = value; }
+    public double AttackSpeed { get => _attackSpeed; init => _attackSpeed = value; }
     /// <summary>Health regeneration per second.</summary>
-    public double Regen { get => _rg; init => _rg = value; }
+    public double Regen { get => _regen; init => _regen = value; }
 
     // Resolved totals ---------------------------------------------------------
 

@@ -57,9 +57,9 @@ public static class GearProgress
     /// gives 1,050,000,000..1,059,999,999.
     /// </summary>
     public static (int Min, int Max) LevelRange(int minLevel, int maxLevel) =>
-        ((int)Math.Min(int.MaxValue, 1_000_000_000 + Math.Max(0, minLevel) * 10_000_000L),
+        ((int)Math.Min(int.MaxValue, Current + Math.Max(0, minLevel) * (long)LevelUnit),
          (int)Math.Min(int.MaxValue,
-             1_000_000_000 + maxLevel * 10_000_000L + 10_000_000L - 1));
+             Current + maxLevel * (long)LevelUnit + LevelUnit - 1));
 
     public static GearItem Of(ContentRegistry content, ItemId item, int stored)
     {
@@ -96,7 +96,7 @@ public static class GearProgress
             var tier = content.LegacyTierOf(storedItem) - 1;
             var number = Math.Max(0, stored);
             old = def?.Slot == GearSlot.Weapon
-                ? new GearItem(id, item, 10 * tier + number, tier)
+                ? new GearItem(id, item, V1LevelsPerPhase * tier + number, tier)
                 : new GearItem(id, item, 2 * number, tier);
         }
         else old = Unpack(id, item, stored);

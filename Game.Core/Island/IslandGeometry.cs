@@ -79,7 +79,7 @@ public static class IslandGeometry
     {
         // OffsetY is in 16 units to the metre.
         return AssetScatter.Origin(new AssetScatter.Point(cellX, cellZ), BaseHeight(map, shape, cellX, cellZ), shape.BuriedMetres)
-            + new Vector3(0, offsetY / 16f, 0);
+            + new Vector3(0, offsetY / (float)PlacedObject.OffsetStepsPerMetre, 0);
     }
 
     /// <summary>The shape a placed object occupies — footprint turned by its facing.</summary>

@@ -36,7 +36,7 @@ public static class IslandRules
         // 60 m, the result is 400 + 20 × 8 = 560 columns, and level 1 itself gets exactly the
         // start columns.
         return map.StartColumns + ((progression.Island(level).AreaMetres
-            - progression.Island(1).AreaMetres) * 8); // 8 columns per metre
+            - progression.Island(1).AreaMetres) * HeightMap.VoxelsPerMetre); // 8 columns per metre
     }
 
     /// <summary>A level's area of the shared world.</summary>

@@ -44,7 +44,7 @@ public static class PlacementSearch
 
         // Ceiling division by the 8-unit cell spacing. With a footprint whose larger side is 16,
         // (24 + 16 + 7) / 8 = 5, so rings 0 to 5 are searched.
-        int rings = ((int)MathF.Ceiling(24f) + Math.Max(shape.FootprintX, shape.FootprintZ) + 8 - 1) / 8;
+        int rings = ((int)MathF.Ceiling(24f) + Math.Max(shape.FootprintX, shape.FootprintZ) + PlacementRules.GridCells - 1) / PlacementRules.GridCells;
         centreX = PlacementRules.Snap(centreX);
         centreZ = PlacementRules.Snap(centreZ);
 
@@ -64,8 +64,8 @@ public static class PlacementSearch
                         continue;
                     }
 
-                    int x = centreX + (dx * 8);
-                    int z = centreZ + (dz * 8);
+                    int x = centreX + (dx * PlacementRules.GridCells);
+                    int z = centreZ + (dz * PlacementRules.GridCells);
 
                     // The player's own body must stay clear of the placed object.
                     if (PlacementRules.CanPlace(objects, content, map, kind, x, z, body, 0, 0) != RuleError.None)
@@ -122,8 +122,8 @@ public static class PlacementSearch
                         continue;
                     }
 
-                    int x = cellX + (dx * 8);
-                    int z = cellZ + (dz * 8);
+                    int x = cellX + (dx * PlacementRules.GridCells);
+                    int z = cellZ + (dz * PlacementRules.GridCells);
 
                     if (PlacementRules.CanPlace(objects, content, area, kind, x, z, keepClear, 0, rotation) == RuleError.None)
                     {

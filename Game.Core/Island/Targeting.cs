@@ -139,7 +139,7 @@ public static class Targeting
 
         // The distance is taken on the X/Z plane only, so height is ignored, and a centre exactly
         // 8 m away is still accepted.
-        if (Vector2.Distance(new Vector2(playerFeet.X, playerFeet.Z), centre) > 8f)
+        if (Vector2.Distance(new Vector2(playerFeet.X, playerFeet.Z), centre) > PlacementRules.RangeMetres)
         {
             return false;
         }

@@ -40,7 +40,7 @@ public static class GearProgress
     public static int Pack(GearItem gear)
     {
         ArgumentNullException.ThrowIfNull(gear);
-        return (int)(
+        return (
             Current
             + gear.Level * LevelUnit
             + gear.Phase * PhaseUnit

@@ -172,7 +172,7 @@ public static class TerrainTile
 
 					// The array keeps the order of Paints, so paint number n reads element n - 1;
 					// an unknown name in any paint throws for the whole map.
-					return ( Resolve( p.Top ), Resolve( p.Below ), (ZonePalette?)Palette( p ) );
+					return ( Resolve( p.Top ), Resolve( p.Below ), Palette( p ) );
 				} )
 			.ToArray();
 	}

@@ -108,11 +108,11 @@ public static class GearRules
         // when that maximum is not positive.
         if (content[gear.Item].Gear is not { } def)
             {
-                var level = PlacementRules.MaxLevelOf(content, gear.Item);
+                var maxLevel = PlacementRules.MaxLevelOf(content, gear.Item);
                 return gear with
                 {
-                    Level = level > 0
-                        ? int.Clamp(gear.Level, MinLevel, level)
+                    Level = maxLevel > 0
+                        ? int.Clamp(gear.Level, MinLevel, maxLevel)
                         : 0,
                     Phase = 0,
                     Refinement = 1,

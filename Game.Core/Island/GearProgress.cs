@@ -40,7 +40,7 @@ public static class GearProgress
     public static int Pack(GearItem gear)
     {
         ArgumentNullException.ThrowIfNull(gear);
-        return (int)(
+        return (
             Current
             + gear.Level * LevelUnit
             + gear.Phase * PhaseUnit
@@ -57,9 +57,9 @@ public static class GearProgress
     /// gives 1,050,000,000..1,059,999,999.
     /// </summary>
     public static (int Min, int Max) LevelRange(int minLevel, int maxLevel) =>
-        ((int)Math.Min(int.MaxValue, 1_000_000_000 + Math.Max(0, minLevel) * 10_000_000L),
+        ((int)Math.Min(int.MaxValue, Current + Math.Max(0, minLevel) * (long)LevelUnit),
          (int)Math.Min(int.MaxValue,
-             1_000_000_000 + maxLevel * 10_000_000L + 10_000_000L - 1));
+             Current + maxLevel * (long)LevelUnit + LevelUnit - 1));
 
     public static GearItem Of(ContentRegistry content, ItemId item, int stored)
     {
@@ -87,7 +87,7 @@ public static class GearProgress
 
         var def = content[item].Gear;
 
-        GearItem v2;
+        GearItem old;
         // Legacy numbers hold only a count, and the tier comes from the stored item id; a weapon
         // whose id gives legacy tier 3 and count 4 becomes level 24, phase 2, while other gear
         // gets two levels per count.
@@ -95,17 +95,17 @@ public static class GearProgress
         {
             var tier = content.LegacyTierOf(storedItem) - 1;
             var number = Math.Max(0, stored);
-            v2 = def?.Slot == GearSlot.Weapon
-                ? new GearItem(id, item, 10 * tier + number, tier)
+            old = def?.Slot == GearSlot.Weapon
+                ? new GearItem(id, item, V1LevelsPerPhase * tier + number, tier)
                 : new GearItem(id, item, 2 * number, tier);
         }
-        else v2 = Unpack(id, item, stored);
+        else old = Unpack(id, item, stored);
 
         return GearRules.Clamp(
             content,
             def is null
-                ? v2
-                : FromV1(content, def, v2));
+                ? old
+                : FromV1(content, def, old));
     }
 
     static GearItem Unpack(

@@ -6,7 +6,7 @@ using MemoryPack;
 namespace Game.Core.Protocol;
 
 /// <summary>
-/// Server to subscriber: the finder's current phase and, while one is running, its progress (design/QUEUEFINDER.md, Decisions: [SETUP]). Sent on change only; <see cref="QueueFinder.Queued"/> derives the subscriber's pending state from the listings list this interface conveys, and this message supplies the rest. <c>Phase</c> = <see cref="FinderPhase.None"/> clears the receiver (listing gone, off standby). <c>Phase</c> = <see cref="FinderPhase.Searching"/> populates the receiver; <c>Ready</c> recounts each time; <c>Theme</c> is the listing's theme for display (design/THEME.md); <c>End</c> carries the reason the search last stopped (none while running).
+/// Server to subscriber: the finder's current phase and, while one is running, its progress. Sent on change only; <see cref="QueueFinder.Queued"/> derives the subscriber's pending state from the listings list this interface conveys, and this message supplies the rest. <c>Phase</c> = <see cref="FinderPhase.None"/> clears the receiver (listing gone, off standby). <c>Phase</c> = <see cref="FinderPhase.Searching"/> populates the receiver; <c>Ready</c> recounts each time; <c>Theme</c> is the listing's theme for display; <c>End</c> carries the reason the search last stopped (none while running).
 /// </summary>
 /// <param name="Phase"><see cref="FinderPhase"/>.</param>
 /// <param name="Theme">The listing's <see cref="DungeonTheme"/>.</param>
@@ -26,7 +26,7 @@ public sealed partial record FinderChanged(FinderPhase Phase, DungeonTheme Theme
 }
 
 /// <summary>
-/// Server to subscriber: the bag's overflow (designs/EQUIP.md); sent on change,
+/// Server to subscriber: the bag's overflow; sent on change,
 /// bag full only, empty until a loot does not fit.
 /// </summary>
 /// <param name="Stacks">Overflow stacks <see cref="ItemStack"/>.</param>
@@ -34,8 +34,8 @@ public sealed partial record FinderChanged(FinderPhase Phase, DungeonTheme Theme
 public sealed partial record OverflowChanged(ItemStack[] Stacks) : IServerMessage;
 
 /// <summary>
-/// Server to subscriber: each kind's <c>StorageLimit</c>
-/// (database Rules Changes 2 and 9). The overflow's limit is not here: it is
+/// Server to subscriber: each kind's <c>StorageLimit</c>.
+/// The overflow's limit is not here: it is
 /// not a kind, and <c>FullInventory</c> removes it.
 /// </summary>
 /// <param name="Bag">The <c>Bag</c>'s <c>StorageLimit</c>.</param>

@@ -300,8 +300,8 @@ public static class MessageValidation
         // The length checks come before Contains, Distinct and All, so with || short-circuiting
         // those scans only run on arrays of at most 64 entries.
         if (upgrade.WorkbenchId <= 0 || upgrade.GearId == Guid.Empty ||
-            upgrade.Fodder is not { } fodder || fodder.Length > 64 ||
-            upgrade.Whetstones is not { } whetstones || whetstones.Length > 64 ||
+            upgrade.Fodder is not { } fodder || fodder.Length > MaxFeed ||
+            upgrade.Whetstones is not { } whetstones || whetstones.Length > MaxFeed ||
             fodder.Length + whetstones.Length == 0 ||
             fodder.Contains(Guid.Empty) || fodder.Contains(upgrade.GearId) ||
             fodder.Distinct().Count() != fodder.Length ||
@@ -347,7 +347,7 @@ public static class MessageValidation
         Welcome welcome => IsName(welcome.DisplayName) && IsName(welcome.IslandName) &&
             welcome.IslandLevel is >= 0 and <= MaxIslandLevel && welcome.IslandLayout <= MaxIslandLayouts &&
             welcome.Objects != null && welcome.Objects.All(o => o != null) && IsValid(welcome.Inventory) && IsFinite(welcome.Player),
-        LettersChanged letters => letters.Done is { Length: <= 1024 } && letters.Open is { Length: <= 1024 } && letters.News is { Length: <= 1024 } &&
+        LettersChanged letters => letters.Done is { Length: <= MaxLetters } && letters.Open is { Length: <= MaxLetters } && letters.News is { Length: <= MaxLetters } &&
             letters.Done.Concat(letters.News).All(id => id is { Length: >= 1 and <= 64 }) &&
             letters.Open.All(open => open is { Letter: { Length: >= 1 and <= 64 } } && open.Count >= 0),
         IslandNamed named => IsName(named.Name),
@@ -369,7 +369,7 @@ public static class MessageValidation
         MoveSlowed slowed => slowed.LastInput >= slowed.FirstInput && slowed.LastInput - slowed.FirstInput <= MaxSlowInputs &&
             float.IsFinite(slowed.Share) && slowed.Share is >= 0 and <= 1,
         MovePushed pushed => pushed.LastInput >= pushed.FirstInput && pushed.LastInput - pushed.FirstInput <= MaxPushInputs &&
-            float.IsFinite(pushed.Step.X) && float.IsFinite(pushed.Step.Y) && pushed.Step.Length() <= 0.34f,
+            float.IsFinite(pushed.Step.X) && float.IsFinite(pushed.Step.Y) && pushed.Step.Length() <= CharacterMotor.MaxLungeStep,
         StatsChanged stats => IsValid(stats.Stats),
         BuffsChanged buffs => buffs.Buffs is { Length: <= MaxBuffs } && buffs.Buffs.All(b => b is { } && b.Label is { Length: <= MaxBuffLabel } && b.Stacks >= 1 && Enum.IsDefined(b.Stat) && double.IsFinite(b.Value) &&
             IsDuration(b.Seconds) && b.Target is null or >= -2 and <= 4),
@@ -377,8 +377,8 @@ public static class MessageValidation
         EntityDied died => float.IsFinite(died.RespawnSeconds) && died.RespawnSeconds >= 0,
         EntityRespawned respawned => IsFinite(respawned.Position),
         EnemyJoined enemy => IsFinite(enemy.State) && IsValidHealth(enemy.Health, enemy.MaxHealth),
-        TelegraphStarted telegraph => telegraph.Attack < 8 && IsFinite(telegraph.Origin) && IsFinite(telegraph.Direction),
-        TelegraphWarned warning => warning.Attack < 8 && IsFinite(warning.Origin) && IsFinite(warning.Direction),
+        TelegraphStarted telegraph => telegraph.Attack < EnemyDef.MaxAttacks && IsFinite(telegraph.Origin) && IsFinite(telegraph.Direction),
+        TelegraphWarned warning => warning.Attack < EnemyDef.MaxAttacks && IsFinite(warning.Origin) && IsFinite(warning.Direction),
         ZoneWelcome zone => Enum.IsDefined(zone.Tier) && zone.Name is { Length: <= MaxZoneNameLength } && zone.MaxPlayers > 0,
         ZonePlayerCount count => count.Players >= 0,
         LootDropped loot => IsFinite(loot.Position) && IsValidLoot(loot.Stacks, loot.Gear),
@@ -389,8 +389,8 @@ public static class MessageValidation
         WorldEventProgress progress => progress.Goal > 0 && progress.Defeated >= 0 && progress.Defeated <= progress.Goal,
         WorldEventEnded ended => IsValidLoot(ended.Stacks, ended.Gear),
         GroupChanged group => group.LeaderId is { Length: <= MaxNameLength } &&
-            group.Members is { Length: <= 6 } && group.Members.All(m => m is { EntityId: >= 0, PlayerId.Length: <= MaxNameLength, Name.Length: <= MaxNameLength }),
-        GroupInvites invites => invites.Invites is { Length: <= 16 } &&
+            group.Members is { Length: <= Groups.GroupLimits.MaxMembers } && group.Members.All(m => m is { EntityId: >= 0, PlayerId.Length: <= MaxNameLength, Name.Length: <= MaxNameLength }),
+        GroupInvites invites => invites.Invites is { Length: <= MaxInvites } &&
             invites.Invites.All(i => i is { InviterName.Length: <= MaxNameLength } && float.IsFinite(i.SecondsLeft)),
         ExperienceChanged xp => xp is { Total: >= 0, Level: >= 1, Into: >= 0, Size: >= 0, Gained: >= 0 } &&
             (xp.Size == 0 || xp.Into < xp.Size),
@@ -414,7 +414,7 @@ public static class MessageValidation
             (interacted.Tier == 0 || Enum.IsDefined((Zones.ZoneTier)interacted.Tier)),
         CrowdPositions crowd => IsFinite(crowd.Own.State) && crowd.Others != null &&
             crowd.Others.Length <= 936 &&
-            crowd.Others.Length % 13 == 0,
+            crowd.Others.Length % CrowdPacking.EntityBytes == 0,
         TradeAccountChanged account => account is not null && account.Coins >= 0 && account.PlayedSeconds >= 0 && account.SoldToday >= 0 &&
             account.Stacks is not null && account.Gear is not null &&
             account.Stacks.All(s => s.Count > 0) && account.Gear.All(g => g is { Level: >= 0 }),
@@ -432,20 +432,20 @@ public static class MessageValidation
         OrderDone done => Enum.IsDefined(done.Command) && done is
             { Count: >= 0, Coins: >= 0, Open: >= 0 },
         AuctionAccountChanged account => account is
-        { Lots.Length: <= 100, Results.Length: <= 50 } &&
+        { Lots.Length: <= MaxAuctionLots, Results.Length: <= MaxAuctionResults } &&
             account.Lots.All(IsValid) &&
             account.Results.All(r => r is { Level: >= 0, Price: > 0, Fee: >= 0 } && Enum.IsDefined(r.Kind)) &&
             (account.Pickups is null || account.Pickups.Length <= MaxAuctionLots) &&
             (account.Pickups ?? []).All(p => p is not null && p.Level >= 0 && p.Price > 0 && p.Gear != Guid.Empty),
-        AuctionPage page => page.Lots is { Length: <= 50 } && page.Lots.All(IsValid),
+        AuctionPage page => page.Lots is { Length: <= MaxAuctionPage } && page.Lots.All(IsValid),
         AuctionDone done => Enum.IsDefined(done.Command) && done is
             { AuctionId: > 0, Level: >= 0, Coins: >= 0 },
         ChatLine line => Enum.IsDefined(line.Channel) && IsName(line.PlayerId) && IsName(line.Name) &&
-            line.Text is { Length: >= 1 and <= 1000 },
+            line.Text is { Length: >= 1 and <= MaxChatText },
         FriendsChanged friends => Enum.IsDefined(friends.Visits) &&
-            friends.Friends is { Length: <= 500 } && friends.Friends.All(f => f is { } && IsName(f.PlayerId) && IsName(f.Name) && Enum.IsDefined(f.Place)) &&
+            friends.Friends is { Length: <= MaxSocialList } && friends.Friends.All(f => f is { } && IsName(f.PlayerId) && IsName(f.Name) && Enum.IsDefined(f.Place)) &&
             IsValid(friends.Incoming) && IsValid(friends.Outgoing) && IsValid(friends.Blocked) &&
-            friends.GuildInvites is { Length: <= 500 } && friends.GuildInvites.All(i => i is { } && IsName(i.GuildName) && IsName(i.InviterName)),
+            friends.GuildInvites is { Length: <= MaxSocialList } && friends.GuildInvites.All(i => i is { } && IsName(i.GuildName) && IsName(i.InviterName)),
         GuildChanged guild => IsName(guild.Name) && IsName(guild.OwnId) &&
             guild.Members is { Length: <= 500 } && guild.Members.All(m => m is { } && m.DaysAway >= 0 && IsName(m.PlayerId) && IsName(m.Name) && Enum.IsDefined(m.Rank) && Enum.IsDefined(m.Place)),
         OverflowChanged overflow => overflow.Stacks is not null && overflow.Stacks.All(s => s.Count > 0),
@@ -472,7 +472,7 @@ public static class MessageValidation
                     && address.Theme == trip.Theme && address.Difficulty == trip.Difficulty,
                 _ => false,
             };
-        if (!Enum.IsDefined(trip.Phase) || trip.LeaderName is not { Length: <= 32 } || !IsDuration(trip.SecondsLeft)) return false;
+        if (!Enum.IsDefined(trip.Phase) || trip.LeaderName is not { Length: <= MaxNameLength } || !IsDuration(trip.SecondsLeft)) return false;
         if (trip.Coming is < 0 or > 6 || trip.Asked is < 0 or > 6) return false;
         // Reads as "From is null, or From is non-empty and not a valid zone id". Because && binds
         // tighter than ||, an empty From passes.
@@ -492,7 +492,7 @@ public static class MessageValidation
         // null and size.
         ObjectId: > 0,
         Name.Length: <= 64,
-        Goods: { Length: <= 16 } goods,
+        Goods: { Length: <= MaxGoods } goods,
         Radius: > 0,
     } && Enum.IsDefined(use.Service) && float.IsFinite(use.Radius) &&
         (use.Tier == 0 || Enum.IsDefined((Zones.ZoneTier)use.Tier)) &&
@@ -516,7 +516,7 @@ public static class MessageValidation
     /// Null fails and empty passes. Any string of up to 32 characters is accepted, so this bounds
     /// the length only.
     /// </summary>
-    static bool IsName(string? name) => name != null && name.Length <= 32;
+    static bool IsName(string? name) => name != null && name.Length <= MaxNameLength;
 
     /// <summary>
     /// Null lists and null entries fail. Incoming requests, outgoing requests and the block list

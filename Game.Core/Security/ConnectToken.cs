@@ -155,7 +155,7 @@ public static class ConnectTokens
     /// <summary>
     /// Header, 12-byte nonce, 16-byte tag and at least one byte of claims: 2 + 12 + 16 + 1 = 31.
     /// </summary>
-    const int MinSealedBytes = HeaderSize + 12 + 16 + 1;
+    const int MinSealedBytes = HeaderSize + Aead.NonceSize + Aead.TagSize + 1;
 
     /// <summary>Liest einen Base64-Schlüssel; alles außer genau <see cref="KeySize"/> Bytes ergibt null.</summary>
     public static byte[]? ParseServerKey(string text)
@@ -202,7 +202,7 @@ public static class ConnectTokens
             RandomNumberGenerator.GetBytes(ConnectTokens.KeySize),
             RandomNumberGenerator.GetBytes(ConnectTokens.KeySize), atDungeonGate);
         byte[] claimBytes = MemoryPackSerializer.Serialize(claims);
-        if (HeaderSize + 12 + claimBytes.Length + 16 > MaxSealedBytes)
+        if (HeaderSize + Aead.NonceSize + claimBytes.Length + Aead.TagSize > MaxSealedBytes)
         {
             CryptographicOperations.ZeroMemory(claimBytes);
             throw new ArgumentException("The claims are too large for the sealed hull.");
@@ -210,15 +210,15 @@ public static class ConnectTokens
 
         // Layout: version byte, algorithm byte, 12-byte nonce, ciphertext as long as the claims,
         // then the 16-byte tag.
-        byte[] sealed_hull = new byte[HeaderSize + 12 + claimBytes.Length + 16];
+        byte[] sealed_hull = new byte[HeaderSize + Aead.NonceSize + claimBytes.Length + Aead.TagSize];
         sealed_hull[0] = ConnectToken.CurrentVersion;
         sealed_hull[1] = (byte)algo;
-        Span<byte> nonce = sealed_hull.AsSpan(HeaderSize, 12);
+        Span<byte> nonce = sealed_hull.AsSpan(HeaderSize, Aead.NonceSize);
         // A random nonce is enough because each token is sealed once and shares no counter with
         // others.
         RandomNumberGenerator.Fill(nonce);
-        Span<byte> body = sealed_hull.AsSpan(HeaderSize + 12, claimBytes.Length);
-        Span<byte> tag = sealed_hull.AsSpan(HeaderSize + 12 + claimBytes.Length, 16);
+        Span<byte> body = sealed_hull.AsSpan(HeaderSize + Aead.NonceSize, claimBytes.Length);
+        Span<byte> tag = sealed_hull.AsSpan(HeaderSize + Aead.NonceSize + claimBytes.Length, Aead.TagSize);
         // The header bytes go in as associated data, so changing the version or algorithm breaks
         // the tag; the cipher key is disposed right after sealing.
         using (AeadKey key = AeadKey.Create(algo, serverKey))
@@ -249,12 +249,12 @@ public static class ConnectTokens
         // key makes every token fail.
         if (serverKey.Length != ConnectTokens.KeySize) return TokenRejection.Forged;
 
-        ReadOnlySpan<byte> nonce = sealedClaims.Slice(HeaderSize, 12);
+        ReadOnlySpan<byte> nonce = sealedClaims.Slice(HeaderSize, Aead.NonceSize);
         // The body length follows from the total: a 300-byte hull gives 300 - 2 - 12 - 16 = 270
         // bytes of ciphertext.
-        int bodyLength = sealedClaims.Length - HeaderSize - 12 - 16;
-        ReadOnlySpan<byte> body = sealedClaims.Slice(HeaderSize + 12, bodyLength);
-        ReadOnlySpan<byte> tag = sealedClaims.Slice(HeaderSize + 12 + bodyLength, 16);
+        int bodyLength = sealedClaims.Length - HeaderSize - Aead.NonceSize - Aead.TagSize;
+        ReadOnlySpan<byte> body = sealedClaims.Slice(HeaderSize + Aead.NonceSize, bodyLength);
+        ReadOnlySpan<byte> tag = sealedClaims.Slice(HeaderSize + Aead.NonceSize + bodyLength, Aead.TagSize);
         byte[] plain = new byte[bodyLength];
         try
         {

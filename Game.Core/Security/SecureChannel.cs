@@ -25,7 +25,7 @@ public sealed class SecureChannel : IDisposable
     /// <summary>
     /// Each packet is the payload plus 25 bytes, so a 100-byte payload becomes 125.
     /// </summary>
-    public const int Overhead = HeaderSize + 16;
+    public const int Overhead = HeaderSize + Aead.TagSize;
     const int Lanes = 3;
 
     readonly AeadKey _sendKey;
@@ -76,11 +76,11 @@ public sealed class SecureChannel : IDisposable
         packet = packet[..(payload.Length + Overhead)];
         packet[0] = (byte)lane;
         BinaryPrimitives.WriteUInt64LittleEndian(packet[1..9], next + 1);
-        Span<byte> nonceBytes = stackalloc byte[12];
+        Span<byte> nonceBytes = stackalloc byte[Aead.NonceSize];
         FillNonce(nonceBytes, packet);
         _sendKey.Seal(nonceBytes, payload,
                       packet.Slice(HeaderSize, payload.Length),
-                      packet.Slice(HeaderSize + payload.Length, 16), packet[..HeaderSize]);
+                      packet.Slice(HeaderSize + payload.Length, Aead.TagSize), packet[..HeaderSize]);
         return packet.Length;
     }
 
@@ -94,11 +94,11 @@ public sealed class SecureChannel : IDisposable
             return OpenResult.Malformed;
         lane = (Lane)packet[0];
         int bodyLength = packet.Length - Overhead;
-        Span<byte> nonce = stackalloc byte[12];
+        Span<byte> nonce = stackalloc byte[Aead.NonceSize];
         FillNonce(nonce, packet);
         byte[] plain = new byte[bodyLength];
         if (!_receiveKey.TryOpen(nonce, packet.Slice(HeaderSize, bodyLength),
-                                 packet.Slice(HeaderSize + bodyLength, 16), plain, packet[..HeaderSize]))
+                                 packet.Slice(HeaderSize + bodyLength, Aead.TagSize), plain, packet[..HeaderSize]))
             return OpenResult.Forged;
         ulong sequence = BinaryPrimitives.ReadUInt64LittleEndian(packet[1..9]);
         // Replay is checked after the tag, so forged packets cannot move the window, while a

@@ -4,10 +4,11 @@
  * centre, shapes the horizontal velocity from input, dodge and ledge slide, and runs the jump and
  * gravity rules. It then moves horizontally in substeps with PushOut and finally settles the
  * height against ceilings and supports. The per-thread lists are shared scratch space for every
- * query, so each query fills them and reads them before the next one starts. 0.033333335f is the
- * tick length used throughout, and 0.09f is Radius squared.
+ * query, so each query fills them and reads them before the next one starts. FixedTick.Seconds is
+ * the tick length used throughout, and 0.09f is Radius squared.
  */
 using System.Numerics;
+using Game.Core.Simulation;
 
 namespace Game.Core.Physics;
 
@@ -71,7 +72,7 @@ public static class CharacterMotor
   float time = wish == Vector2.Zero || Vector2.Dot(wish, horizontal) < 0f ? tuning.StopSeconds : tuning.AccelSeconds;
   // The largest change per tick is speed/time per second, scaled by AirControl in the air. For
   // example, speed 4.5 with time 0.15 allows 1 m/s of change per tick.
-  horizontal = time <= 0f || speed <= 0f ? wish : MoveTowards(horizontal, wish, speed / time * (state.Grounded ? 1f : tuning.AirControl) * 0.033333335f);
+  horizontal = time <= 0f || speed <= 0f ? wish : MoveTowards(horizontal, wish, speed / time * (state.Grounded ? 1f : tuning.AirControl) * FixedTick.Seconds);
 
   int dodgeTicks = Math.Max(0, state.DodgeTicks - 1);
   bool dodge = dodgeTicks == 0 && input.Dodge && tuning.DodgeTicks > 0 && state.Grounded && slide == Vector2.Zero && speed > 0f;
@@ -112,7 +113,7 @@ public static class CharacterMotor
    if (input.Jump && MathF.Abs(vertical) < tuning.ApexSpeed) gravity *= tuning.ApexFactor;
    else if (vertical < 0f) gravity *= tuning.FallFactor;
    else if (vertical > 0f && !input.Jump) gravity *= tuning.ReleaseFactor;
-   vertical = MathF.Max(vertical - gravity * 0.033333335f, -tuning.TerminalSpeed);
+   vertical = MathF.Max(vertical - gravity * FixedTick.Seconds, -tuning.TerminalSpeed);
   }
 
   // A grounded body lifts its collision bottom so low edges are stepped over rather than blocking.
@@ -123,7 +124,7 @@ public static class CharacterMotor
   float top = footY + Height;
   float lungeLength = input.Lunge.Length();
   Vector2 lunge = lungeLength > MaxLungeStep ? input.Lunge * (MaxLungeStep / lungeLength) : input.Lunge;
-  Vector2 move = horizontal * 0.033333335f + lunge;
+  Vector2 move = horizontal * FixedTick.Seconds + lunge;
   // Splits the move so no substep exceeds 0.15. For example, a move of 0.4 becomes 3 substeps of
   // about 0.133, each far shorter than the 0.6 footprint.
   int steps = Math.Max(1, (int)MathF.Ceiling(move.Length() / 0.15f));
@@ -136,14 +137,14 @@ public static class CharacterMotor
    // Keeps the whole footprint inside the world extent.
    moved = Vector2.Clamp(moved, min + new Vector2(Radius), max - new Vector2(Radius));
   }
-  Vector2 actual = (moved - centre) / 0.033333335f;
+  Vector2 actual = (moved - centre) / FixedTick.Seconds;
   // After hitting a wall, the velocity becomes the movement actually made, so speed into the wall
   // does not build up. A lunge is left out of this because its offset is not velocity.
   if (lunge == Vector2.Zero && actual.LengthSquared() < horizontal.LengthSquared()) horizontal = actual;
   // On the last dash tick, the speed drops back to normal speed.
   if (dashing && dodgeTicks == tuning.DodgeCooldownTicks + 1 && horizontal.Length() > speed) horizontal = Vector2.Normalize(horizontal) * speed;
 
-  float newY = footY + vertical * 0.033333335f;
+  float newY = footY + vertical * FixedTick.Seconds;
   if (vertical > 0f)
   {
    // The ceiling is checked only while rising. The head stops under the lowest solid above it, and

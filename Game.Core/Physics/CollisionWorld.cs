@@ -107,8 +107,8 @@ public sealed class CollisionWorld
                 int z = Map.OriginVoxelZ + mz;
                 // Voxel x = 10 spans 1.25 m to 1.375 m.
                 var cell = new Aabb(
-                    new((float)x / 8, bottom, (float)z / 8),
-                    new((float)(x + 1) / 8, (float)Map.GetHeight(mx, mz) / 8, (float)(z + 1) / 8));
+                    new((float)x / VoxelsPerMetre, bottom, (float)z / VoxelsPerMetre),
+                    new((float)(x + 1) / VoxelsPerMetre, (float)Map.GetHeight(mx, mz) / VoxelsPerMetre, (float)(z + 1) / VoxelsPerMetre));
                 if (cell.Intersects(region)) solids.Add(cell);
             }
     }

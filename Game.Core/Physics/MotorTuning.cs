@@ -24,8 +24,8 @@ public sealed record MotorTuning()
         AccelSeconds = 0,
         StopSeconds = 0,
         AirControl = 1,
-        JumpSpeed = 6.2f,
-        Gravity = 20f,
+        JumpSpeed = CharacterMotor.JumpSpeed,
+        Gravity = CharacterMotor.Gravity,
         FallFactor = 1f,
         ReleaseFactor = 1f,
         ApexFactor = 1f,
@@ -193,7 +193,7 @@ public sealed record MotorTuning()
     /// <see cref="DodgeDistance"/> in <see cref="DodgeTicks"/> at 30 ticks a
     /// second; zero when there is no dodge.
     /// </summary>
-    public float DodgeSpeed => DodgeTicks <= 0 ? 0 : DodgeDistance * 30 / DodgeTicks;
+    public float DodgeSpeed => DodgeTicks <= 0 ? 0 : DodgeDistance * Simulation.FixedTick.Rate / DodgeTicks;
 
     /// <summary>
     /// Whether a character is mid-dodge: true while

@@ -84,7 +84,7 @@ public sealed class InterpolationBuffer
             var extrapolated = newest.State;
             // Ticks are turned into seconds at 30 per second, so 3 ticks move the replica by
             // Velocity × 0.1 s. Every other field is kept from the newest snapshot.
-            extrapolated = extrapolated with { Position = newest.State.Position + newest.State.Velocity * (float)(ticks / 30d) };
+            extrapolated = extrapolated with { Position = newest.State.Position + newest.State.Velocity * (float)(ticks / FixedTick.Rate) };
             state = extrapolated;
             return true;
         }

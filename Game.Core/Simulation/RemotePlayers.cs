@@ -147,7 +147,7 @@ public sealed class SnapshotClock
     {
         // Local seconds become ticks at 30 per second, so tick 300 seen at 9.5 s gives a sample of
         // 300 - 285 = 15.
-        double sample = tick - localSeconds * 30;
+        double sample = tick - localSeconds * FixedTick.Rate;
         // With an offset of 14.6, a sample of 15 is within 5 ticks and moves the offset by 0.05 x
         // 0.4, to 14.62. A sample of 21 differs by 6.4 and replaces the offset outright.
         if (!Started || Math.Abs(sample - _offset) > ResyncTicks)
@@ -162,5 +162,5 @@ public sealed class SnapshotClock
     }
 
     /// <summary>The fractional simulation tick portraying <paramref name="localSeconds"/>, <see cref="DelayTicks"/> behind.</summary>
-    public double RenderTick(double localSeconds) => localSeconds * 30 + _offset - DelayTicks;
+    public double RenderTick(double localSeconds) => localSeconds * FixedTick.Rate + _offset - DelayTicks;
 }

@@ -329,8 +329,7 @@ public static class MessageValidation
         // Checked first so that a NaN or infinite component is rejected before the length is
         // computed.
         if (!IsFinite(aim)) return false;
-        var length = aim.Length();
-        return length is >= 0.5f and <= 2f;
+        return aim.Length() is >= 0.5f and <= 2f;
     }
 
     /// <summary>

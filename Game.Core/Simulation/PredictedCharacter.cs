@@ -191,11 +191,9 @@ public sealed class PredictedCharacter
         uint sequence)
     {
         Vector2 push = Push.At(sequence);
-        bool pulled = push != Vector2.Zero;
-        ref readonly CharacterState before = ref state;
-        MoveInput moved = pulled ? input with { Lunge = input.Lunge + push } : input;
+        MoveInput moved = push != Vector2.Zero ? input with { Lunge = input.Lunge + push } : input;
         return CharacterMotor.Step(
-            in before,
+            in state,
             in moved,
             world,
             MotorTuning.Current,

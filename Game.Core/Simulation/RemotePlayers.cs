@@ -96,8 +96,7 @@ public sealed class RemotePlayers
                     _buffers.Add(entity.EntityId, buffer = new InterpolationBuffer());
                 }
 
-                CharacterState state = entity.State;
-                buffer.Add(positions.Tick, in state);
+                buffer.Add(positions.Tick, entity.State);
             }
         }
     }

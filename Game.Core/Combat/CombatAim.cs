@@ -40,7 +40,7 @@ public static class CombatAim
     /// stopping <see cref="LungeStandOff"/> short of its cylinder and at most <see cref="LungeMetres"/>.
     /// <c>null</c> keeps the current aim.
     /// </summary>
-    public static (Vector3 Aim, Vector2 Los)? Lunge(
+    public static (Vector3 Aim, Vector2 Step)? Lunge(
         Vector3 feet,
         Vector3 aim,
         float arcDegrees,

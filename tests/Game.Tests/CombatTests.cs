@@ -196,7 +196,7 @@ public class CombatTests
             [(new Vector3(0, 0, 2.9f), Body), (new Vector3(1.5f, 0, 2), Body), (new Vector3(0, 0, -1.5f), Body)]);
         Assert.NotNull(lunge);
         Near(new Vector3(1.2f, 0.5f, 1.6f), lunge.Value.Aim);
-        Assert.True(Vector2.Distance(new Vector2(0.48f, 0.64f), lunge.Value.Los) < 1e-3f);
+        Assert.True(Vector2.Distance(new Vector2(0.48f, 0.64f), lunge.Value.Step) < 1e-3f);
         Assert.Null(CombatAim.Lunge(Vector3.Zero, Vector3.UnitZ, 90, [(new Vector3(0, 0, 10), Body)]));
     }
 

@@ -235,10 +235,10 @@ public sealed class ContentRegistry
     public ItemId Variant(ItemId item, int rarity, int? element = null, int? set = null)
     {
         // Items that are not gear, and gear with no Piece, are returned unchanged.
-        var kind = this[item].Gear;
-        if (kind?.Piece is not { } piece) return item;
-        element ??= kind.Element;
-        set ??= kind.Set;
+        var ownGear = this[item].Gear;
+        if (ownGear?.Piece is not { } piece) return item;
+        element ??= ownGear.Element;
+        set ??= ownGear.Set;
         // Scans every item in registration order and returns the first match. If the requested
         // rarity equals the item's own, the item itself may be that match. For example, for a
         // piece with rarity 1, element 2 and set 0, asking for rarity 3 finds the first item of
@@ -281,10 +281,10 @@ public sealed class ContentRegistry
         // The set slot never comes from the kit. It comes only from the named weapon's set, and is
         // null for an item with no set.
         if (slot == AbilitySlot.Set) return set is null ? null : Ability(set.Ability);
-        var kind = this[kit].AbilityOf(slot);
+        var ability = this[kit].AbilityOf(slot);
         // The kit's ability name is replaced by the set's variant only when Variant gives a
         // non-null name. Ability throws if the resulting name is not registered.
-        return Ability(set?.Variant(kind) ?? kind);
+        return Ability(set?.Variant(ability) ?? ability);
     }
 
     /// Whether some ability of the world wears this name: an element's

@@ -84,15 +84,15 @@ public sealed record BestiaryRules(
         foreach (var (id, count) in kills)
             if (content.TryGetEnemy(id, out var enemy))
             {
-                // Despite its name, ladders holds the single tier number this enemy's kills have
-                // reached on its own ladder.
-                var ladders = TierOf(content[enemy], count);
+                // enemyTier holds the single tier number this enemy's kills have reached on its own
+                // ladder.
+                var enemyTier = TierOf(content[enemy], count);
 
-                tier += ladders;
+                tier += enemyTier;
                 // Points are worked out per enemy from that enemy's own tier, not from the running
                 // total. With TalentPointTiers [1, 3], one enemy at tier 3 and another at tier 1
                 // give a tier of 4 and 2 + 1 = 3 points.
-                talentPoints += TalentPointsAt(ladders);
+                talentPoints += TalentPointsAt(enemyTier);
             }
 
         // Returns the summed tier count across all known enemies and the talent points earned on

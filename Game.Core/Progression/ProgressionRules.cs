@@ -54,12 +54,12 @@ public sealed record ProgressionRules(
     {
         ArgumentNullException.ThrowIfNull(ascension);
         ArgumentNullException.ThrowIfNull(def);
-        var worn = def.Slot == GearSlot.Weapon ? ascension.Weapon : ascension.Worn;
+        var cost = def.Slot == GearSlot.Weapon ? ascension.Weapon : ascension.Worn;
         var factor =
             Rarities.Count == 0 ? 1 : Rarities[Math.Clamp(def.Rarity, 0, Rarities.Count - 1)].AscensionCost;
         return factor == 1
-            ? worn
-            : [.. worn.Select(i => i with { Count = Grown(i.Count, factor) })];
+            ? cost
+            : [.. cost.Select(i => i with { Count = Grown(i.Count, factor) })];
     }
 
     public RefineRules Refine { get; init; }

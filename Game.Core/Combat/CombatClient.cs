@@ -119,13 +119,13 @@ public sealed class CombatClient
 		_repeats.Add((command, Repeats));
 		// the character's attack speed shortens the slot's cooldown.
 		_ready[(int)slot] = localSeconds
-			+ CombatRules.CooldownTicks(ability, AttackSpeed) / 30.0;
+			+ CombatRules.CooldownTicks(ability, AttackSpeed) / (double)FixedTick.Rate;
 		// Ticks become seconds at 30 per second here and above, so a 45-tick cast ends 1.5 s
 		// later. Only projectile casts start a held shot, and its first aim update can go one tick
 		// after the cast.
-		_castEnd = localSeconds + CombatRules.CastTicks(ability) / 30.0;
+		_castEnd = localSeconds + CombatRules.CastTicks(ability) / (double)FixedTick.Rate;
 		(_shooting, _nextAim) = (ability.Kind == AbilityKind.Projectile,
-			localSeconds + (1.0 / 30));
+			localSeconds + (1.0 / FixedTick.Rate));
 		Used?.Invoke(ability, slot, aim);
 		return ability;
 	}
@@ -147,7 +147,7 @@ public sealed class CombatClient
 		// The aim carries the current sequence number, which ties it to the latest cast.
 		_session.Send(new AimCommand(_sequence, Vector3.Normalize(aim)));
 		(_shooting, _nextAim) =
-			(!settled, localSeconds + (1.0 / 30));
+			(!settled, localSeconds + (1.0 / FixedTick.Rate));
 	}
 	private double AttackSpeed
 	{

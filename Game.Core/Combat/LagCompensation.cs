@@ -3,6 +3,8 @@
  * or lies past the server tick is forged. Otherwise the gap back to it is accepted when it fits
  * under a ceiling, and cut to the ceiling when it does not.
  */
+using Game.Core.Simulation;
+
 namespace Game.Core.Combat;
 
 /// <summary>
@@ -43,7 +45,7 @@ public static class LagCompensation
             // The round trip lowers the ceiling only for short trips: 100 ms gives 3 + 3 + 2 + 3 =
             // 11 ticks, while 150 ms or more reaches 12.5 and the flat cap holds.
             ceiling = Math.Min(ceiling,
-                rtt / 1000d * 30d + 3d + TimingTicks + SlackTicks);
+                rtt / 1000d * FixedTick.Rate + 3d + TimingTicks + SlackTicks);
         }
 
         if (wanted > ceiling)

@@ -273,8 +273,8 @@ public static class Telegraphs
 
         var tiles = new List<TelegraphTile>();
         // Bounds of the height map in metres.
-        var mapOrigin = new Vector2(map.OriginVoxelX, map.OriginVoxelZ) / 8f;
-        var mapEnd = new Vector2(map.OriginVoxelX + map.SizeX, map.OriginVoxelZ + map.SizeZ) / 8f;
+        var mapOrigin = new Vector2(map.OriginVoxelX, map.OriginVoxelZ) / HeightMap.VoxelsPerMetre;
+        var mapEnd = new Vector2(map.OriginVoxelX + map.SizeX, map.OriginVoxelZ + map.SizeZ) / HeightMap.VoxelsPerMetre;
         for (int cz = minZ; cz <= maxZ; cz++)
         {
             for (int cx = minX; cx <= maxX; cx++)

@@ -237,9 +237,9 @@ public sealed record AbilityDef(
                 yield return FormattableString.Invariant($"{owner}'s zone is {Radius} m wide (0.5 to {MaxRadius} m).");
             }
 
-            if (!InRange(Zone.Seconds, 0.1f, 30f))
+            if (!InRange(Zone.Seconds, 0.1f, AbilityZone.MaxSeconds))
             {
-                yield return FormattableString.Invariant($"{owner} leaves a zone for {Zone.Seconds} s (0.1 to {30f} s).");
+                yield return FormattableString.Invariant($"{owner} leaves a zone for {Zone.Seconds} s (0.1 to {AbilityZone.MaxSeconds} s).");
             }
 
             // The upper bound is the zone's own Seconds, held to at least 0.1. Example: with
@@ -272,9 +272,9 @@ public sealed record AbilityDef(
                 yield return FormattableString.Invariant($"{owner}'s zone heals {Zone.Heal} % of max health (0 to {MaxHeal} %).");
             }
 
-            if (!double.IsFinite(Zone.Pull) || Zone.Pull is < 0d or > 5d)
+            if (!double.IsFinite(Zone.Pull) || Zone.Pull is < 0d or > AbilityZone.MaxPull)
             {
-                yield return FormattableString.Invariant($"{owner}'s zone pulls at {Zone.Pull} m/s (0 to {5d} m/s).");
+                yield return FormattableString.Invariant($"{owner}'s zone pulls at {Zone.Pull} m/s (0 to {AbilityZone.MaxPull} m/s).");
             }
 
             if (!double.IsFinite(Zone.Burst) || Zone.Burst is < 0d or > MaxMultiplier)
@@ -282,16 +282,15 @@ public sealed record AbilityDef(
                 yield return FormattableString.Invariant($"{owner}'s zone bursts for {Zone.Burst} % of the attack (0 to {MaxMultiplier} %).");
             }
 
-            // Venom and Shots are whole numbers capped at 5 each interval; the cap is written as a
-            // literal in both places.
-            if (Zone.Venom is < 0 or > 5)
+            // Venom and Shots are whole numbers capped at 5 each interval.
+            if (Zone.Venom is < 0 or > AbilityZone.MaxVenom)
             {
-                yield return FormattableString.Invariant($"{owner}'s zone stacks {Zone.Venom} venom an interval (0 to {5}).");
+                yield return FormattableString.Invariant($"{owner}'s zone stacks {Zone.Venom} venom an interval (0 to {AbilityZone.MaxVenom}).");
             }
 
-            if (Zone.Shots is < 0 or > 5)
+            if (Zone.Shots is < 0 or > AbilityZone.MaxShots)
             {
-                yield return FormattableString.Invariant($"{owner}'s zone shoots {Zone.Shots} enemies an interval (0 to {5}).");
+                yield return FormattableString.Invariant($"{owner}'s zone shoots {Zone.Shots} enemies an interval (0 to {AbilityZone.MaxShots}).");
             }
         }
 

@@ -9,7 +9,7 @@ public sealed record AbilityZone(float Seconds, float Interval, double Multiplie
     double Pull = 0, double Burst = 0, int Venom = 0, int Shots = 0)
 {
     /// <summary>
-    /// These bounds are only declared here, and the constructor accepts any value.
+    /// The constructor accepts any value; these bounds are not checked here.
     /// </summary>
     public const int MaxShots = 5;
     public const double MaxPull = 5;

@@ -208,7 +208,7 @@ namespace Game.Core.Content
             if (Roll && !Dash)
                 yield return FormattableString.Invariant($"{owner} rolls but does not dash.");
             // Element is a byte, so only values 0 to 4 pass and negatives are impossible.
-            if (Element >= 5)
+            if (Element >= Progression.StatKinds.ElementStats)
                 yield return FormattableString.Invariant($"{owner} is of the unknown element {Element}.");
 
             // Mechanic messages always come after the general ones, because the nested iterator is

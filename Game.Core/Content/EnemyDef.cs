@@ -57,7 +57,7 @@ public sealed record EnemyDef
     /// <param name="KeepAway">Zero for one that runs in to strike, or the distance a magic one tries to hold between itself and what it is fighting.</param>
     /// <param name="Resistances">Its resistance to each element, reducing a hit just as a player's gear does, or empty for none.</param>
     /// <param name="Drop">What it can spill when it dies, one roll a killing, or null for nothing.</param>
-    public EnemyDef(string Id, string Name, string Model, int MaxHealth, float Speed, float AggroRadius, float LeashRadius, float RespawnSeconds, float HitRadius, float HitHeight, IReadOnlyList<EnemyAttackDef> Attacks, int Xp = 0, IReadOnlyList<EnemyPhaseDef>? Phases = null, float TurnDegrees = 720f, float KeepAway = 0f, IReadOnlyList<double>? Resistances = null, LootRollDef? Drop = null)
+    public EnemyDef(string Id, string Name, string Model, int MaxHealth, float Speed, float AggroRadius, float LeashRadius, float RespawnSeconds, float HitRadius, float HitHeight, IReadOnlyList<EnemyAttackDef> Attacks, int Xp = 0, IReadOnlyList<EnemyPhaseDef>? Phases = null, float TurnDegrees = DefaultTurnDegrees, float KeepAway = 0f, IReadOnlyList<double>? Resistances = null, LootRollDef? Drop = null)
     {
         // Values are stored exactly as given, even out of range or null. Null and empty Phases
         // both mean a common enemy, because Boss requires a count above zero. Lore is not a
@@ -225,7 +225,7 @@ public sealed record EnemyDef
         // An empty list passes. At most five entries are allowed, matching the five elements Stats
         // reads. The relational pattern does not match NaN, so a NaN entry is reported like any
         // value outside -1 to 1.
-        if (Resistances is { } resistances && (resistances.Count > 5 || resistances.Any(r => r is not (>= -1 and <= 1))))
+        if (Resistances is { } resistances && (resistances.Count > StatKinds.ElementStats || resistances.Any(r => r is not (>= -1 and <= 1))))
         {
             yield return Invariant($"{owner} needs resistances of -1 to 1 for at most 5 elements.");
         }
@@ -313,7 +313,7 @@ public sealed record EnemyDef
             // StatKinds.ResOf maps to a stat. The value is scaled to a percentage, so 0.25 becomes
             // 25. Elements past the list's end read as zero through ResistanceTo and are skipped.
             var sheet = default(StatSheet);
-            for (var element = 0; element < 5; element++)
+            for (var element = 0; element < StatKinds.ElementStats; element++)
             {
                 if (ResistanceTo(element) != 0 && StatKinds.ResOf(element) is { } stat)
                 {

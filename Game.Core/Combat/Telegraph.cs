@@ -114,8 +114,8 @@ public static class Telegraphs
         direction = direction.LengthSquared() > 1e-8f ? Vector2.Normalize(direction) : new Vector2(0f, -1f);
         // The centre's raw float bits seed the burst hash, so a given centre always feeds the same
         // seeds.
-        var bits = BitConverter.SingleToInt32Bits(centre.X);
-        var cellBits = BitConverter.SingleToInt32Bits(centre.Z);
+        var xBits = BitConverter.SingleToInt32Bits(centre.X);
+        var zBits = BitConverter.SingleToInt32Bits(centre.Z);
 
         for (int i = 0; i < areas.Length; i++)
         {
@@ -134,12 +134,12 @@ public static class Telegraphs
             else
             {
                 // Deterministic golden-angle burst, seeded by the centre's position.
-                var angle = Hash.Unit(bits, cellBits, 0, 0x5CA7) * (MathF.PI * 2f) + i * 2.39996f;
+                var angle = Hash.Unit(xBits, zBits, 0, 0x5CA7) * (MathF.PI * 2f) + i * 2.39996f;
                 // Distance grows with the square root of i/(Count - 1), so copy 0 sits on the
                 // centre and the last reaches Spread before the factor of 0.8 plus 0.2 times the
                 // hash is applied.
                 var scatter = attack.Spread * MathF.Sqrt(i / (areas.Length - 1f)) *
-                              (0.8f + 0.2f * Hash.Unit(bits, cellBits, i, 0x5CA7));
+                              (0.8f + 0.2f * Hash.Unit(xBits, zBits, i, 0x5CA7));
                 offset = new Vector2(MathF.Cos(angle), MathF.Sin(angle)) * scatter;
             }
 

@@ -404,13 +404,13 @@ public static class DungeonGenerator
 				// w and h are maxima, not sizes. On ±X the shape starts just past the host's edge.
 				// Across the axis the offset keeps at least two cells of overlap: a host at X 0..4
 				// with w 3 allows offsets −2..3.
-				int oxc = dx > 0 ? fx + 1 : dx < 0 ? fx0 - w - 1 : fx0 - w + 1 + Next(Math.Max(1, fx - fx0 + w - 1));
-				int ozc = dz > 0 ? fz + 1 : dz < 0 ? fz0 - h - 1 : fz0 - h + 1 + Next(Math.Max(1, fz - fz0 + h - 1));
-				List<DungeonCell> placed = Shift(cells, oxc, ozc);
+				int ox = dx > 0 ? fx + 1 : dx < 0 ? fx0 - w - 1 : fx0 - w + 1 + Next(Math.Max(1, fx - fx0 + w - 1));
+				int oz = dz > 0 ? fz + 1 : dz < 0 ? fz0 - h - 1 : fz0 - h + 1 + Next(Math.Max(1, fz - fz0 + h - 1));
+				List<DungeonCell> placed = Shift(cells, ox, oz);
 				// An occupied starting spot drops the try rather than pushing the room outward.
 				if (placed.Any(_area.ContainsKey)) continue;
 				// Slide back toward the host until the next step would overlap.
-				for (int root = 0; root < 64; root++)
+				for (int slide = 0; slide < 64; slide++)
 				{
 					// Stepping back toward the host lets an uneven shape settle into its hollows,
 					// keeping the last free position within 64 steps.
@@ -635,11 +635,11 @@ public static class DungeonGenerator
 					// cell. A doorway owned by one side only is drawn as a Doorway from that side.
 					// When both rooms own it, as with abutting rooms, the lower index draws it.
 					if (towardRoom || towardPassage ? !towardRoom || towardPassage && outside < area : outside > area) continue;
-					DungeonPieceKind kindOut = towardRoom ? DungeonPieceKind.Doorway : Hash.Unit(cell.X, cell.Z, 10 + d, _hashSeed) < 0.22f ? DungeonPieceKind.WallGlow : DungeonPieceKind.Wall;
+					DungeonPieceKind wallKind = towardRoom ? DungeonPieceKind.Doorway : Hash.Unit(cell.X, cell.Z, 10 + d, _hashSeed) < 0.22f ? DungeonPieceKind.WallGlow : DungeonPieceKind.Wall;
 					// Half the plain walls are turned a half turn; doorways keep their
 					// orientation.
-					int symmetric = kindOut == DungeonPieceKind.Doorway || Hash.Unit(cell.X, cell.Z, 14 + d, _hashSeed) < 0.5f ? 0 : 2;
-					pieces.Add(new(kindOut, Middle(edge), (byte)((WallQuarter(d) + symmetric) & 3)));
+					int halfTurn = wallKind == DungeonPieceKind.Doorway || Hash.Unit(cell.X, cell.Z, 14 + d, _hashSeed) < 0.5f ? 0 : 2;
+					pieces.Add(new(wallKind, Middle(edge), (byte)((WallQuarter(d) + halfTurn) & 3)));
 				}
 			}
 
@@ -649,16 +649,16 @@ public static class DungeonGenerator
 			// The wall behind the entrance, opposite its door, becomes the portal.
 			Edge door0 = _doorways.First(d => d.Item1 == 0).Item2;
 			DungeonCell threshold = _rooms[0].Item2[4];
-			int anywhere = (door0.Direction + 2) & 3;
+			int back = (door0.Direction + 2) & 3;
 			// One step back from the centre reaches the entrance's back row, and this edge is its
 			// back wall.
-			Edge portalEdge = new(Step(threshold, anywhere), anywhere);
-			int prop = pieces.FindIndex(p => p.Kind is DungeonPieceKind.Wall or DungeonPieceKind.WallGlow && Vector3.DistanceSquared(p.Position, Middle(portalEdge)) < 0.01f);
-			if (prop >= 0)
+			Edge portalEdge = new(Step(threshold, back), back);
+			int portal = pieces.FindIndex(p => p.Kind is DungeonPieceKind.Wall or DungeonPieceKind.WallGlow && Vector3.DistanceSquared(p.Position, Middle(portalEdge)) < 0.01f);
+			if (portal >= 0)
 			{
-				DungeonPiece p = pieces[prop];
-				p = p with { Kind = DungeonPieceKind.Portal, Quarter = WallQuarter(anywhere) };
-				pieces[prop] = p;
+				DungeonPiece p = pieces[portal];
+				p = p with { Kind = DungeonPieceKind.Portal, Quarter = WallQuarter(back) };
+				pieces[portal] = p;
 			}
 
 			// The player starts half a cell back from the entrance's middle.
@@ -679,7 +679,7 @@ public static class DungeonGenerator
 			// The cell behind the boss, opposite the arena's door.
 			DungeonCell hindmost = _rooms[boss].Item2.MinBy(c => Vector3.DistanceSquared(Centre(c), 2 * bossSpawn - bossDoor));
 			// No enemy group stands at the entrance, behind the boss, in a doorway or on the lava.
-			HashSet<DungeonCell> clear = [threshold, hindmost, Step(threshold, anywhere), .. _doorways.Select(d => d.Edge.Cell), .. _channel.Keys];
+			HashSet<DungeonCell> clear = [threshold, hindmost, Step(threshold, back), .. _doorways.Select(d => d.Edge.Cell), .. _channel.Keys];
 
 			// Each group stands as far as it can from the room's doors and the groups placed before it, jittered a little.
 			List<DungeonSpawnGroup> groups = [];
@@ -691,7 +691,7 @@ public static class DungeonGenerator
 
 				Vector3[] gates = [.. _doorways.Where(d => d.Item1 == room).Select(d => Middle(d.Item2))];
 				List<Vector3> taken = [];
-				for (int shift = 0; shift < groupCount; shift++)
+				for (int i = 0; i < groupCount; i++)
 				{
 					// Each group takes the cell farthest from the nearest door or earlier group in
 					// the room, with up to 0.5 of hashed jitter. If every cell is clear-listed,

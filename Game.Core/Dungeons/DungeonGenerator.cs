@@ -160,7 +160,7 @@ public static class DungeonGenerator
 		private bool Cavern(int main, int side, Func<List<DungeonCell>> hall)
 		{
 			// Every main room abuts the one before and must span at least twenty cells.
-			for (int i = 0; i < main; i++) if (!Abut(_rooms.Count - 1, DungeonRoomKind.Main, () => Blob(6 + Next(3), 6 + Next(3), 0.55f), groups: 2 + Next(2)) || _rooms[^1].Item2.Count < 20) return false;
+			for (int i = 0; i < main; i++) if (!Abut(_rooms.Count - 1, DungeonRoomKind.Main, () => Blob(6 + Next(3), 6 + Next(3), 0.55f), groups: 2 + Next(2)) || _rooms[^1].Cells.Count < 20) return false;
 			// The boss hall follows the last main room, so its index is main + 1 and it stays out
 			// of the host list below.
 			if (!Abut(_rooms.Count - 1, DungeonRoomKind.Boss, hall)) return false;
@@ -209,11 +209,11 @@ public static class DungeonGenerator
 			// The forge hall abuts the entrance on the drawn side.
 			if (!Abut(0, DungeonRoomKind.Main, () => shape, direction, 2)) return false;
 
-			(int minX, int minZ, _, _) = Bounds(_rooms[1].Item2);
+			(int minX, int minZ, _, _) = Bounds(_rooms[1].Cells);
 			// The line sits deep/2 cells in along the travel axis and spans the full width, for
 			// example minX + 3 when the depth is 7. The middle column loses no corners, so count
 			// equals the width.
-			List<DungeonCell> line = [.. _rooms[1].Item2.Where(c => alongX ? c.X == minX + deep / 2 : c.Z == minZ + deep / 2)];
+			List<DungeonCell> line = [.. _rooms[1].Cells.Where(c => alongX ? c.X == minX + deep / 2 : c.Z == minZ + deep / 2)];
 			// The hall's middle line is the channel, bridged once or twice.
 			int count = line.Count;
 			// A single bridge lands in 1..count−2, never at an end. Two bridges take one half
@@ -287,7 +287,7 @@ public static class DungeonGenerator
 			// With evenly spaced angles, hall 1 + main/2 sits about half a turn round, on the far
 			// side from the entrance.
 			int anchor = 1 + main / 2;
-			(float fx, float fz) = Middle(_rooms[anchor].Item2);
+			(float fx, float fz) = Middle(_rooms[anchor].Cells);
 			// The direction best aligned with the anchor's offset from the ring centre points out
 			// of the ring, so the boss hall is tried there first.
 			int d0 = Enumerable.Range(0, 4).MaxBy(k => Directions[k].Item1 * (fx - cx) + Directions[k].Item2 * (fz - cz));
@@ -313,7 +313,7 @@ public static class DungeonGenerator
 		/// reach the cell beyond its back wall; that cell must be void. This only runs after a
 		/// planner succeeded, and every planner links room 0 first, so a doorway exists.
 		/// </summary>
-		private bool PortalFree() => !_area.ContainsKey(Step(Step(_rooms[0].Item2[4], (_doorways.First(d => d.Item1 == 0).Item2.Direction + 2) & 3), (_doorways.First(d => d.Item1 == 0).Item2.Direction + 2) & 3));
+		private bool PortalFree() => !_area.ContainsKey(Step(Step(_rooms[0].Cells[4], (_doorways.First(d => d.Room == 0).Edge.Direction + 2) & 3), (_doorways.First(d => d.Room == 0).Edge.Direction + 2) & 3));
 
 		private static List<DungeonCell> Rectangle(int x, int z, int w, int d)
 		{
@@ -394,7 +394,7 @@ public static class DungeonGenerator
 		/// </summary>
 		private bool Abut(int from, DungeonRoomKind kind, Func<List<DungeonCell>> shape, int direction = -1, int groups = 0)
 		{
-			(int fx0, int fz0, int fx, int fz) = Bounds(_rooms[from].Item2);
+			(int fx0, int fz0, int fx, int fz) = Bounds(_rooms[from].Cells);
 			for (int tries = 0; tries < 24; tries++)
 			{
 				List<DungeonCell> cells = shape();
@@ -450,7 +450,7 @@ public static class DungeonGenerator
 		/// </summary>
 		private bool Attach(int from, DungeonRoomKind kind, Func<List<DungeonCell>> shape, int direction = -1, int groups = 0)
 		{
-			(int fx0, int fz0, int fx, int fz) = Bounds(_rooms[from].Item2);
+			(int fx0, int fz0, int fx, int fz) = Bounds(_rooms[from].Cells);
 			for (int tries = 0; tries < 24; tries++)
 			{
 				List<DungeonCell> cells = shape();
@@ -494,7 +494,7 @@ public static class DungeonGenerator
 		{
 			// A corridor may run beside the entrance only if the entrance is one of its ends.
 			bool entrance = from == 0 || to == 0;
-			(float fromX, float fromZ) = Middle(_rooms[from].Item2);
+			(float fromX, float fromZ) = Middle(_rooms[from].Cells);
 			bool Open(DungeonCell c) => !_area.ContainsKey(c) && (entrance || !Touches(c, 0));
 			bool Reach(Edge e) => !_channel.ContainsKey(e.Cell) && Open(e.Outside);
 			bool Mouth(Edge e) => _area.TryGetValue(e.Cell, out int owner) && owner == to && !_channel.ContainsKey(e.Cell);
@@ -515,7 +515,7 @@ public static class DungeonGenerator
 					queue.Enqueue((e.Outside, 1));
 				}
 
-			(float toX, float toZ) = Middle(_rooms[to].Item2);
+			(float toX, float toZ) = Middle(_rooms[to].Cells);
 			while (queue.Count > 0)
 			{
 				(DungeonCell cell, int cost) = queue.Dequeue();
@@ -566,7 +566,7 @@ public static class DungeonGenerator
 		/// <summary>
 		/// Only edges onto void count, so a corridor never starts through another area.
 		/// </summary>
-		private IEnumerable<Edge> Edges(int room) => _rooms[room].Item2.SelectMany(cell => Enumerable.Range(0, 4).Select(d => new { cell, d }).Where(a => !_area.ContainsKey(Step(a.cell, a.d))).Select(a => new Edge(a.cell, a.d)));
+		private IEnumerable<Edge> Edges(int room) => _rooms[room].Cells.SelectMany(cell => Enumerable.Range(0, 4).Select(d => new { cell, d }).Where(a => !_area.ContainsKey(Step(a.cell, a.d))).Select(a => new Edge(a.cell, a.d)));
 
 		// A cell's centre in world space, the grid centred on the origin.
 		private Vector3 Centre(DungeonCell cell, float y = 0) => new((cell.X - _offsetX + 0.5f - _cellsX / 2f) * CellSize, y, (cell.Z - _offsetZ + 0.5f - _cellsZ / 2f) * CellSize);
@@ -589,14 +589,14 @@ public static class DungeonGenerator
 			// Row-by-row order makes the piece order independent of dictionary enumeration.
 			List<DungeonCell> order = [.. _area.Keys.OrderBy(c => c.Z).ThenBy(c => c.X)];
 			// Every planner places one boss room before it can succeed, so the index is found.
-			int boss = _rooms.FindIndex(r => r.Item1 == DungeonRoomKind.Boss);
+			int boss = _rooms.FindIndex(r => r.Kind == DungeonRoomKind.Boss);
 			// The dais: the arena cells whose every neighbour lies in the arena too.
-			HashSet<DungeonCell> dais = [.. _rooms[boss].Item2.Where(c => Near(c).All(n => _area.TryGetValue(n, out int a) && a == boss))];
+			HashSet<DungeonCell> dais = [.. _rooms[boss].Cells.Where(c => Near(c).All(n => _area.TryGetValue(n, out int a) && a == boss))];
 			// This keys each doorway edge to its owning room, so the wall loop and Bridge can tell
 			// which side of a wall owns a door.
 			Dictionary<Edge, int> doorways = [];
 			foreach ((int TowardRoom, Edge Edge) door in _doorways) doorways[door.Edge] = door.TowardRoom;
-			List<DungeonDoor> doors = [.. _doorways.Where(d => _rooms[d.Item1].Item1 != DungeonRoomKind.Entrance).Select(d => new DungeonDoor(d.Item1, Middle(d.Item2), WallQuarter(d.Item2.Direction)))];
+			List<DungeonDoor> doors = [.. _doorways.Where(d => _rooms[d.Room].Kind != DungeonRoomKind.Entrance).Select(d => new DungeonDoor(d.Room, Middle(d.Edge), WallQuarter(d.Edge.Direction)))];
 
 			List<DungeonPiece> pieces = [];
 			// Posts are kept as grid vertices in a set, so a corner shared by several walls gets
@@ -647,8 +647,8 @@ public static class DungeonGenerator
 			foreach (DungeonCell vertex in posts.OrderBy(v => v.Z).ThenBy(v => v.X)) pieces.Add(new(DungeonPieceKind.Post, Corner(vertex), 0));
 
 			// The wall behind the entrance, opposite its door, becomes the portal.
-			Edge door0 = _doorways.First(d => d.Item1 == 0).Item2;
-			DungeonCell threshold = _rooms[0].Item2[4];
+			Edge door0 = _doorways.First(d => d.Room == 0).Edge;
+			DungeonCell threshold = _rooms[0].Cells[4];
 			int back = (door0.Direction + 2) & 3;
 			// One step back from the centre reaches the entrance's back row, and this edge is its
 			// back wall.
@@ -665,7 +665,7 @@ public static class DungeonGenerator
 			Vector3 outward = Outward(door0.Direction);
 			// The start is half a cell from the centre toward the back wall, opposite the door.
 			Vector3 arrival = Centre(threshold) - outward * (CellSize / 2);
-			(float bx, float bz) = Middle(_rooms[boss].Item2);
+			(float bx, float bz) = Middle(_rooms[boss].Cells);
 			// The boss stands at the arena's middle, raised where there is a dais.
 			Vector3 bossSpawn = Centre(new(0, 0)) + new Vector3(bx, 0, bz) * CellSize;
 			// Centre is linear in the cell, so the line above maps the arena's fractional bounding
@@ -675,9 +675,9 @@ public static class DungeonGenerator
 			// The door reflected through the boss spawn gives a point behind the boss. The Y it
 			// picks up adds the same amount to every distance, so it doesn't change which cell is
 			// chosen.
-			Vector3 bossDoor = Middle(_doorways.First(d => d.Item1 == boss).Item2);
+			Vector3 bossDoor = Middle(_doorways.First(d => d.Room == boss).Edge);
 			// The cell behind the boss, opposite the arena's door.
-			DungeonCell hindmost = _rooms[boss].Item2.MinBy(c => Vector3.DistanceSquared(Centre(c), 2 * bossSpawn - bossDoor));
+			DungeonCell hindmost = _rooms[boss].Cells.MinBy(c => Vector3.DistanceSquared(Centre(c), 2 * bossSpawn - bossDoor));
 			// No enemy group stands at the entrance, behind the boss, in a doorway or on the lava.
 			HashSet<DungeonCell> clear = [threshold, hindmost, Step(threshold, back), .. _doorways.Select(d => d.Edge.Cell), .. _channel.Keys];
 
@@ -689,14 +689,14 @@ public static class DungeonGenerator
 				// The entrance and the boss arena get no groups.
 				if (kind == DungeonRoomKind.Entrance || kind == DungeonRoomKind.Boss) continue;
 
-				Vector3[] gates = [.. _doorways.Where(d => d.Item1 == room).Select(d => Middle(d.Item2))];
+				Vector3[] gates = [.. _doorways.Where(d => d.Room == room).Select(d => Middle(d.Edge))];
 				List<Vector3> taken = [];
 				for (int i = 0; i < groupCount; i++)
 				{
 					// Each group takes the cell farthest from the nearest door or earlier group in
 					// the room, with up to 0.5 of hashed jitter. If every cell is clear-listed,
 					// the first cell is used.
-					DungeonCell pick = _rooms[room].Item2.Where(c => !clear.Contains(c)).DefaultIfEmpty(_rooms[room].Item2[0])
+					DungeonCell pick = _rooms[room].Cells.Where(c => !clear.Contains(c)).DefaultIfEmpty(_rooms[room].Cells[0])
 						.MaxBy(c => gates.Concat(taken).Min(p => Vector3.Distance(Centre(c), p)) + 0.5f * Hash.Unit(c.X, c.Z, 20, _hashSeed));
 					// Marking the pick keeps later groups and Furnish's pieces off it.
 					clear.Add(pick);

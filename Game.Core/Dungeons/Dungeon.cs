@@ -136,14 +136,14 @@ public sealed class Dungeon
 
     /// <summary>The ground point of <paramref name="cell"/>'s centre, on the plane.</summary>
     public Vector3 Centre(DungeonCell cell) => new(
-        ((cell.X + 0.5f) - (CellsX / 2f)) * 4f,
+        ((cell.X + 0.5f) - (CellsX / 2f)) * DungeonPieceCatalog.Cell,
         0,
-        ((cell.Z + 0.5f) - (CellsZ / 2f)) * 4f);
+        ((cell.Z + 0.5f) - (CellsZ / 2f)) * DungeonPieceCatalog.Cell);
 
     /// <summary>The grid cell under <paramref name="point"/> — outside the grid off an edge.</summary>
     public DungeonCell CellAt(Vector3 point) => new(
-        (int)MathF.Floor((point.X / 4f) + (CellsX / 2f)),
-        (int)MathF.Floor((point.Z / 4f) + (CellsZ / 2f)));
+        (int)MathF.Floor((point.X / DungeonPieceCatalog.Cell) + (CellsX / 2f)),
+        (int)MathF.Floor((point.Z / DungeonPieceCatalog.Cell) + (CellsZ / 2f)));
 
     /// <summary>The way a door faces into its room: along its own axis, towards the side
     /// its room is on.</summary>

@@ -670,7 +670,7 @@ public static class DungeonGenerator
 			Vector3 bossSpawn = Centre(new(0, 0)) + new Vector3(bx, 0, bz) * CellSize;
 			// Centre is linear in the cell, so the line above maps the arena's fractional bounding
 			// middle to world space. The spawn rises only if the arena has any dais cell.
-			bossSpawn.Y = dais.Count > 0 ? 0.25f : 0f;
+			bossSpawn.Y = dais.Count > 0 ? DungeonPieceCatalog.DaisMetres : 0f;
 
 			// The door reflected through the boss spawn gives a point behind the boss. The Y it
 			// picks up adds the same amount to every distance, so it doesn't change which cell is

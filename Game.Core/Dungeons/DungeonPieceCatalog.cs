@@ -44,9 +44,9 @@ public static class DungeonPieceCatalog
     public static readonly IReadOnlyList<DungeonPieceDef> All =
     [
         // The tiles a map is walked across: half a metre down, with no boxes of their own.
-        new(DungeonPieceKind.Floor, new(Cell, Cell / 8, Cell), 0.5f, []),
-        new(DungeonPieceKind.FloorAlt, new(Cell, Cell / 8, Cell), 0.5f, []),
-        new(DungeonPieceKind.Dais, new(Cell, Buried + DaisMetres, Cell), 0.5f, []),
+        new(DungeonPieceKind.Floor, new(Cell, Cell / 8, Cell), Buried, []),
+        new(DungeonPieceKind.FloorAlt, new(Cell, Cell / 8, Cell), Buried, []),
+        new(DungeonPieceKind.Dais, new(Cell, Buried + DaisMetres, Cell), Buried, []),
         Wall(DungeonPieceKind.Wall), Wall(DungeonPieceKind.WallGlow), Wall(DungeonPieceKind.Portal),
         Solid(DungeonPieceKind.Post, new(PostWidth, WallHeight + 1, PostWidth), Buried),
         Doorway(),
@@ -60,7 +60,7 @@ public static class DungeonPieceCatalog
         Bridge(DungeonPieceKind.BridgeTurn, true),
         // Sunk pieces: one solid box rising from their buried floor.
         Closed(DungeonPieceKind.LavaChannel, new(Cell, 2 * Cell / 4, Cell), 2 * Cell / 4),
-        Closed(DungeonPieceKind.Basin, new(3, 1, 3), Buried),
+        Closed(DungeonPieceKind.Basin, new(BasinWidth, 1, BasinWidth), Buried),
     ];
 
     /// <summary>
@@ -109,7 +109,7 @@ public static class DungeonPieceCatalog
             new(new(far, 0, 0), new(Cell, height, Cell)),
         ];
         // The tile sits 2 m down, matching its BridgeDepth height.
-        return new(kind, size, 2, deck);
+        return new(kind, size, BridgeDepth, deck);
     }
 
     /// <summary>A wall with a doorway through it: two legs and a lintel leaving a two-and-a-half

@@ -332,18 +332,18 @@ public sealed class GroupFinder(GroupBook groups, TripBook trips,
     {
         // The first pass calls only full raids; the second calls whatever has
         // waited past Rules.Wait.
-        foreach (var closing in new[] { true, false })
+        foreach (var fullOnly in new[] { true, false })
         {
             // Tickets are tried in board order. A ticket taken into a call stops being Callable
             // and is skipped for the rest of both passes.
             foreach (var first in _tickets.ToList())
             {
                 if (!Callable(first)) continue;
-                if (!closing && now - first.QueuedAt < Rules.Wait) continue;
+                if (!fullOnly && now - first.QueuedAt < Rules.Wait) continue;
             var parties = Fill(first);
             // In the first pass, a ticket is called only when Fill reaches six players; in the
             // second, a ticket past Rules.Wait is called with any count, even alone.
-            if (closing && parties.Sum(t => t.Members.Count) < 6) continue;
+            if (fullOnly && parties.Sum(t => t.Members.Count) < 6) continue;
 
             // Each id is at least one above the last and never below the current Unix second. For
             // example, a last id of 100 gives 101 at second 100, but 500 at second 500.
@@ -408,10 +408,10 @@ public sealed class GroupFinder(GroupBook groups, TripBook trips,
         // A matched party of more than one player is formed into a group.
         if (players.Count > 1) _groups.Form(players);
 
-        var level = _zones?.BossLevelOf(DungeonAddress.BiomeOf(first.Theme))
+        var stage = _zones?.BossLevelOf(DungeonAddress.BiomeOf(first.Theme))
             ?? new ZoneStage(DungeonAddress.BiomeOf(first.Theme), 1);
         // Only players[0] is sent on the trip here.
-        _trips.Leave(players[0], TripGoal.Dungeon(DungeonAddress.Create(level, first.Difficulty, _random), null), now);
+        _trips.Leave(players[0], TripGoal.Dungeon(DungeonAddress.Create(stage, first.Difficulty, _random), null), now);
     }
 
     private void Remove(Ticket? ticket, DateTimeOffset now, Func<string, FinderEnd> why)

@@ -221,7 +221,7 @@ public sealed class TripBook
         // stored.
         solo.Depart(departedAt, 0, []);               // keeps the original departure instant
         // The last member's stamp is carried over only if he had one.
-        if (trip.Leaving.TryGetValue(last.PlayerId, out var wave)) solo.Leaving[last.PlayerId] = wave;
+        if (trip.Leaving.TryGetValue(last.PlayerId, out var stamp)) solo.Leaving[last.PlayerId] = stamp;
         _trips[Solo + last.PlayerId] = solo;
         _groups.Changed();
     }

@@ -293,8 +293,8 @@ public sealed class SocialBook
         }
 
         // Declines whose delay has run out are forgotten, so the asker may request again.
-        foreach (var pairs in _declined.Where(d => now >= d.Value).Select(d => d.Key).ToList())
-            _declined.Remove(pairs);
+        foreach (var pair in _declined.Where(d => now >= d.Value).Select(d => d.Key).ToList())
+            _declined.Remove(pair);
 
         foreach (var (asker, sent) in _asked.ToList())
         {
@@ -416,12 +416,12 @@ public sealed class SocialBook
             return player;
 
         // Two results are enough to tell one match from many.
-        var names = _players.Values.Where(p => p.Place != SocialPlace.Offline && string.Equals(p.Name, target, StringComparison.OrdinalIgnoreCase)).Take(2).ToList();
+        var matches = _players.Values.Where(p => p.Place != SocialPlace.Offline && string.Equals(p.Name, target, StringComparison.OrdinalIgnoreCase)).Take(2).ToList();
 
-        if (names.Count == 1)
-            return names[0];
+        if (matches.Count == 1)
+            return matches[0];
 
-        error = names.Count == 0 ? RuleError.NotReachable : RuleError.NameAmbiguous;
+        error = matches.Count == 0 ? RuleError.NotReachable : RuleError.NameAmbiguous;
 
         return null;
     }

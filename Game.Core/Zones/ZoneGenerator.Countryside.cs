@@ -108,8 +108,8 @@ public static partial class ZoneGenerator {
 					int index = z * cells + x, column = 8 * (z * _n + x);
 					low[index] = _h[column];
 					high[index] = _h[column];
-					ring[index] = _surface[column] != 0;
-					blend[index] = _surface[column] != 0;
+					ring[index] = _surface[column] != (byte)ZoneSurface.Ground;
+					blend[index] = _surface[column] != (byte)ZoneSurface.Ground;
 				}
 			});
 			List<Plot> plots = [];
@@ -228,7 +228,7 @@ public static partial class ZoneGenerator {
 				// gives floor(1.4) = 1, which is odd, so a ridge; along 0.3 m gives 0, a trough.
 				// Surface mark 2 makes these cells count as taken in PlotFields.
 				_h[index] = level + ((int)MathF.Floor(along * 2f) % 2 == 1 ? 0.125f : 0f);
-				_surface[index] = 2;
+				_surface[index] = (byte)ZoneSurface.Special;
 			});
 		}
 

@@ -185,16 +185,16 @@ public static partial class ZoneGenerator
                 // Cells beyond CrustMetres of the path, cells with non-negative _open, and cells
                 // with surface 2 or 6–10 keep their height and surface.
                 if (edge > CrustMetres || crossing.plan.builder._open[index] >= 0f ||
-                    crossing.plan.builder._surface[index] is 2 or (>= 6 and <= 10)) return;
+                    crossing.plan.builder._surface[index] is (byte)ZoneSurface.Special or (>= (byte)ZoneSurface.Rock and <= (byte)ZoneSurface.Bank)) return;
                 if (edge <= 0f)
                 {
                     // Inside the path, height snaps to the nearest 1/8 and drops by 0.375; for
                     // example, 3.06 rounds to 3.0 and becomes 2.625.
                     crossing.plan.builder._h[index] = MathF.Round(crossing.plan.builder._h[index] * 8f) / 8f - 0.375f;
-                    crossing.plan.builder._surface[index] = 2;
+                    crossing.plan.builder._surface[index] = (byte)ZoneSurface.Special;
                 }
-                else if (crossing.plan.builder._surface[index] != 1)
-                    crossing.plan.builder._surface[index] = crossing.plan.builder._biome.SpecialGuarded ? (byte)7 : (byte)4;
+                else if (crossing.plan.builder._surface[index] != (byte)ZoneSurface.Trail)
+                    crossing.plan.builder._surface[index] = crossing.plan.builder._biome.SpecialGuarded ? (byte)ZoneSurface.RockDark : (byte)ZoneSurface.ForestFloor;
             }
         }
 
@@ -347,7 +347,7 @@ public static partial class ZoneGenerator
                     var roll = Hash.Unit((int)key, 9, 0, builder._seed);
                     // A third hash picks surface 6, 7, 8 or 9 by testing it against WindSlope,
                     // CrustMetres and 0.75 in turn.
-                    builder._surface[index] = roll < WindSlope ? (byte)6 : roll < CrustMetres ? (byte)7 : roll < 0.75f ? (byte)8 : (byte)9;
+                    builder._surface[index] = roll < WindSlope ? (byte)ZoneSurface.Rock : roll < CrustMetres ? (byte)ZoneSurface.RockDark : roll < 0.75f ? (byte)ZoneSurface.RockLight : (byte)ZoneSurface.MossRock;
                 }
             }
             internal void MarkRim(int index, Vector2 a)
@@ -358,7 +358,7 @@ public static partial class ZoneGenerator
                 // marks this cell as rim, with surface 9.
                 ReadOnlySpan<int> neighbours = stackalloc int[] { index - 6, index + 6, index - 6 * builder._n, index + 6 * builder._n };
                 foreach (var o in neighbours)
-                    if (builder._h[o] < top - 1f) { builder._surface[index] = 9; return; }
+                    if (builder._h[o] < top - 1f) { builder._surface[index] = (byte)ZoneSurface.MossRock; return; }
             }
         }
 
@@ -421,7 +421,7 @@ public static partial class ZoneGenerator
                         {
                             var o = x + builder._n * z;
                             // Only surface codes 0 and 3 count as ground.
-                            var ground = builder._surface[o] is 0 or 3;
+                            var ground = builder._surface[o] is (byte)ZoneSurface.Ground or (byte)ZoneSurface.Lush;
                             // uncontended needs every point to be ground with _claim above 2.
                             // clear also needs _claim above 3 and negative _open.
                             uncontended &= ground && builder._claim[o] > 2f;
@@ -489,7 +489,7 @@ public static partial class ZoneGenerator
                 if (pick.builder.OutsidePond(pond, Block(p.X, p.Y)) < 0f)
                 {
                     pick.builder._h[index] = pond.Water;
-                    pick.builder._surface[index] = 2;
+                    pick.builder._surface[index] = (byte)ZoneSurface.Special;
                     return;
                 }
                 var outside = pick.builder.OutsidePond(pond, p);

@@ -127,7 +127,7 @@ public static partial class ZoneGenerator
                                 || (z >= d && steps[index - d * builder._n] < step)
                                 || (z + d < builder._n && steps[index + d * builder._n] < step))
                             {
-                                builder._surface[index] = 6;
+                                builder._surface[index] = (byte)ZoneSurface.Rock;
                                 break;
                             }
                         }

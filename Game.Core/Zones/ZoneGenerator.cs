@@ -166,7 +166,7 @@ public static partial class ZoneGenerator
                     if (Vector2.Distance(p, centre) > foliage * (0.75f + (TerraceFalloff * Noise.Value2D(p.X * 2f, p.Y * 2f, _seed + 61)))) return;
                     // Only unpainted (0) or Flower columns become Floor; every other material is
                     // left alone.
-                    if (_surface[index] is 0 or (byte)TerrainMaterial.Flower) _surface[index] = (byte)TerrainMaterial.Floor;
+                    if (_surface[index] is (byte)ZoneSurface.Ground or (byte)TerrainMaterial.Flower) _surface[index] = (byte)TerrainMaterial.Floor;
                 });
             }
         }

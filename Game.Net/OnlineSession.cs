@@ -83,7 +83,7 @@ public sealed class OnlineSession : IClientSession
     /// Counts conflicts in a row for the backoff exponent in Retry; reset only when a welcome
     /// arrives.
     /// </summary>
-    private int _unavailable;
+    private int _conflicts;
     private bool _everJoined;
     private CloseReason _lost = CloseReason.None; // why the connection we are reclaiming went down
     private string? _closedText;
@@ -305,7 +305,7 @@ public sealed class OnlineSession : IClientSession
             }
             _everJoined = true;
             _lost = CloseReason.None;
-            _unavailable = 0;
+            _conflicts = 0;
             return;
         }
 
@@ -374,7 +374,7 @@ public sealed class OnlineSession : IClientSession
             // The exponent caps at 2, so conflicts in a row give 2 s, 4 s, 8 s, 8 s. Jitter adds
             // up to half: 8 s with NextDouble 0.5 becomes 10 s. The larger of backoff and spacing
             // wins.
-            var backoff = UnavailablePause * (1 << Math.Min(_unavailable++, 2));
+            var backoff = UnavailablePause * (1 << Math.Min(_conflicts++, 2));
             backoff += backoff * (_spread?.NextDouble() ?? 0.0) / 2;
             if (backoff > pause)
             {

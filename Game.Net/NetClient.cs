@@ -202,10 +202,10 @@ public sealed partial class NetClient : IConnection<IClientMessage, IServerMessa
       // The lane comes from the message's kind, the encoded length and the peer. The same lane
       // drives both the sealing and LiteNetLib's delivery method.
       var lane = LaneDelivery.Choose(MessageLanes.Of(message), plaintext.Length, _peer);
-      var sealed1 = _channel.Seal(lane, plaintext);
+      var envelope = _channel.Seal(lane, plaintext);
       // Recorded before the send, so a test can inspect exactly what went out.
-      LastSealed = sealed1;
-      _peer.Send(sealed1, LaneDelivery.MethodOf(lane));
+      LastSealed = envelope;
+      _peer.Send(envelope, LaneDelivery.MethodOf(lane));
    }
 
    /// <summary>

@@ -70,7 +70,7 @@ namespace Game.Net
             ArgumentNullException.ThrowIfNull(log);
             // Any other length throws before any state is built, so a server object never holds a
             // key of the wrong size.
-            if (serverKey.Length != 32)
+            if (serverKey.Length != ConnectTokens.KeySize)
                 throw new ArgumentException("The server key has 32 bytes.", nameof(serverKey));
 
             _options = options;

@@ -79,7 +79,7 @@ public sealed class PeerSession : IConnection<IServerMessage, IClientMessage>, I
         // The packet buffer gets 25 bytes beyond the payload, the same margin LaneDelivery.Choose
         // adds for the datagram limit. It only ever grows and is at least 1024 bytes: a 3000-byte
         // payload makes it 3025.
-        var bufferNeeded = payload.WrittenCount + 25;
+        var bufferNeeded = payload.WrittenCount + SecureChannel.Overhead;
         if (t_packet is null || t_packet.Length < bufferNeeded)
         {
             t_packet = new byte[Math.Max(bufferNeeded, 1024)];
@@ -145,7 +145,7 @@ internal static class LaneDelivery
     /// dropped whole, so larger ones fall back to the reliable lane.
     /// </summary>
     public static Lane Choose(Lane preferred, int payloadLength, NetPeer peer) =>
-        preferred == Lane.Unreliable && payloadLength + 25 > peer.GetMaxSinglePacketSize(DeliveryMethod.Sequenced)
+        preferred == Lane.Unreliable && payloadLength + SecureChannel.Overhead > peer.GetMaxSinglePacketSize(DeliveryMethod.Sequenced)
             ? Lane.Reliable
             : preferred;
 

@@ -48,8 +48,7 @@ public sealed class RefreshTokenStore
         catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException) { return null; }
         try
         {
-            byte[] bytes = ProtectedData.Unprotect(sealed_, Entropy, DataProtectionScope.CurrentUser);
-            return Encoding.UTF8.GetString(bytes);
+            return Encoding.UTF8.GetString(ProtectedData.Unprotect(sealed_, Entropy, DataProtectionScope.CurrentUser));
         }
         catch (CryptographicException)
         {

@@ -282,7 +282,7 @@ public sealed class OnlineSession : IClientSession
         {
             // A connection the socket cannot even be prepared for: same as a refused join.
             _log($"Could not join: {ex.Message}");
-            Close(CloseReason.IslandUnavailable);
+            Retry(CloseReason.IslandUnavailable);
             return;
         }
         _phase = Phase.Joining;

@@ -544,11 +544,11 @@ public static partial class ZoneGenerator {
 
 		private void RaiseTerraces(List<Node> nodes, List<Edge> edges) {
 			// Each shape is a segment with a width and a rise at each end. A clearing is a
-			// zero-length segment with its radius in the width slot.
+			// zero-length segment with its diameter in the width slot.
 			List<(Vector2 A, Vector2 B, float Radius, float RiseA, float RiseB)> shapes = [];
 			// Each clearing is a shape at its own rise, and each corridor a run of segments rising along it.
 			foreach (Node node in nodes)
-				shapes.Add((node.Position, node.Position, node.Radius, Rise(node), Rise(node)));
+				shapes.Add((node.Position, node.Position, node.Radius * 2, Rise(node), Rise(node)));
 			foreach (Edge edge in edges) {
 				Vector2[] curve = edge.Curve;
 				float[] rise = CorridorRise(nodes, edge);

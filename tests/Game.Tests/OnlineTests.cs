@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
+using System.Net.Sockets;
 using System.Numerics;
 using Game.Core.Content;
 using Game.Core.Island;
@@ -236,9 +237,12 @@ public sealed class OnlineTests : IAsyncLifetime
             }
         });
 
+        // The first reconnect can't even open its socket: it is retried, and the drop's reason stays.
+        int connects = 0;
         using var session = new OnlineSession(new ClientIsland(new ContentRegistry(), new HeightMap(8, 8, 0)),
             stopping => account.RequestConnectTokenAsync("ada", stopping),
-            (token, island) => new NetClientSession(token, island, new NetClientOptions(), TimeProvider.System, _log.Enqueue),
+            (token, island) => ++connects == 2 ? throw new SocketException((int)SocketError.NetworkUnreachable)
+                : new NetClientSession(token, island, new NetClientOptions(), TimeProvider.System, _log.Enqueue),
             TimeProvider.System, _log.Enqueue);
         bool Until(Func<bool> done)
         {
@@ -254,6 +258,8 @@ public sealed class OnlineTests : IAsyncLifetime
         Assert.Equal("Online as Ada (owner)", session.Status);
         Volatile.Write(ref drop, true);
         Assert.True(Until(() => session.Reconnecting));
+        Assert.Equal("Reconnecting: The server shut down.", session.Status);
+        Assert.True(Until(() => _log.Any(line => line.StartsWith("Could not join"))));
         Assert.Equal("Reconnecting: The server shut down.", session.Status);
         Assert.True(Until(() => session.State == ConnectionState.Connected));
         stop.Cancel();
